@@ -227,13 +227,13 @@ namespace SelreVio.Standalone
             });
             // Inventory icons are 24 × 24 and indexed by the Item value, so each cast must land
             // inside the 30-slot array.
-            inventory[(int)Item.WetlandMud] = Paint(24, 24, g =>
+            inventory[(int)Item.Axe] = Paint(24, 24, g =>
             {
                 Poly(g, 9920057, new Point(5, 23), new Point(2, 21), new Point(16, 6), new Point(19, 8));
                 Poly(g, 6187366, new Point(11, 7), new Point(16, 2), new Point(22, 5), new Point(23, 11), new Point(20, 14));
                 Poly(g, 13026478, new Point(19, 3), new Point(22, 5), new Point(23, 11), new Point(20, 14), new Point(19, 9));
             });
-            inventory[(int)Item.Thatch] = Paint(24, 24, g =>
+            inventory[(int)Item.Wood] = Paint(24, 24, g =>
             {
                 Poly(g, 7030323, new Point(2, 13), new Point(15, 7), new Point(21, 10), new Point(22, 15), new Point(9, 21));
                 Poly(g, 10382407, new Point(2, 11), new Point(15, 5), new Point(21, 7), new Point(21, 11), new Point(8, 17));
@@ -241,69 +241,69 @@ namespace SelreVio.Standalone
                 Oval(g, 5, 14, 4, 4, 10513736);
                 Rect(g, 13, 9, 6, 1, 12157525);
             });
-            inventory[(int)Item.Timber] = Paint(24, 24, g =>
+            inventory[(int)Item.Herb] = Paint(24, 24, g =>
             {
                 Poly(g, 7301438, new Point(5, 23), new Point(3, 21), new Point(17, 6), new Point(18, 8));
                 Oval(g, 7, 3, 8, 11, 8955749); Oval(g, 12, 2, 9, 7, 11648118);
                 Oval(g, 8, 11, 11, 7, 7247198); Oval(g, 3, 12, 7, 7, 10726757);
             });
-            inventory[(int)Item.Clay] = Paint(24, 24, g =>
+            inventory[(int)Item.Stone] = Paint(24, 24, g =>
             {
                 Poly(g, 7303781, new Point(2, 16), new Point(7, 8), new Point(17, 6), new Point(22, 14), new Point(19, 20), new Point(4, 20));
                 Poly(g, 10328702, new Point(7, 8), new Point(17, 6), new Point(20, 12), new Point(11, 15), new Point(5, 14));
             });
-            inventory[(int)Item.StoneOre] = Paint(24, 24, g =>
+            inventory[(int)Item.Vine] = Paint(24, 24, g =>
             {
                 Oval(g, 4, 7, 17, 14, 6324561); Oval(g, 8, 10, 9, 8, 3755837);
                 Oval(g, 12, 2, 8, 7, 11053669); Oval(g, 3, 10, 5, 8, 9020006);
             });
-            inventory[(int)Item.ClayVessel] = Paint(24, 24, g =>
+            inventory[(int)Item.Rope] = Paint(24, 24, g =>
             {
                 Oval(g, 2, 6, 20, 15, 7754556); Oval(g, 3, 5, 17, 14, 12950620);
                 Oval(g, 7, 8, 9, 8, 7952957); Oval(g, 9, 9, 5, 6, 15120248);
             });
-            inventory[(int)Item.CampfireKit] = Paint(24, 24, g =>
+            inventory[(int)Item.MedicineParcel] = Paint(24, 24, g =>
             {
                 Rect(g, 3, 5, 18, 15, 6638392); Rect(g, 4, 5, 16, 13, 13085569);
                 Rect(g, 7, 9, 10, 7, 14272155); Rect(g, 11, 8, 2, 9, 10310469); Rect(g, 8, 11, 8, 2, 10310469);
             });
-            inventory[(int)Item.WallKit] = Paint(24, 24, g =>
+            inventory[(int)Item.Ration] = Paint(24, 24, g =>
             {
                 Oval(g, 3, 5, 19, 15, 8738875); Oval(g, 4, 4, 16, 13, 12816985);
                 Rect(g, 8, 7, 2, 4, 14924150); Rect(g, 12, 6, 2, 5, 14924150);
             });
-            inventory[(int)Item.StorageKit] = Paint(24, 24, g =>
+            inventory[(int)Item.Pick] = Paint(24, 24, g =>
             {
                 Poly(g, 11369297, new Point(4, 22), new Point(3, 20), new Point(15, 7), new Point(18, 9));
                 Poly(g, 11053986, new Point(6, 4), new Point(12, 2), new Point(19, 5), new Point(22, 11), new Point(20, 11), new Point(16, 7), new Point(11, 5));
             });
-            inventory[(int)Item.JournalPage] = Paint(24, 24, g =>
+            inventory[(int)Item.Lantern] = Paint(24, 24, g =>
             {
                 Oval(g, 7, 1, 10, 11, 9795145); Oval(g, 9, 2, 6, 9, 5588278);
                 Rect(g, 6, 6, 12, 14, 6309421); Rect(g, 8, 8, 8, 10, 16168273);
                 Rect(g, 10, 10, 4, 7, 16771494); Rect(g, 6, 6, 12, 3, 11372105);
                 Rect(g, 5, 19, 14, 3, 8215865);
             });
-            inventory[(int)Item.FuelWood] = Paint(24, 24, g =>
+            inventory[(int)Item.RainCape] = Paint(24, 24, g =>
             {
                 Poly(g, 3361091, new Point(9, 4), new Point(16, 4), new Point(23, 19), new Point(15, 22), new Point(2, 20));
                 Poly(g, 6323045, new Point(10, 5), new Point(14, 5), new Point(19, 18), new Point(12, 20), new Point(5, 18));
                 Oval(g, 8, 1, 9, 9, 8295539); Oval(g, 10, 2, 5, 5, 4544846);
                 Rect(g, 12, 8, 2, 8, 10069121);
             });
-            inventory[(int)Item.DryFeed] = Paint(24, 24, g =>
+            inventory[(int)Item.TrailBoots] = Paint(24, 24, g =>
             {
                 Rect(g, 10, 2, 9, 12, 9266504); Oval(g, 8, 10, 15, 8, 6966073); Rect(g, 8, 16, 15, 2, 3484713);
                 Rect(g, 4, 6, 9, 12, 12094040); Oval(g, 2, 14, 16, 8, 9988164); Rect(g, 2, 20, 16, 2, 3484713);
                 Rect(g, 9, 9, 5, 1, 14923904); Rect(g, 9, 12, 5, 1, 14923904);
             });
-            inventory[(int)Item.Berries] = Paint(24, 24, g =>
+            inventory[(int)Item.Berry] = Paint(24, 24, g =>
             {
                 Oval(g, 5, 4, 15, 10, 5139016); Oval(g, 12, 1, 9, 8, 7374416);
                 Oval(g, 2, 10, 10, 10, 8994387); Oval(g, 8, 13, 10, 10, 10437206);
                 Oval(g, 13, 8, 9, 10, 11883873); Rect(g, 6, 12, 2, 2, 14718355); Rect(g, 16, 10, 2, 2, 15377562);
             });
-            inventory[(int)Item.Venison] = Paint(24, 24, g =>
+            inventory[(int)Item.Soup] = Paint(24, 24, g =>
             {
                 Oval(g, 2, 9, 20, 13, 10574912); Oval(g, 1, 8, 22, 9, 13866852);
                 Oval(g, 4, 10, 16, 5, 15710049); Rect(g, 8, 11, 2, 2, 10310485);
@@ -323,7 +323,7 @@ namespace SelreVio.Standalone
             MetroEntrance = MakeMetroEntrance();
             EarthStone = MakeEarthStone(); YoungCrop = MakeCrop(false);
             RipeCrop = MakeCrop(true); OreCart = MakeOreCart();
-            inventory[(int)Item.LandmarkToken] = Paint(24, 24, g =>
+            inventory[(int)Item.Tea] = Paint(24, 24, g =>
             {
                 Oval(g, 3, 16, 18, 5, 10522470); Oval(g, 15, 7, 7, 8, 11570524);
                 Oval(g, 16, 9, 4, 4, 4879186); Rect(g, 5, 7, 12, 11, 8820085);

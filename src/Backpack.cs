@@ -41,7 +41,6 @@ namespace SelreVio.Standalone
 				case Item.Wood:
 				case Item.Stone:
 				case Item.Vine:
-				case Item.Water:
 					return 20;
 				case Item.Berry:
 				case Item.SisalFiber:

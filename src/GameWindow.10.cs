@@ -129,7 +129,7 @@ namespace SelreVio.Standalone
                             Game.MetroNightJob(i) == 0 ? "待领取" : "进行中";
                         DrawMenuButton(g, ActivityChoice(f, i),
                                        MetroCitySites.NightJobs[i] + " · " + stage +
-                                       " · " + info.Text);
+                                       " · " + info.Hint);
                     }
                     // The two evidence buttons use slots 3 and 4, so they are only reachable while
                     // ShowDiceEvidence holds. The same test guards their click handling.
@@ -334,6 +334,12 @@ namespace SelreVio.Standalone
         }
 
         /// <summary>
+        /// Labels of the three note keys, in Audio.PlayMusicNote order: 0 is G4, 1 is B4 and 2 is D5,
+        /// which are 宫, 角 and 徵 of a scale on G.
+        /// </summary>
+        private static readonly string[] NoteNames = { "宫", "角", "徵" };
+
+        /// <summary>
         /// Draws the song list, a row of progress dots and the note keys for the selected song.
         /// During the demo playedBeat drives the highlight, and afterwards songBeat does.
         /// </summary>
@@ -372,7 +378,7 @@ namespace SelreVio.Standalone
         {
             if (taskPage == 4) {
                 var job = Game.MetroNightTask(index);
-                return (MetroCitySites.NightJobs[index], job.Text, job.Target,
+                return (MetroCitySites.NightJobs[index], job.Hint, job.Target,
                         Game.MetroNightJob(index) == 3);
             }
             switch (index) {
@@ -456,7 +462,7 @@ namespace SelreVio.Standalone
             // station venue can show the hall or the platform.
             if (Game.MetroVenueRoom == MetroVenue.OldLine)
                 DrawMetroOldLine(g, floor, cell);
-            else if (Game.MetroVenueRoom != MetroVenue.Station)
+            else if (Game.MetroVenueRoom != MetroVenue.None)
                 DrawMetroVenue(g, floor, cell);
             else if (Game.InMetroPlatform) DrawMetroPlatform(g, floor, cell);
             else DrawMetroHall(g, floor, cell);
@@ -538,10 +544,10 @@ namespace SelreVio.Standalone
                 DrawMetroStairs(g, At(MetroCitySites.OldDoor), cell,
                                 Game.OldLineDrained ? "旧线捷径" : "旧线检修门",
                                 0x474B50);
-            // A side passage appears only at stations whose venue is not Station, and its label
+            // A side passage appears only at stations whose venue is not None, and its label
             // tells the casino apart from the music house.
             var side = MetroCommerce.VenueAt(Game.MetroStation);
-            if (side != MetroVenue.Station)
+            if (side != MetroVenue.None)
                 DrawMetroStairs(g, At(MetroCommerce.Passage), cell,
                                 side == MetroVenue.Casino ? "侧廊 · 地下赌场" : "侧廊 · 青音楼",
                                 0x733C3D);

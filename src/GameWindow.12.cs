@@ -459,7 +459,7 @@ namespace SelreVio.Standalone {
             if (!place.Open) return 0xb2b1a5;
             if (place.Kind == TradePlaceKind.Freight) return 0x99d4ec;
             if (place.Kind == TradePlaceKind.Rail) return 0xc8b5e6;
-            if (place.Kind == TradePlaceKind.Hospital || place.Kind == TradePlaceKind.School) return 0x85d9bf;
+            if (place.Kind == TradePlaceKind.Barter || place.Kind == TradePlaceKind.Metro) return 0x85d9bf;
             if (place.Kind == TradePlaceKind.Supplies) return 0xbad68a;
             return 0xffcb73;
         }

@@ -113,7 +113,7 @@ namespace SelreVio.Standalone
             // drawn outside the glass.
             GraphicsState saved = g.Save();
             g.SetClip(view);
-            int Sky = Game.IsNight ? 2438217 : (Game.Sky == MapSky.Fair ? 10468794 : 8164508);
+            int Sky = Game.IsNight ? 2438217 : (Game.Sky == Weather.Clear ? 10468794 : 8164508);
             g.FillRectangle(BrushOf(Sky), view);
             PointF heading = Game.TramHeading;
             PointF walker = Game.CabinWalker;
@@ -190,6 +190,18 @@ namespace SelreVio.Standalone
             using (Pen glass = new Pen(Artwork.ColorOf(11967083), 3)) g.DrawRectangle(glass, view);
             // Car steel is continuous below the recessed window opening.
             g.FillRectangle(BrushOf(5060906), ClientRectangle.Left, frame.Bottom + 8, ClientSize.Width, ClientSize.Height - frame.Bottom);
+        }
+        /// <summary>
+        /// The passenger window's perspective: a world point at the given height is measured from
+        /// the eye along look (the depth, at least 0.05) and along right, then both are scaled by
+        /// focal / depth about the view's centre line and the horizon. The eye is 0.56 units high,
+        /// so at 1180 × 720 the nearest admitted cell, 1.1 ahead, meets the bottom of the glass.
+        /// </summary>
+        private static PointF Project(PointF point, float height, PointF eye, PointF right, PointF look, Rectangle view, float horizon, float focal)
+        {
+            float dx = point.X - eye.X, dy = point.Y - eye.Y;
+            float scale = focal / Math.Max(0.05f, dx * look.X + dy * look.Y);
+            return new PointF(view.X + view.Width / 2f + (dx * right.X + dy * right.Y) * scale, horizon + (0.56f - height) * scale);
         }
         #endregion
         #region Baggage menus and task pages

@@ -178,7 +178,7 @@ namespace SelreVio.Standalone
             if (cell == StoryTrail.Relay && Game.FieldStep >= 9) for (int i = 0; i < 3; i++) props.Add(new Prop(new PointF(screen.X + (i-1)*22, screen.Y - 26), i < Game.SignalLights ? art.ItemIcon(Item.Lantern) : art.Sign, null, 1f, 0f, false, screen.Y, null));
             // Three villagers sit 21 pixels apart and step 4 pixels lower each, so they stand in a
             // slanted line and not stacked.
-            if (cell == CityStory.Picketers && Game.CityStep is >= 1 and <= 7) for (int i = 0; i < 3; i++) props.Add(new Prop(new PointF(screen.X + 21*(i-1), screen.Y + i*4), art.Villager(i == 0 ? HouseRole.Chief : i == 1 ? HouseRole.Difference : HouseRole.LocalKnowledge), null, 1f, 0f, false, null, null));
+            if (cell == CityStory.Picketers && Game.CityStep is >= 1 and <= 7) for (int i = 0; i < 3; i++) props.Add(new Prop(new PointF(screen.X + 21*(i-1), screen.Y + i*4), art.Villager(i == 0 ? HouseRole.Chief : i == 1 ? HouseRole.Cannery : HouseRole.RowHouse), null, 1f, 0f, false, null, null));
             // A closed mine pass draws a wall, and any other mine wall cell draws rock. Both only
             // appear while the player is underground.
             if (Game.Underground && (ExpansionSites.MineWall(cell) || Game.Map.MinePassClosed(cell))) props.Add(new Prop(screen, Game.Map.MinePassClosed(cell) ? art.Wall : art.MineRock, null, 1f, 0f, false, null, null));
@@ -441,7 +441,7 @@ namespace SelreVio.Standalone
             // Interior places use the floorboard cue, a bridge under the player uses the bridge
             // cue, and any other ground uses the natural step cue. Sneaking lowers the volume to
             // .48.
-            SoundCue cue = Game.Indoors || Game.InRailStation || Game.MetroInterior || (Game.OnTram && !Game.CabinOutside) ? SoundCue.Floorboards : Game.Map.TryGround(World.Cell(Game.Player), out var ground) && ground == Terrain.Bridge ? SoundCue.BridgeStep : SoundCue.NaturalStep;
+            SoundCue cue = Game.Indoors || Game.InRailStation || Game.MetroInterior || (Game.OnTram && !Game.CabinOutside) ? SoundCue.RoomStep : Game.Map.TryGround(World.Cell(Game.Player), out var ground) && ground == Terrain.Bridge ? SoundCue.BridgeStep : SoundCue.EarthStep;
             Audio.Play(cue, Game.Sneaking ? .48f : 1);
         }
 

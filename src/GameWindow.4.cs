@@ -79,7 +79,7 @@ namespace SelreVio.Standalone
                     Point home=SurvivalGame.CampFixture(Game.CampPlot,role);
                     // The offset (0.5, 1.47) stands the villager mid-cell and near the front edge
                     // of the fixture's tile. Role 0 is the gardener, 1 the cook and 2 the artisan.
-                    if(Game.Map.TryGround(home,out ground)) props.Add(new Prop(Project(new PointF(home.X+0.5f,home.Y+1.47f)),art.Villager(role==0?HouseRole.Gardener:role==1?HouseRole.Cook:HouseRole.Artisan),null,1,0,false,null,null));
+                    if(Game.Map.TryGround(home,out ground)) props.Add(new Prop(Project(new PointF(home.X+0.5f,home.Y+1.47f)),art.Villager(role==0?HouseRole.Medic:role==1?HouseRole.Kitchen:HouseRole.Carpenter),null,1,0,false,null,null));
                 }
             }
         }

@@ -98,7 +98,7 @@ if (slot >= 0) {
 selectedSlot = slot;
 // Any press on a slot selects it. A left press on a non-empty slot starts a drag rather than using
 // the item, and the start point lets FinishSlotDrag tell a click from a drag.
-if (args.Button == MouseButtons.Left && Game.Pack[slot].Item != Item.None) {
+if (args.Button == MouseButtons.Left && Game.Pack[slot].Item != Item.Empty) {
 draggedSlot = slot;
 dragStartedAt = args.Location;
 return;
@@ -536,7 +536,7 @@ DrawMapDot(graphics,SurveyPoint(field,origin,World.Middle(VillageMap.RelicCaches
 }
 }
 Point? target = Game.Task == Quest.ExploreRiver ? VillageMap.EastCamp
-: Game.Task == Quest.MeetChief || Game.Task == Quest.ReturnToChief ? VillageMap.Chief : (Point?)null;
+: Game.Task == Quest.FindVillage || Game.Task == Quest.ReturnToChief ? VillageMap.Chief : (Point?)null;
 // Carrying a delivery overrides the quest target for the ring.
 if (Game.Delivery == DeliveryTask.Carrying) target = VillageMap.Houses[11].Cell;
 PointF tower = SurveyPoint(field,origin,World.Middle(VillageMap.Tower));

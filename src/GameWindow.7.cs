@@ -15,7 +15,6 @@ using System.Drawing.Drawing2D;
 using System.Reflection;
 using System.Windows.Forms;
 using SelreVio;
-using SelreVio.Survival;
 
 namespace SelreVio.Standalone
 {
@@ -369,8 +368,8 @@ namespace SelreVio.Standalone
                 // Edge colour priority is selected first, then hover, then default. Empty slots
                 // use a darker fill and draw no icon.
                 int edge = i == selectedSlot ? 0xEFC482 : slot.Contains(mouse) ? 0xBB9366 : 0x8E694E;
-                Panel(graphics, slot, stack.Item == Item.None ? 0x47352B : 0x63503D, edge);
-                if (stack.Item == Item.None) continue;
+                Panel(graphics, slot, stack.Item == Item.Empty ? 0x47352B : 0x63503D, edge);
+                if (stack.Item == Item.Empty) continue;
                 Bitmap icon = art.ItemIcon(stack.Item);
                 graphics.DrawImage(icon, new Rectangle(slot.X + 12, slot.Y + 10, 40, 40));
                 // Equipped items show a worn label in place of a count. The axe shows neither.
@@ -446,12 +445,12 @@ namespace SelreVio.Standalone
                 case Item.FloatBelt: return "浮带";
                 case Item.DryBag: return "防水袋";
                 default:
-                    // Kit items from TorchKit to GateKit map to Construction by their offset from
-                    // TorchKit, so TorchKit gives Construction 0. This relies on both enums
+                    // Kit items from CampfireKit to GateKit map to Construction by their offset from
+                    // CampfireKit, so CampfireKit gives Construction 0. This relies on both enums
                     // listing kits in the same order. Anything else unnamed gets the select-a-slot
                     // prompt.
-                    return item >= Item.TorchKit && item <= Item.GateKit
-                        ? SelreVio.Survival.SurvivalGame.BuildName((Construction)(item - Item.TorchKit)) : "选择一个格位";
+                    return item >= Item.CampfireKit && item <= Item.GateKit
+                        ? SurvivalGame.BuildName((Construction)(item - Item.CampfireKit)) : "选择一个格位";
             }
         }
 
@@ -484,9 +483,9 @@ namespace SelreVio.Standalone
                 case Item.FloatBelt: return "带在背包可降低游泳体力消耗，加快划水。";
                 case Item.DryBag: return "带在背包可防止提灯进水。";
                 default:
-                    // Uses the same TorchKit–GateKit range as ItemName to give every kit one
+                    // Uses the same CampfireKit–GateKit range as ItemName to give every kit one
                     // shared placement hint. Anything else gets the general backpack instructions.
-                    return item >= Item.TorchKit && item <= Item.GateKit
+                    return item >= Item.CampfireKit && item <= Item.GateKit
                         ? "已加工的成品。点选后在室外空地左键放置，右键取消。" : "点击物品查看用途。拖动可移动物品，或把同类物品合到一格。";
             }
         }

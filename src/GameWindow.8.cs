@@ -146,7 +146,7 @@ namespace SelreVio.Standalone
             // darkness 0.5 gives (int)75.5 = 75, so tint is about 0.294. Below 0.01 there is no
             // tint and attributes stays null.
             float tint = darkness < 0.01f ? 0 : (int)(darkness * 151) / 255f;
-            using (ImageAttributes attributes = tint > 0 ? SpriteTint(tint) : null)
+            using (ImageAttributes attributes = tint > 0 ? SpriteTint(tint, 1f) : null)
                 foreach (Prop prop in props)
                 {
                     // Flame sprites bypass the tint so burning fires stay bright at night.
@@ -397,7 +397,7 @@ namespace SelreVio.Standalone
             else if (Game.Health <= 0) DrawToast(graphics, "你倒下了。打开存档菜单可以读取上一次的进度。");
             else if (Game.Message.Length > 0) DrawToast(graphics, Game.Message);
             else if (Game.Placing) DrawToast(graphics, "放置" + SurvivalGame.BuildName(Game.Selected) + " · 左键确认，右键取消");
-            else if (Game.EarthTool != EarthTool.None) DrawToast(graphics, Game.EarthHint + " · 左键施工，右键收起");
+            else if (Game.EarthTool != EarthMode.Off) DrawToast(graphics, Game.EarthHint + " · 左键施工，右键收起");
             else if (Game.Swimming && Game.Stamina <= 0) DrawToast(graphics, "体力耗尽 · 可以慢游上岸恢复");
             else if (Game.Wading) DrawToast(graphics, "浅滩 · 正在涉水");
             else { string sign = NearbySign(); if (sign != null) DrawToast(graphics, sign); }

@@ -174,7 +174,7 @@ namespace SelreVio.Standalone
             // schedule marks the resident as not visible. A resident is drawn only if the room
             // also has one and is not room 64.
             var stationOpen = RailDistrict.Goods(Game.Room.Id) != null || Game.Room.Id == 34 || (Game.Room.Id == 18 && Game.CanneryStopped) || (Game.Room.Id == 29 && Game.Shutdown == 2) || Game.StoryCounterStaffed(Game.Room) || !VillageLife.Get(Game.Room, Game.Hour, Game.Map.VillageBridgeOpen, Game.DenProgress == 5).Visible;
-            var serviceSprite = Game.Room.Role == HouseRole.Town ? art.Chief : art.Villager(Game.Room.Role);
+            var serviceSprite = Game.Room.Role == HouseRole.Chief ? art.Chief : art.Villager(Game.Room.Role);
             var villageNPC = Game.Room.Id != 64 && stationOpen && VillageLife.HasResident(Game.Room);
             if (!villageNPC)
             {

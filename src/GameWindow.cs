@@ -57,7 +57,7 @@ namespace SelreVio.Standalone {
         private float peekEnds;
         private float timingStart;
         private bool boothWon;
-        private readonly WaveSpeaker speaker = new WaveSpeaker();
+        private readonly WaveSpeaker speaker;
         private float untilFootstep;
         private int frontierPage;
         private Facing facing = Facing.South;
@@ -67,7 +67,7 @@ namespace SelreVio.Standalone {
         private float sceneStartedAt;
         private float lineStartedAt;
         private bool revealLine;
-        private GameEventType gesture = GameEventType.Arrived;
+        private GameEventType gesture = GameEventType.AreaEntered;
         private PointF gestureVector = new PointF(0f, 1f);
         private int bannerColor;
         private float messageAt = -10f;
@@ -92,7 +92,7 @@ namespace SelreVio.Standalone {
         private const float HalfHeight = 15f;
         private bool southAtlas;
         private PointF southAtlasOrigin;
-        private PinKind selectedPin = PinKind.Help;
+        private PinKind selectedPin = PinKind.Route;
         private const float SpriteScale = 2f;
         /// <summary>
         /// Colours here use the same integer form that Write, BrushOf and Artwork.ColorOf take.
@@ -111,7 +111,7 @@ namespace SelreVio.Standalone {
         private const int EntriesPerPage = 6;
 
         private int diceStake;
-        private(int A, int B) dice;
+        private(int First, int Second) dice;
         private float diceRolledAt;
 
         private int songBeat;
@@ -312,7 +312,7 @@ namespace SelreVio.Standalone {
                 case ActivityKind.MetroInfo: return "地铁服务台 · " + SouthDistrict.Names[Game.MetroStation];
                 case ActivityKind.MetroRegulars: return "锦河夜场 · 人物委托";
             }
-            if (Game.Activity >= ActivityKind.Frontier)
+            if (Game.Activity >= ActivityKind.FrontierDesk)
                 return FrontierTitle();
             if (Game.Activity == ActivityKind.Memory) return "配对翻牌";
             if (Game.Activity == ActivityKind.Slide) return "九宫格拼图";
@@ -325,7 +325,7 @@ namespace SelreVio.Standalone {
         /// Memory-and-up bonus games. Only the remaining kinds reach the switch below.
         /// </summary>
         private void DrawActivity(Graphics g, Rectangle f) {
-            if (Game.Activity >= ActivityKind.Frontier) {
+            if (Game.Activity >= ActivityKind.FrontierDesk) {
                 DrawFrontierPanel(g, f);
                 return;
             }
@@ -352,7 +352,7 @@ namespace SelreVio.Standalone {
                     for (int i = 0; i < SurvivalGame.WorkOrders.Length; i++) {
                         (string name, _, Item item, int amount, int pay) = SurvivalGame.WorkOrders[i];
                         DrawMenuButton(g, ActivityChoice(f, i), name + " · " +
-                            (item == Item.Money ? "到场清点" : string.Format(
+                            (item == Item.Empty ? "到场清点" : string.Format(
                                 CultureInfo.InvariantCulture, "交付 {0} {1}",
                                 amount, ItemName(item))) + " · " + SurvivalGame.MoneyText(pay));
                     }
@@ -446,7 +446,7 @@ namespace SelreVio.Standalone {
             // Uses the same range checks as DrawActivity, except that Memory and above is tested
             // before the Album, Cards and Gomoku branches below, so those branches are reached
             // only by kinds that sort before Memory.
-            if (Game.Activity >= ActivityKind.Frontier) { ClickFrontierPanel(f, at); return; }
+            if (Game.Activity >= ActivityKind.FrontierDesk) { ClickFrontierPanel(f, at); return; }
             if (Game.Activity >= ActivityKind.CasinoCards) { ClickMetroActivity(f, at); return; }
             if (Game.Activity >= ActivityKind.Memory) { ClickBonusGame(f, at); return; }
             if (Game.Activity == ActivityKind.Album) {

@@ -141,7 +141,7 @@ namespace SelreVio.Standalone {
 		/// <summary>
 		/// The point defaults to the player, and both events share it.
 		/// </summary>
-		private void StoryNote(string text, PointF? point = null) { SetMessage(text); Emit(GameEventType.QuestNoted, point ?? Player, PointF.Empty, text); Emit(GameEventType.ObjectiveChanged, point ?? Player); }
+		private void StoryNote(string text, PointF? point = null) { SetMessage(text); Emit(GameEventType.RoadJournal, point ?? Player, PointF.Empty, text); Emit(GameEventType.RoadAction, point ?? Player); }
 		/// <summary>
 		/// Layout: four bytes for the step counters and journey kind, then, only during a trip,
 		/// from, to, phase, distance, inspection byte, a turn count (0 unless the route is a
@@ -276,13 +276,13 @@ namespace SelreVio.Standalone {
 			return Sky == Weather.Downpour ? 1.65f : 1.3f;
 		}
 		/// <summary>
-		/// The quest only moves forward: Available, then Collecting, then Restored. The spends go
+		/// The quest only moves forward: Unknown, then Collecting, then Restored. The spends go
 		/// unchecked because the quantities were verified just above.
 		/// </summary>
 		private bool TowerInteraction() {
 			if (!AtTower) return false;
 			PointF center = World.Middle(VillageMap.Tower);
-			if (Lookout == TowerTask.Available) {
+			if (Lookout == TowerTask.Unknown) {
 				Lookout = TowerTask.Collecting; FollowJob(TrackedJob.Tower);
 				OpenDialogue("北岔向导", new[] { "风暴吹垮了旧瞭望台。沿附近小路采 6 份石料和 8 份藤蔓。", "打开背包工作台结绳，每 4 份藤蔓做 1 捆。带回 6 份石料和 2 捆绳索，再到瞭望台交互。" }, Conversation.Tower, center);
 				Emit(GameEventType.TowerDiscovered, center);

@@ -317,7 +317,7 @@ namespace SelreVio.Standalone
             }
         }
 
-        internal System.ValueTuple<string, string, string, string, string> FieldPrompt()
+        internal (string name, string prompt, string first, string second, string third) FieldPrompt()
         {
             // Each tuple holds a title, a description and three option texts in choice order 0, 1,
             // 2. The archive prompt leaves the third empty because ChooseFieldAction accepts only

@@ -238,7 +238,7 @@ internal sealed partial class SurvivalGame {
 		internal void ObserveFrontierPhoto() {
 			if (!FrontierCanAct || Underground) return;
 			for (int i = 0; i < 4; i++) { int bit = 1 << i;
-				if ((NatureLog & bit) == 0 && Near(FrontierLocations.Habitats[i], 3.3f) && (i != 2 || Sky == WeatherState.Clear) && (i != 3 || IsNight) && (i > 1 || !IsNight)) { NatureLog |= bit; StoryNote("图鉴已记录 · " + FrontierLocations.HabitatNames[i] + "。"); } }
+				if ((NatureLog & bit) == 0 && Near(FrontierLocations.Habitats[i], 3.3f) && (i != 2 || Sky == Weather.Clear) && (i != 3 || IsNight) && (i > 1 || !IsNight)) { NatureLog |= bit; StoryNote("图鉴已记录 · " + FrontierLocations.HabitatNames[i] + "。"); } }
 		}
 		/// <summary>
 		/// Actions 0–2 repair and 3–5 reinforce tool action % 3, which must be in the pack.

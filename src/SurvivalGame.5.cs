@@ -10,7 +10,6 @@
 using System;
 using System.Drawing;
 using System.IO;
-using static SelreVio.Standalone.TerrainMath;
 
 namespace SelreVio.Standalone
 {
@@ -18,9 +17,9 @@ namespace SelreVio.Standalone
     {
         internal void AcceptMetroRepair()
         {
-            // Taking the repair needs no open activity, the player within 1.6 of the work office,
+            // Taking the repair needs the Work panel open, the player within 1.6 of the work office,
             // and the storm closure in force; otherwise only a hint is shown.
-            if (Activity != ActivityKind.None || !Near(SouthDistrict.WorkOffice, 1.6f) || !MetroStormClosed) { SetMessage("请在暴雨封站时到锦河人力市场领取抢修。"); return; }
+            if (Activity != ActivityKind.Work || !Near(SouthDistrict.WorkOffice, 1.6f) || !MetroStormClosed) { SetMessage("请在暴雨封站时到锦河人力市场领取抢修。"); return; }
             metroRepairAccepted = true;
             StoryNote("接下南渠桥站抽水抢修。入口在 B1 站厅右侧。");
             MarkManualRoute(SouthDistrict.Stops[4]);
@@ -334,7 +333,7 @@ namespace SelreVio.Standalone
             CasinoCards = null;
         }
 
-        internal (int dieA, int dieB) PlayCasinoDice(int stake, bool odd)
+        internal (int First, int Second) PlayCasinoDice(int stake, bool odd)
         {
             // (0, 0) is returned to mean that no roll took place, since real dice are never 0.
             if (MetroVenueRoom != MetroVenue.Casino || !MetroLayout.Close(MetroWalker, MetroCommerce.DiceTable) ||

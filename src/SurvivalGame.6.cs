@@ -42,9 +42,9 @@ namespace SelreVio.Standalone {
      if(!MetroStopOpen(MetroStation)){SetMessage(MetroStatus());return;}
      if(!MetroLayout.HasService(MetroStation,direction)){SetMessage("本方向已到终点。请到对侧候车。");return;}
      if(!MetroDoorsOpen(direction)){SetMessage("列车还未开门，请在黄线内候车。");return;}
-     // Boarding only records the direction and raises MetroBoarded. This method does not move the
+     // Boarding only records the direction and raises MetroOpened. This method does not move the
      // player.
-     MetroBoardDirection=direction;Emit(GameEventType.MetroBoarded,Player);return;
+     MetroBoardDirection=direction;Emit(GameEventType.MetroOpened,Player);return;
     }
    }
    SetMessage("两侧列车分别开往锦河广场和南埠。靠近车门候车。");
@@ -188,7 +188,7 @@ namespace SelreVio.Standalone {
    bool broke=health+1==vein.Item3;
    if(broke&&!Pack.TryAdd(vein.Item2,vein.Item4)){BackpackFull();return;}
    nextMiningSwing=PlayTime+.23f;
-   Map.StrikeVein(index,Day);WearTool(1,4);string ore=vein.Item2==Item.CopperOre?"铜矿":"铁矿";string text=broke?"+"+vein.Item4+" "+ore:ore+" · "+Map.VeinDamage(index)+"/"+vein.Item3;SetMessage(text);Emit(GameEventType.OreMined,World.Middle(cell),default(PointF),text);
+   Map.StrikeVein(index,Day);WearTool(1,4);string ore=vein.Item2==Item.CopperOre?"铜矿":"铁矿";string text=broke?"+"+vein.Item4+" "+ore:ore+" · "+Map.VeinDamage(index)+"/"+vein.Item3;SetMessage(text);Emit(GameEventType.ResourceGathered,World.Middle(cell),default(PointF),text);
   }
   /// <summary>
   /// Noise lasts 4 seconds. A downpour cuts the radius by a quarter (8 becomes 6). The event fires
@@ -215,7 +215,7 @@ namespace SelreVio.Standalone {
   /// Refused when dead, while camping at night off the tram, or during dialogue. Otherwise the
   /// DawnCheckpoint subscribers are invoked.
   /// </summary>
-  internal void SaveExpedition(){if(Health<=0||(IsNight&&Journey==ExpeditionState.Camping&&!OnTram)||IsDialogueOpen){SetMessage("白天且结束对话后可以手动存档。");Emit(GameEventType.CheckpointFailed,Player);return;}DawnCheckpoint?.Invoke();}
+  internal void SaveExpedition(){if(Health<=0||(IsNight&&Journey==JourneyKind.None&&!OnTram)||IsDialogueOpen){SetMessage("白天且结束对话后可以手动存档。");Emit(GameEventType.CheckpointFailed,Player);return;}DawnCheckpoint?.Invoke();}
   internal void BuyRefreshment(int index){
    if(!OnTram||index<0||index>=RailRefreshments.Length||Health<=0)return;
    var offer=RailRefreshments[index];if(Cents<offer.Item2){SetMessage("余额不足。");return;}
@@ -247,7 +247,7 @@ namespace SelreVio.Standalone {
   internal void BoardTram(int destination){
    // Needs a ticket from this station to exactly this destination. The ticket is cleared so it
    // cannot be used twice.
-   if(!AtBoardingPoint||OnTram||Journey!=ExpeditionState.Camping||TicketFrom!=RailStation||destination!=TicketTo){SetMessage("先去柜台买票，再通过闸机到乘车点。");return;}
+   if(!AtBoardingPoint||OnTram||Journey!=JourneyKind.None||TicketFrom!=RailStation||destination!=TicketTo){SetMessage("先去柜台买票，再通过闸机到乘车点。");return;}
    TramMenu=RailStation;RailStation=-1;TicketFrom=TicketTo=-1;
    // Cargo goes aboard only when the boarding station's order targets RailCargoStop.
    if(RailCargo==1&&FreightOrder[TramMenu].Item1==RailCargoStop)RailCargo=2;
@@ -290,7 +290,7 @@ namespace SelreVio.Standalone {
   /// point on the path. An on-tram save that is indoors, not camping, ending where it stands or
   /// past the leg length is rejected. Every pending area is loaded at once.
   /// </summary>
-  private void ReadRailState(BinaryReader r,int version){TramDepot=SaveStore.ReadIntByte(r,RailDistrict.Stations.Length-1);TramLeg=SaveStore.ReadIntByte(r,RailDistrict.Stations.Length)-1;TramEnd=SaveStore.ReadIntByte(r,RailDistrict.Stations.Length-1);tramPause=SaveStore.ReadReal(r,0,ChopRange);RailCargo=SaveStore.ReadIntByte(r,3);RailCargoStop=SaveStore.ReadIntByte(r,RailDistrict.Stations.Length-1);float savedProgress=version>=16?SaveStore.ReadReal(r,0,10000):0;if(OnTram){if(Indoors||Journey!=ExpeditionState.Camping||TramEnd==TramLeg)throw new InvalidDataException();bool reversed;RailPath line=RailNetwork.Path(TramLeg,TramNext,out reversed);if(version<16){float nearest=line.NearestDistance(Player);savedProgress=reversed?line.Length-nearest:nearest;}if(savedProgress>line.Length)throw new InvalidDataException();tramProgress=savedProgress;PointF heading;Player=line.Sample(reversed?line.Length-tramProgress:tramProgress,out heading);Map.Refresh(Player,PointF.Empty);while(Map.LoadPending)Map.LoadNextArea();}}
+  private void ReadRailState(BinaryReader r,int version){TramDepot=SaveStore.ReadIntByte(r,RailDistrict.Stations.Length-1);TramLeg=SaveStore.ReadIntByte(r,RailDistrict.Stations.Length)-1;TramEnd=SaveStore.ReadIntByte(r,RailDistrict.Stations.Length-1);tramPause=SaveStore.ReadReal(r,0,ChopRange);RailCargo=SaveStore.ReadIntByte(r,3);RailCargoStop=SaveStore.ReadIntByte(r,RailDistrict.Stations.Length-1);float savedProgress=version>=16?SaveStore.ReadReal(r,0,10000):0;if(OnTram){if(Indoors||Journey!=JourneyKind.None||TramEnd==TramLeg)throw new InvalidDataException();bool reversed;RailPath line=RailNetwork.Path(TramLeg,TramNext,out reversed);if(version<16){float nearest=line.NearestDistance(Player);savedProgress=reversed?line.Length-nearest:nearest;}if(savedProgress>line.Length)throw new InvalidDataException();tramProgress=savedProgress;PointF heading;Player=line.Sample(reversed?line.Length-tramProgress:tramProgress,out heading);Map.Refresh(Player,PointF.Empty);while(Map.LoadPending)Map.LoadNextArea();}}
   internal int BoardIndex{get;private set;}
   internal bool GuideWalking{get;private set;}
   internal bool EscortWalking{get;private set;}
@@ -318,7 +318,7 @@ namespace SelreVio.Standalone {
   internal bool ShowGuide{get{return Rescue==GuideSearch.Escorting||Rescue==GuideSearch.Searching&&CanLocateGuide;}}
   internal bool ShowEscort{get{return RoadJobs[2]==RoadJob.Active&&EscortStarted;}}
   private bool Near(Point target,float range=1.65f){return DistanceSquared(Player,World.Middle(target))<=range*range;}
-  private void RoadNote(string text,PointF? location=null){SetMessage(text);Emit(GameEventType.NoteCreated,location??Player,default(PointF),text);Emit(GameEventType.ManualRouteSet,location??Player);}
+  private void RoadNote(string text,PointF? location=null){SetMessage(text);Emit(GameEventType.RoadJournal,location??Player,default(PointF),text);Emit(GameEventType.RoadAction,location??Player);}
   /// <summary>
   /// Boards come first, then the fallen log, rescue clues and the escort start. Returns false only
   /// when nothing nearby reacts.

@@ -254,7 +254,7 @@ namespace SelreVio.Standalone
             {
                 var centered = World.Middle(village.Center);
                 if (DistanceSquared(Player, centered) <= 14f && discoveredVillages.Add(village.Id))
-                    Emit(GameEventType.ReputationAvailable, centered, PointF.Empty, village.Name);
+                    Emit(GameEventType.VillageDiscovered, centered, PointF.Empty, village.Name);
             }
             if (IsDialogueOpen) return;
             if (Task == Quest.ExploreRiver && DistanceSquared(Player, World.Middle(VillageMap.EastCamp)) <= 4f)
@@ -318,7 +318,7 @@ namespace SelreVio.Standalone
         private bool TalkToChief(bool explainFull = false)
         {
             var pose = VillageLife.Get(VillageMap.Houses[0], Hour, Map.VillageBridgeOpen, DenProgress == 5);
-            if (Task == Quest.Start) OpenDialogue("村长", Introduction, Conversation.Introduction, pose.Position);
+            if (Task == Quest.FindVillage) OpenDialogue("村长", Introduction, Conversation.Introduction, pose.Position);
             else if (Task == Quest.ReturnToChief)
             {
                 // Room for 8 wood is checked before talking, but AdvanceDialogue checks again when
@@ -371,7 +371,7 @@ namespace SelreVio.Standalone
             var finished = conversation; conversation = Conversation.None;
             Emit(GameEventType.DialogueClosed, speakerPosition, PointF.Empty, null);
             if (finished == Conversation.Introduction)
-            { Task = IsNight ? Quest.Camp : Quest.Gather; FollowJob(TrackedJob.Camp); Emit(IsNight ? GameEventType.QuestCamp : GameEventType.QuestGather, Player, PointF.Empty, null); }
+            { Task = IsNight ? Quest.WaitForDawn : Quest.Gather; FollowJob(TrackedJob.Camp); Emit(IsNight ? GameEventType.QuestWaiting : GameEventType.QuestAccepted, Player, PointF.Empty, null); }
             else if (finished == Conversation.Report)
             {
                 if (Pack.TryAdd(Item.Wood, 8))
@@ -412,7 +412,7 @@ namespace SelreVio.Standalone
             {
                 int gained = Math.Min(20, PassengerFare - Health); Health += gained; note = $"恢复体力 · +{gained} 生命";
             }
-            if (note != null) { SetMessage(note); Emit(GameEventType.RewardReceived, World.Middle(house.Cell), PointF.Empty, note); }
+            if (note != null) { SetMessage(note); Emit(GameEventType.HouseService, World.Middle(house.Cell), PointF.Empty, note); }
         }
 
         internal void ReportCheckpoint(GameEventType type)
@@ -429,7 +429,7 @@ namespace SelreVio.Standalone
         /// </summary>
         private bool SpecialVillageTalk(HouseSite house, PointF location)
         {
-            if (house.Id == 3 && Delivery == DeliveryTask.None && Hour >= 6 && Hour < 19)
+            if (house.Id == 3 && Delivery == DeliveryTask.Available && Hour >= 6 && Hour < 19)
             {
                 OpenDialogue("红土草药师", new[] { "河东旅店有人等着用药。把这包药交给旅店老板。",
                     "大雨时别下浅滩。走红土村东边的木桥，或者走瞭望台地图标出的捷径。" }, Conversation.AcceptDelivery, location);
@@ -450,7 +450,7 @@ namespace SelreVio.Standalone
         /// </summary>
         private void CompleteDeliveryDialogue(Conversation finished)
         {
-            if (finished == Conversation.AcceptDelivery && Delivery == DeliveryTask.None)
+            if (finished == Conversation.AcceptDelivery && Delivery == DeliveryTask.Available)
             {
                 if (!Pack.TryAdd(Item.MedicineParcel, 1)) { BackpackFull(); return; }
                 Delivery = DeliveryTask.Carrying; FollowJob(TrackedJob.Delivery); SetMessage("雨夜送药 · 药包已装入背包。");
@@ -509,7 +509,7 @@ namespace SelreVio.Standalone
             if (RelicChart) { SetMessage("桌上还摊着原来的测绘图。两处坐标已记在地图上。"); return; }
             RelicChart = true; FollowJob(TrackedJob.Relics); string note = "在西林旧测绘室找到地图和日记残页。两处标记可能藏着同一队人的手稿。";
             OpenDialogue("旧测绘图", new[] { "桌上有一张褪色地图，边角压着一页日记。", "西边的第一个标记记着渡河路线。东南面的另一个标记旁写着：‘离开前把记录放在这里。’" }, Conversation.Tower, Player);
-            Emit(GameEventType.PuzzleSolved, Player, PointF.Empty, note);
+            Emit(GameEventType.RelicClue, Player, PointF.Empty, note);
         }
         /// <summary>
         /// Each relic cache owns one bit of RelicNotes: index 0 is bit 1 and index 1 is bit 2, so a
@@ -528,7 +528,7 @@ namespace SelreVio.Standalone
                 RelicNotes |= bit;
                 string note = index == 0 ? "找到渡河记录。考察队在大雨里改走了木桥，沿岸留下了绳结记号。" : "找到最后一页手稿。考察队离开林地前，把完整路线留给了下一位旅人。";
                 if (RelicNotes == 3) note += " 两处记录已拼合。";
-                SetMessage("找到一段测绘记录 · 已收入旅行日记。"); Emit(GameEventType.PuzzleSolved, point, PointF.Empty, note); return true;
+                SetMessage("找到一段测绘记录 · 已收入旅行日记。"); Emit(GameEventType.RelicClue, point, PointF.Empty, note); return true;
             }
             return false;
         }

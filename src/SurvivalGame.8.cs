@@ -116,7 +116,7 @@ namespace SelreVio.Standalone {
                 // while the player stands at a cell with Y < 0 and X < 28. Everywhere else it is
                 // every 2.5. The delay is reset before TrySpawn, so a failed placement still waits
                 // a full interval.
-                spawnDelay = DenProgress == BossIntelligence.Confirmed && World.Cell(Player).Y < 0 && World.Cell(Player).X < 28 ? 9 : 2.5f;
+                spawnDelay = DenProgress == 5 && World.Cell(Player).Y < 0 && World.Cell(Player).X < 28 ? 9 : 2.5f;
                 TrySpawn(isOffscreen);
             }
         }
@@ -169,14 +169,14 @@ namespace SelreVio.Standalone {
                 string name = resource == Item.SisalFiber ? " 剑麻纤维" : resource == Item.Berry ? " 野果" : resource == Item.Stone ? " 石料" : " 藤蔓";
                 string summary = "+" + amount + name;
                 SetMessage("采集完成 · " + summary);
-                Emit(GameEventType.ResourceHarvested, World.Middle(hit.Value), text: summary);
+                Emit(GameEventType.ResourceGathered, World.Middle(hit.Value), text: summary);
                 MakeNoise(World.Middle(hit.Value), 10);
                 return;
             } if (hit.HasValue && Map.HasTree(hit.Value)) {
-                if (!CheckTool(EarthMode.Axe)) return;
+                if (!CheckTool(0)) return;
                 if (!Pack.TryAdd(Item.Wood, 5)) { BackpackFull(); return; }
                 Map.Chop(hit.Value);
-                WearTool(EarthMode.Axe, 4);
+                WearTool(0, 4);
                 // Gather progress is capped at 10, the amount the campfire step in Construct
                 // requires. Two chops reach it.
                 if (Task == Quest.Gather) Collected = Math.Min(10, Collected + 5);
@@ -196,18 +196,18 @@ namespace SelreVio.Standalone {
             if (!IsKit(kit) || Pack.Quantity(kit) == 0 || Health <= 0 || IsDialogueOpen) return false;
             if (Indoors || InRailStation || CoachSeated || OnTram || MetroInterior || RaftActive || OnFrontierVehicle || Swimming) { SetMessage("在室外空地上可以放置。"); return false; }
             EarthTool = EarthMode.Off;
-            // Assumes kit items run from Campfire in the same order as the Construction enum.
+            // Assumes kit items run from CampfireKit in the same order as the Construction enum.
             // Kit() below is the inverse mapping.
-            Selected = (Construction)(int)(kit - (int)Item.Campfire);
+            Selected = (Construction)(int)(kit - (int)Item.CampfireKit);
             Placing = true; Emit(GameEventType.ConstructionSelected, Player); return true;
         }
 
         internal void CancelPlacement() => Placing = false;
         /// <summary>
-        /// Kit items form the contiguous enum range Campfire through SprinklerKit, inclusive.
+        /// Kit items form the contiguous enum range CampfireKit through ShelterKit, inclusive.
         /// </summary>
-        internal static bool IsKit(Item item) => item >= Item.Campfire && item <= Item.SprinklerKit;
-        internal static Item Kit(Construction kind) => (Item)((int)Item.Campfire + (int)kind);
+        internal static bool IsKit(Item item) => item >= Item.CampfireKit && item <= Item.ShelterKit;
+        internal static Item Kit(Construction kind) => (Item)((int)Item.CampfireKit + (int)kind);
 
         internal bool CraftKit(Construction kind) {
             if (Health <= 0 || IsDialogueOpen) return false;
@@ -417,7 +417,7 @@ namespace SelreVio.Standalone {
         /// Each row pairs a start stop and an end stop with an item and two integers. The routes
         /// run both ways: EastBank–Jinhe and Wetland–Sisal.
         /// </summary>
-        internal static readonly ValueTuple<CoachStop, CoachStop, Item, int, int>[] Freight = {
+        internal static readonly (CoachStop From, CoachStop To, Item Item, int Amount, int Fare)[] Freight = {
             (CoachStop.EastBank, CoachStop.Jinhe, Item.Fish, 2, 625),
             (CoachStop.Jinhe, CoachStop.EastBank, Item.Canvas, 1, 780),
             (CoachStop.Wetland, CoachStop.Sisal, Item.Rope, 1, 450),

@@ -59,9 +59,9 @@ namespace SelreVio.Standalone
             else
             {
                 // The cart and ferry run in a straight line from a fixed site. Direction 0 moves
-                // +X from StegoLanding and 1 moves −X from VillageLanding. For example, distance
+                // +X from FerryWest and 1 moves −X from FerryEast. For example, distance
                 // 2, direction 1 and centre (10,5) give (8.5, 5.5 + drift).
-                Point center = FrontierLocations.Get(DrivenVehicle == FrontierVehicle.MineCart ? FrontierSite.MineYard : vehicleDirection == 0 ? FrontierSite.StegoLanding : FrontierSite.VillageLanding).Item2;
+                Point center = FrontierLocations.Get(DrivenVehicle == FrontierVehicle.MineCart ? FrontierSite.MineCart : vehicleDirection == 0 ? FrontierSite.FerryWest : FrontierSite.FerryEast).Item2;
                 float side = vehicleDirection == 0 ? 1 : -1;
                 Player = new PointF(center.X + 0.5f + side * VehicleDistance, center.Y + 0.5f + ferryDrift);
                 VehicleHeading = new PointF(side, 0);
@@ -147,7 +147,7 @@ namespace SelreVio.Standalone
             else
             {
                 // The ferry lands on the opposite bank from the one it started at.
-                site = FrontierLocations.Get(vehicleDirection == 0 ? FrontierSite.VillageLanding : FrontierSite.StegoLanding).Item2;
+                site = FrontierLocations.Get(vehicleDirection == 0 ? FrontierSite.FerryEast : FrontierSite.FerryWest).Item2;
                 FerryTrips++;
                 if (FerryPassenger) Credit(390);
                 SetMessage(FerryPassenger ? "乘客已下船 · 车资 3.90 元。" : "木渡船已靠岸。");

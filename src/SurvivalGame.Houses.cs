@@ -25,7 +25,7 @@ namespace SelreVio.Standalone
             // house whose door is in reach wins, and the avatar starts at the room entrance.
             foreach (HouseSite house in VillageMap.Houses)
                 if ((house.Id != AlbumLimit || LodgeRented) && DistanceSquared(Player, VillageLife.Door(house)) <= DoorReachSquared)
-                { Room = house; IndoorPosition = RoomPlan.Entrance; Emit(GameEventType.IndoorsEntered, Player, PointF.Empty, LocationName()); return true; }
+                { Room = house; IndoorPosition = RoomPlan.Entrance; Emit(GameEventType.EnteredHouse, Player, PointF.Empty, LocationName()); return true; }
             return false;
         }
 
@@ -40,7 +40,7 @@ namespace SelreVio.Standalone
                 if (CanStand(outside, 0.22f, false)) Player = outside;
                 Room = null;
                 if (!CanStand(Player, 0.22f, false)) MoveOffNewObstacle();
-                Emit(GameEventType.IndoorsLeft, Player, PointF.Empty, LocationName());
+                Emit(GameEventType.LeftHouse, Player, PointF.Empty, LocationName());
                 return;
             }
             // Everything below needs the avatar within about 2.07 of the room's service point.
@@ -54,7 +54,7 @@ namespace SelreVio.Standalone
             if (SpeakToWitness(Room)) return;
             if (Room.Role == HouseRole.Ruin) { InspectRuins(); return; }
             if (SpecialVillageTalk(Room, Player)) return;
-            if (Room.Role == HouseRole.Home && TalkToChief(true)) return;
+            if (Room.Role == HouseRole.Chief && TalkToChief(true)) return;
             // Ordinary talk is available only from 06:00 to 18:59.
             if (Hour < 6 || Hour >= 19) { SetMessage("屋内的人正在休息。这里可以躲雨和避开野兽。"); return; }
             TalkAtHouse(Room, Player);
@@ -140,7 +140,7 @@ namespace SelreVio.Standalone
             if (WorkOrder >= 0 && WorkStage == 0 && Near(WorkOrders[WorkOrder].Item2, 1.65f))
             {
                 var order = WorkOrders[WorkOrder];
-                if (order.Item3 != Item.None && !Pack.TrySpend(order.Item3, order.Item4)) { SetMessage("还需要 " + order.Item4 + " 件委托材料。"); return true; }
+                if (order.Item3 != Item.Empty && !Pack.TrySpend(order.Item3, order.Item4)) { SetMessage("还需要 " + order.Item4 + " 件委托材料。"); return true; }
                 WorkStage = 1;
                 MarkManualRoute(ActivitySites.All[0].Item2);
                 StoryNote("工作完成。回锦河人力市场结算工资。");
@@ -318,7 +318,7 @@ namespace SelreVio.Standalone
                 {
                     // Crate 0 gives wood, crate 1 rations and the rest cloth, two each plus 95
                     // cents.
-                    Item loot = i == 1 ? Item.Ration : i == 0 ? Item.Wood : Item.Cloth;
+                    Item loot = i == 1 ? Item.Ration : i == 0 ? Item.Wood : Item.Canvas;
                     if (!Pack.TryAdd(loot, 2)) { BackpackFull(); return; }
                     RaftSalvage |= 1 << i; Credit(95);
                     StoryNote("打捞到漂浮货箱，物资和 0.95 元零钱已入账。");

@@ -29,9 +29,9 @@ namespace SelreVio.Standalone
             if (state == RoadJob.Complete) return;
             if(state==RoadJob.Available)
             {
-                // TrackedJob values for the board jobs are consecutive from Trail0, so job i is
-                // tracked as Trail0 + i.
-                RoadJobs[i]=RoadJob.Active;FollowJob(TrackedJob.Trail0+i);RoadNote("接下委托 · "+JobNames[i],null);return;
+                // TrackedJob values for the board jobs are consecutive from Job0, so job i is
+                // tracked as Job0 + i.
+                RoadJobs[i]=RoadJob.Active;FollowJob(TrackedJob.Job0+i);RoadNote("接下委托 · "+JobNames[i],null);return;
             }
             if(i==1)
             {
@@ -48,7 +48,7 @@ namespace SelreVio.Standalone
                 // workshop.
                 if(state!=RoadJob.Ready)
                 {SetMessage(i==0?"先去西林小路移开倒木。":"到村东找到木匠，把他带到木作棚路口。");return;}
-                if(!Pack.TryAdd(i==0?Item.GoodTea:Item.WindRadio,2))
+                if(!Pack.TryAdd(i==0?Item.Ration:Item.Herb,2))
                 {BackpackFull();return;}
             }
             RoadJobs[i]=RoadJob.Complete;

@@ -249,7 +249,7 @@ namespace SelreVio.Standalone
             beast.AtFireEdge = true;
             // Clearing wind-up and recovery cancels any attack in progress.
             beast.Windup = beast.Recovery = 0;
-            if (hostile != null) { MoveBeast(beast, away, delta * 1.22F); return true; }
+            if (hostile != null) { MoveBeast(beast, away, delta * 1.22F, false); return true; }
             var distance = (float)Math.Sqrt(DistanceSquared(beast.Position, occupied.Center));
             // Positive inside Radius + 0.6 and negative beyond it, so the beast settles on that
             // ring. With radius 5 at distance 6: (5.6 − 6) × 1.35 = −0.54, pulling it inward while
@@ -462,7 +462,7 @@ namespace SelreVio.Standalone
         /// Returns title, body and three options. Steps 5 and 6 have their own panels, and every
         /// other step gets the hearing. Option order matches choice indices 0–2.
         /// </summary>
-        internal ValueTuple<string,string,string,string,string> CityPrompt()
+        internal (string name, string prompt, string first, string second, string third) CityPrompt()
         {
             if (CityStep == 5) return ValueTuple.Create("河港封条", "港库封条有复压的痕迹。恩娜说箱上有螺纹印，港工说只有库管能开门。", "辨认铅封和螺纹印", "沿河港外侧查备用钥匙", "去装卸仓请仓管出具原始存单");
             if (CityStep == 6) return ValueTuple.Create("第一批补给", "阿芒找回的备件够修机器，但还得决定先接济谁。不同的人已经等了一整天。", "先给工人街食堂和断粮家庭", "先给河港卸货班，恢复短驳", "先给公共冷库，保存逾期鲜鱼");
@@ -609,18 +609,18 @@ namespace SelreVio.Standalone
                     PointF edge; edge = CoachRoute.Sample(Math.Max(0, CoachDistance - 1.35F), out edge);
                     if (CanStand(edge, 0.22F)) Player = edge; else if (!CanStand(Player, 0.22F)) MoveOffNewObstacle();
                     SetMessage("往车头方向走，找到路边的查验旗。");
-                    Emit(GameEventType.Inspection, Player);
+                    Emit(GameEventType.CoachAction, Player);
                     return true;
                 }
                 // The check opens only within 1.5 units (2.25 squared) of the flag.
                 if (CoachPhase == CoachPhase.Inspecting && DistanceSquared(Player, InspectionPosition) <= 2.25F)
-                { Emit(GameEventType.OpenInspection, InspectionPosition); return true; }
+                { Emit(GameEventType.InspectionOpened, InspectionPosition); return true; }
                 if (DistanceSquared(Player, CoachPosition) <= 4.5F)
                 {
                     // Boarding from Return moves InspectionIndex on, so the next stop reads the
                     // next check entry.
                     if (CoachPhase == CoachPhase.Inspecting) SetMessage("先到查验旗旁完成路检。");
-                    else { InspectionIndex++; CoachPhase = CoachPhase.Moving; Player = CoachPosition; SetMessage("货单已记好。阿洛重新发车。"); Emit(GameEventType.Inspection, Player); if (DawnCheckpoint != null) DawnCheckpoint(); }
+                    else { InspectionIndex++; CoachPhase = CoachPhase.Moving; Player = CoachPosition; SetMessage("货单已记好。阿洛重新发车。"); Emit(GameEventType.CoachAction, Player); if (DawnCheckpoint != null) DawnCheckpoint(); }
                     return true;
                 }
             }
@@ -631,7 +631,7 @@ namespace SelreVio.Standalone
                 if (IsStationNearby((CoachStop)i))
                 {
                     CoachMenuStop = (CoachStop)i;
-                    Emit(GameEventType.OpenCoachMenu, Player);
+                    Emit(GameEventType.CoachOpened, Player);
                     return true;
                 }
             return false;

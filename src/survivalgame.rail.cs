@@ -36,14 +36,14 @@ namespace SelreVio.Standalone
   /// Pending map areas load synchronously, so the surroundings are ready when the player steps back
   /// out.
   /// </summary>
-  void EnterRailLobby(int station,bool platform){RailStation=station;Player=World.Middle(EntranceCell(station));StationWalker=new PointF(6,platform?2.25f:7.05f);CancelPlacement();FishingSpot=null;Map.Refresh(Player,new PointF());while(Map.LoadPending)Map.LoadNextArea();Emit(GameEventType.StationEntered,Player,new PointF(),RailDistrict.StationNames[station]);}
+  void EnterRailLobby(int station,bool platform){RailStation=station;Player=World.Middle(EntranceCell(station));StationWalker=new PointF(6,platform?2.25f:7.05f);CancelPlacement();FishingSpot=null;Map.Refresh(Player,new PointF());while(Map.LoadPending)Map.LoadNextArea();Emit(GameEventType.EnteredHouse,Player,new PointF(),RailDistrict.StationNames[station]);}
   void CheckStationEntrance(){if(OnTram||CoachSeated||Underground||Indoors||InRailStation||Swimming||IsDialogueOpen)return;for(int station=0;station<RailDistrict.Stations.Length;station++)if(Near(EntranceCell(station),.54f)){EnterRailLobby(station,false);return;}}
   /// <summary>
   /// Input is rotated 45° into lobby axes, and X and Y are tried separately so a blocked axis still
   /// slides. Reaching the bottom within 0.74 of X = 6 exits; the player is placed 1.32 cells
   /// outward from the entrance.
   /// </summary>
-  void MoveRailLobby(PointF travel,float delta){if(travel==new PointF())return;PointF direction=Normalize(new PointF(travel.X-travel.Y,travel.X+travel.Y));float distance=delta*4.1f;PointF primary=new PointF(StationWalker.X+direction.X*distance,StationWalker.Y);if(StationStepAllowed(primary))StationWalker=primary;PointF secondary=new PointF(StationWalker.X,Math.Max(.55f,Math.Min(7.83f,StationWalker.Y+direction.Y*distance)));if(StationStepAllowed(secondary))StationWalker=secondary;if(StationWalker.Y>=7.68f&&Math.Abs(StationWalker.X-6)<=.74f){int station=RailStation;RailStation=-1;Point entrance=EntranceCell(station);Player=station==3||station==5?new PointF(entrance.X+1.32f,entrance.Y+.5f):new PointF(entrance.X+.5f,entrance.Y+1.32f);if(!CanStand(Player,.22f,false))MoveOffNewObstacle();Emit(GameEventType.StationLeft,Player,new PointF(),RailDistrict.StationNames[station]);}}
+  void MoveRailLobby(PointF travel,float delta){if(travel==new PointF())return;PointF direction=Normalize(new PointF(travel.X-travel.Y,travel.X+travel.Y));float distance=delta*4.1f;PointF primary=new PointF(StationWalker.X+direction.X*distance,StationWalker.Y);if(StationStepAllowed(primary))StationWalker=primary;PointF secondary=new PointF(StationWalker.X,Math.Max(.55f,Math.Min(7.83f,StationWalker.Y+direction.Y*distance)));if(StationStepAllowed(secondary))StationWalker=secondary;if(StationWalker.Y>=7.68f&&Math.Abs(StationWalker.X-6)<=.74f){int station=RailStation;RailStation=-1;Point entrance=EntranceCell(station);Player=station==3||station==5?new PointF(entrance.X+1.32f,entrance.Y+.5f):new PointF(entrance.X+.5f,entrance.Y+1.32f);if(!CanStand(Player,.22f,false))MoveOffNewObstacle();Emit(GameEventType.LeftHouse,Player,new PointF(),RailDistrict.StationNames[station]);}}
   /// <summary>
   /// Lobby walls, a counter block, and the gate line: that line can be crossed only within 0.79 of
   /// its centre, and crossing upward from the lobby needs a valid ticket.

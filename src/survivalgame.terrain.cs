@@ -33,12 +33,12 @@ namespace SelreVio.Standalone
         internal void SetEarthTool (EarthMode tool)
         {
             // Putting the tool away is always allowed; picking one up needs firm ground.
-            if (tool != EarthMode.None && !TerrainWorkReady) {
+            if (tool != EarthMode.Off && !TerrainWorkReady) {
                 SetMessage ("请在地面站稳后施工。");
                 return ;
             }
             EarthTool = tool;CancelPlacement ();
-            if (tool == EarthMode.None) SetMessage ("已收起地形工具。");
+            if (tool == EarthMode.Off) SetMessage ("已收起地形工具。");
         }
         internal string EarthHint {
             get {

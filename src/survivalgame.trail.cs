@@ -25,8 +25,8 @@ namespace SelreVio.Standalone {
    beast.TrackDistance+=walked;if(beast.TrackDistance<.78f)return;beast.TrackDistance-=.78f;
    Point cell=World.Cell(next);Terrain terrain;if(!Map.TryGround(cell,out terrain)||terrain==Terrain.Water||terrain==Terrain.Ford)return;
    PointF direction=Normalize(new PointF(next.X-beast.Position.X,next.Y-beast.Position.Y));
-   // A branch appears on Wild cells whose hash is divisible by 5, at most one per cell.
-   bool branch=terrain==Terrain.Wild&&World.Hash(cell.X+17,cell.Y-12)%5==0&&!Tracks.Exists(mark=>mark.Branch&&World.Cell(mark.Position)==cell);
+   // A branch appears on Grass cells whose hash is divisible by 5, at most one per cell.
+   bool branch=terrain==Terrain.Grass&&World.Hash(cell.X+17,cell.Y-12)%5==0&&!Tracks.Exists(mark=>mark.Branch&&World.Cell(mark.Position)==cell);
    // When the list is full, the oldest mark, at index 0, is dropped first.
    if(Tracks.Count==TrackLimit)Tracks.RemoveAt(0);Tracks.Add(new TrailMark(next,direction,branch,0));
    // The crack sound is limited to one per 3 seconds and only within 10 cells.
