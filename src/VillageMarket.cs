@@ -77,5 +77,11 @@ namespace SelreVio.Standalone
             new VillageMarket(18, new ExchangeOffer(Item.Fish, 2, Item.Ration, 4), new ExchangeOffer(Item.Fish, 1, Item.Wood, 3)),
             new VillageMarket(22, new ExchangeOffer(Item.Fish, 1, Item.Ration, 2), new ExchangeOffer(Item.Canvas, 1, Item.Herb, 2)),
         };
+
+        /// <summary>
+        /// The North Fork workshop's market (house 9, All[1]). A property rather than a field, so
+        /// it reads All after All is built.
+        /// </summary>
+        internal static VillageMarket Northtown => All[1];
     }
 }
