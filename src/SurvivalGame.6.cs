@@ -224,13 +224,13 @@ namespace SelreVio.Standalone {
   }
   internal int TramMenu{get;private set;}=RailDistrict.HomeRail;
   internal int TramDepot{get;private set;}=RailDistrict.HomeRail;
-  internal int TramEnd{get;private set;}=-1;
+  internal int TramEnd{get;private set;}
   /// <summary>
   /// 0 means no order, 1 consigned, 2 aboard toward RailCargoStop, and 3 arrived. BoardTram,
   /// AdvanceTram and RailCargoAction move it along.
   /// </summary>
   internal int RailCargo{get;private set;}
-  internal int RailCargoStop{get;private set;}=-1;
+  internal int RailCargoStop{get;private set;}
   /// <summary>
   /// TramLeg -1 means off the tram. Aboard, it is the station the current leg starts from.
   /// </summary>
