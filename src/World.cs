@@ -788,8 +788,9 @@ namespace SelreVio.Standalone
             foreach (Point site in CityStory.Sites) around(site);
             foreach (Point site in VillageMap.RelicCaches) around(site);
             foreach (Point site in SouthDistrict.Stops) around(site);
-            // The new game's start, (18.5, 18.5) by Red Clay.
-            around(VillageMap.Tower); around(SouthDistrict.WorkOffice); around(SurvivalGame.RestRally); around(new Point(18, 18));
+            around(VillageMap.Tower); around(SouthDistrict.WorkOffice); around(SurvivalGame.RestRally);
+            // The new game's start, (18.5, 18.5) by Red Clay, stays open so no tree hides the player.
+            for (int dy = -2; dy <= 2; dy++) for (int dx = -2; dx <= 2; dx++) clear.Add(new Point(18 + dx, 18 + dy));
             foreach (ValueTuple<string, Point, Item, int, int> order in SurvivalGame.WorkOrders) { around(order.Item2); around(new Point(order.Item2.X, order.Item2.Y + 1)); }
             foreach (Point site in ResourceSites.Keys) clear.Add(site);
             // Frontier boards keep two cells free around them: a camp's fixtures stand two rows below.
