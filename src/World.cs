@@ -372,11 +372,13 @@ namespace SelreVio.Standalone
         }
 
         /// <summary>
-        /// The resource of a site that has not been collected, loaded or not.
+        /// The resource of a site that has not been collected, loaded or not. A standing ore vein
+        /// answers with its ore, so it is drawn and clicked like any other resource.
         /// </summary>
         internal bool TryResource(Point cell, out Item resource)
         {
             if (ResourceSites.TryGetValue(cell, out resource) && !collected.Contains(cell)) return true;
+            if (TryVein(cell, out int vein)) { resource = Veins[vein].Item2; return true; }
             resource = Item.Empty;
             return false;
         }
