@@ -46,6 +46,12 @@ namespace SelreVio.Standalone
             return rows[row];
         }
 
+        /// <summary>True when the game wrote the line into the travel diary.</summary>
+        static void Noted(System.Collections.Generic.List<GameEvent> events, string text)
+        {
+            Assert.Contains(events, e => e.Type == GameEventType.RoadJournal && e.Text == text);
+        }
+
         /// <summary>Runs window ticks until the condition holds, at most the given seconds.</summary>
         static void Until(GameWindow w, Func<bool> done, float seconds)
         {
@@ -59,6 +65,49 @@ namespace SelreVio.Standalone
             if (Math.Abs(to.Y - at.Y) > .05f) Play.Hold(w, Math.Abs(to.Y - at.Y) / speed, to.Y > at.Y ? Keys.S : Keys.W);
             at = walker();
             if (Math.Abs(to.X - at.X) > .05f) Play.Hold(w, Math.Abs(to.X - at.X) / speed, to.X > at.X ? Keys.D : Keys.A);
+        }
+
+        /// <summary>
+        /// Takes the coach to just short of its next halt (the next check, or the end), a stretch
+        /// the coach would cover anyway, and lets it drive on until it stops there.
+        /// </summary>
+        static void Drive(GameWindow w, SurvivalGame g)
+        {
+            var route = g.CoachRoute;
+            Play.Set(g, "CoachDistance", (g.InspectionIndex < route.Inspections.Length ? route.InspectionDistance(g.InspectionIndex) : route.Length) - 1);
+            Play.Place(g, g.CoachPosition);
+            Until(w, () => !g.CoachMoving, 2);
+        }
+
+        /// <summary>
+        /// Gets off at a check, signs the slip at the flag (trying the upper answer first) and
+        /// boards again.
+        /// </summary>
+        static void Inspect(GameWindow w, SurvivalGame g)
+        {
+            Play.Key(w, Keys.E);
+            Play.Place(g, g.InspectionPosition);
+            Play.Key(w, Keys.E);
+            Press(w, "RouteRow", 2);
+            if (Shown(w) == Overlay.Inspection) Press(w, "RouteRow", 3);
+            Play.Place(g, g.CoachPosition);
+            Play.Key(w, Keys.E);
+        }
+
+        /// <summary>Enters a house by its door and stands at its service point.</summary>
+        static void Visit(GameWindow w, SurvivalGame g, int house)
+        {
+            Play.Place(g, VillageLife.Door(VillageMap.Houses[house]));
+            Play.Key(w, Keys.E);
+            g.IndoorPosition = RoomPlan.For(g.Room.Role).Service;
+        }
+
+        /// <summary>Leaves the house by its entrance.</summary>
+        static void Leave(GameWindow w, SurvivalGame g)
+        {
+            g.IndoorPosition = RoomPlan.Entrance;
+            Play.Key(w, Keys.E);
+            Assert.False(g.Indoors);
         }
 
         [Fact]
@@ -79,7 +128,7 @@ namespace SelreVio.Standalone
             Assert.Equal(50, g.Cents);
             Assert.StartsWith("阿洛扬鞭出发 · 河东短驳", g.Message);
             Until(w, () => g.Journey == JourneyKind.None, 10);
-            Assert.Contains(events, e => e.Type == GameEventType.RoadJournal && e.Text == "马车到站 · 河东驿村");
+            Noted(events, "马车到站 · 河东驿村");
             Assert.Equal(CoachRoutes.Stop(CoachStop.EastBank), World.Cell(g.Player));
             Assert.Contains(events, e => e.Type == GameEventType.CheckpointSaved);
         }
@@ -116,8 +165,103 @@ namespace SelreVio.Standalone
             Until(w, () => g.TramWaiting, 30);
             Assert.Equal("白石站 · 停站，可以下车。", g.Message);
             Until(w, () => !g.OnTram, 30);
-            Assert.Contains(events, e => e.Type == GameEventType.RoadJournal && e.Text == "电车到站 · 长坡站");
+            Noted(events, "电车到站 · 长坡站");
             Assert.Equal(2, g.RailStation);
+        }
+
+        [Fact]
+        public void RoadsideInspectionWantsTheRightEntryBeforeTheCoachGoesOn()
+        {
+            var w = Window();
+            var g = Game(w);
+            Play.Place(g, World.Middle(CoachRoutes.Stop(CoachStop.EastBank)));
+            Play.Key(w, Keys.E);
+            Choose(w, "接委托 · 老桥守望");
+            Choose(w, "支线发车 · 沿河巡桥");
+            Drive(w, g);
+            Assert.Equal("到达查验点 · 下车查看：读出南岸第一道水位", g.Message);
+            Play.Key(w, Keys.E);
+            Assert.Equal("往车头方向走，找到路边的查验旗。", g.Message);
+            Play.Place(g, g.InspectionPosition);
+            Play.Key(w, Keys.E);
+            Assert.Equal(Overlay.Inspection, Shown(w));
+            Play.Paint(w).Dispose();
+            int right = g.CorrectEntry;
+            Press(w, "RouteRow", 3 - right);
+            Assert.Equal("记录和现场不符，再查看一次查验单。", Play.Get<string>(w, "packNotice"));
+            Press(w, "RouteRow", 2 + right);
+            Assert.Equal(Overlay.None, Shown(w));
+            Assert.Equal("完成路检 · 读出南岸第一道水位", g.Message);
+            Play.Place(g, g.CoachPosition);
+            Play.Key(w, Keys.E);
+            Assert.True(g.CoachMoving);
+        }
+
+        [Fact]
+        public void CoachFreightIsLoadedRiddenAndSignedFor()
+        {
+            var w = Window();
+            var g = Game(w);
+            var events = Play.Events(g);
+            g.Pack.TryAdd(Item.Fish, 2);
+            Play.Place(g, World.Middle(CoachRoutes.Stop(CoachStop.EastBank)));
+            Play.Key(w, Keys.E);
+            Assert.Contains("6.25 元", Choose(w, "沿途货运 · 2 "));
+            Assert.Equal("货物已装车，向阿洛确认发车。", g.Message);
+            Assert.Equal(0, g.Pack.Quantity(Item.Fish));
+            Choose(w, "已装车 · 发运货物");
+            Until(w, () => g.Journey == JourneyKind.None, 12);
+            Play.Key(w, Keys.E);
+            Choose(w, "货运到站 · 签收领取酬金");
+            Noted(events, "货物签收，酬金已入账。");
+            Assert.Equal(625, g.Cents);
+        }
+
+        [Fact]
+        public void OldBridgeWatchRunsSixChecksAndPaysThreeRopes()
+        {
+            var w = Window();
+            var g = Game(w);
+            var events = Play.Events(g);
+            Play.Place(g, World.Middle(CoachRoutes.Stop(CoachStop.EastBank)));
+            Play.Key(w, Keys.E);
+            Choose(w, "接委托 · 老桥守望");
+            Assert.StartsWith("接下支线 · 沿河东长线巡查六处桥段", g.Message);
+            Choose(w, "支线发车 · 沿河巡桥");
+            for (int i = 0; i < 6; i++) { Drive(w, g); Inspect(w, g); }
+            Drive(w, g);
+            Assert.Equal(JourneyKind.None, g.Journey);
+            Play.Key(w, Keys.E);
+            Choose(w, "交付六处桥段记录");
+            Noted(events, "老桥守望完成 · 六处巡检已交档。收到 3 捆绳索。");
+            Assert.Equal(3, g.Pack.Quantity(Item.Rope));
+        }
+
+        [Fact]
+        public void NightShiftDinnerFetchesFishRidesBackFreeAndCooks()
+        {
+            var w = Window();
+            var g = Game(w);
+            var events = Play.Events(g);
+            Visit(w, g, 25);
+            Play.Key(w, Keys.E);
+            while (g.IsDialogueOpen) { Play.Tick(w, 3); Play.Key(w, Keys.E); }
+            Assert.Equal("接下支线 · 去锦河站找阿洛，随鲜货车收鱼。", g.Message);
+            Leave(w, g);
+            Play.Place(g, World.Middle(CoachRoutes.Stop(CoachStop.Jinhe)));
+            Play.Key(w, Keys.E);
+            Choose(w, "支线发车 · 河港鲜货收运线");
+            for (int i = 0; i < 4; i++) { Drive(w, g); Inspect(w, g); }
+            Drive(w, g);
+            Play.Key(w, Keys.E);
+            Choose(w, "普通客运  →  锦河城   ·   锦河运货大道   ·   食堂已付返程票");
+            Until(w, () => g.Journey == JourneyKind.None, 10);
+            Assert.Equal(0, g.Cents);
+            Visit(w, g, 25);
+            Play.Key(w, Keys.E);
+            Play.Key(w, Keys.E);
+            Noted(events, "夜班工人收到了热鱼。食堂送你 2 卷工坊帆布。");
+            Assert.Equal(2, g.Pack.Quantity(Item.Canvas));
         }
     }
 }
