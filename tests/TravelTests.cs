@@ -110,6 +110,29 @@ namespace SelreVio.Standalone
             Assert.False(g.Indoors);
         }
 
+        /// <summary>Walks from the lobby to the ticket counter and opens it.</summary>
+        static void AtCounter(GameWindow w, SurvivalGame g)
+        {
+            Walk(w, () => g.StationWalker, new PointF(6, 6.5f), 4.1f);
+            Walk(w, () => g.StationWalker, SurvivalGame.LobbyCounter, 4.1f);
+            Play.Key(w, Keys.E);
+            Assert.Equal(Overlay.Tram, Shown(w));
+        }
+
+        /// <summary>Goes down into the B1 hall of a metro stop.</summary>
+        static void Metro(GameWindow w, SurvivalGame g, int stop)
+        {
+            Play.Place(g, World.Middle(SouthDistrict.Stops[stop]));
+            Play.Key(w, Keys.E);
+            Assert.Equal(stop, g.MetroStation);
+        }
+
+        /// <summary>Walks the metro walker through the points in turn.</summary>
+        static void Step(GameWindow w, SurvivalGame g, params PointF[] points)
+        {
+            foreach (PointF point in points) Walk(w, () => g.MetroWalker, point, 4.35f);
+        }
+
         [Fact]
         public void CoachRideChargesTheFareAndArrives()
         {
@@ -262,6 +285,176 @@ namespace SelreVio.Standalone
             Play.Key(w, Keys.E);
             Noted(events, "夜班工人收到了热鱼。食堂送你 2 卷工坊帆布。");
             Assert.Equal(2, g.Pack.Quantity(Item.Canvas));
+        }
+
+        [Fact]
+        public void RailCargoIsConsignedRiddenAndSignedFor()
+        {
+            var w = Window();
+            var g = Game(w);
+            var events = Play.Events(g);
+            g.Pack.TryAdd(Item.Wood, 3);
+            Play.Place(g, World.Middle(SurvivalGame.EntranceCell(0) + new Size(0, 1)));
+            Play.Hold(w, .4f, Keys.W, Keys.D);
+            AtCounter(w, g);
+            Press(w, "RouteRow", 4);
+            Noted(events, "货物已托运。乘电车把货送到订单目的地。");
+            Assert.Equal(0, g.Pack.Quantity(Item.Wood));
+            Play.Set(g, "Cents", 120);
+            Press(w, "TicketRow", 1);
+            Walk(w, () => g.StationWalker, new PointF(6, 6.5f), 4.1f);
+            Walk(w, () => g.StationWalker, SurvivalGame.LobbyBoarding, 4.1f);
+            Play.Key(w, Keys.E);
+            Press(w, "RouteRow", 0);
+            Until(w, () => !g.OnTram, 30);
+            AtCounter(w, g);
+            Press(w, "RouteRow", 4);
+            Noted(events, "铁路货物已签收 · 收入 4.60 元");
+            Assert.Equal(460, g.Cents);
+        }
+
+        [Fact]
+        public void MetroRideTakesAFreeTicketThroughTheGatesToAnotherStop()
+        {
+            var w = Window();
+            var g = Game(w);
+            Metro(w, g, 1);
+            Step(w, g, MetroLayout.Counter);
+            Play.Key(w, Keys.E);
+            Assert.Equal("已领取免费车票 · 从左边的进站闸机进入付费区。", g.Message);
+            Step(w, g, new PointF(7.6f, 7.9f), MetroLayout.EntryGate);
+            Play.Key(w, Keys.E);
+            Assert.True(g.MetroPaidArea);
+            Step(w, g, MetroLayout.HallStairs(1));
+            Play.Key(w, Keys.E);
+            Assert.True(g.InMetroPlatform);
+            Step(w, g, MetroLayout.BoardPoint(1));
+            Until(w, () => !g.MetroDoorsOpen(1), 16);
+            Play.Key(w, Keys.E);
+            Assert.Equal("列车还未开门，请在黄线内候车。", g.Message);
+            Until(w, () => g.MetroDoorsOpen(1), 16);
+            Play.Key(w, Keys.E);
+            Assert.Equal(Overlay.Metro, Shown(w));
+            Play.Paint(w).Dispose();
+            Press(w, "MetroDestination", 3);
+            Assert.Equal("地铁南线 · 开往 南河公园站", g.Message);
+            Until(w, () => g.MetroWaiting, 13);
+            Assert.Equal("地铁到站 · 南河公园站 · 请到车门下车。", g.Message);
+            Play.Key(w, Keys.F4);
+            Play.Key(w, Keys.E);
+            Assert.Equal(3, g.MetroStation);
+            Assert.True(g.InMetroPlatform);
+        }
+
+        [Fact]
+        public void CasinoHandIsStakedAndSettledAndTheTeaTableMarksARumour()
+        {
+            var w = Window();
+            var g = Game(w);
+            Metro(w, g, 2);
+            Step(w, g, MetroCommerce.Passage);
+            Play.Key(w, Keys.E);
+            Step(w, g, MetroCommerce.CardTable);
+            Play.Key(w, Keys.E);
+            Assert.Equal(ActivityKind.CasinoCards, g.Activity);
+            Play.Set(g, "Cents", 100);
+            Press(w, "ActivityChoice", 0);
+            Assert.Equal(50, g.Cents);
+            if (!g.CasinoCards.Finished) Press(w, "ActivityNav", 1);
+            int result = g.CasinoCards.Result;
+            Assert.Equal(50 + (result + 1) * 50, g.Cents);
+            Assert.Equal(new[] { "负局 · 输掉 0.50 元", "平局 · 退还下注", "胜局 · 净赢 0.50 元" }[result + 1], g.Message);
+            w = Window();
+            g = Game(w);
+            Metro(w, g, 4);
+            Step(w, g, MetroCommerce.Passage);
+            Play.Key(w, Keys.E);
+            Assert.Equal(MetroVenue.MusicHall, g.MetroVenueRoom);
+            Step(w, g, MetroCommerce.Guests);
+            Play.Key(w, Keys.E);
+            Play.Paint(w).Dispose();
+            Press(w, "ActivityChoice", 0);
+            Assert.Equal("已标记 · 南坊市场站 · 旧线检修门", g.Message);
+            Assert.Equal(SouthDistrict.Stops[2], g.RouteTarget);
+        }
+
+        [Fact]
+        public void LostMedicineBagIsTracedDeskByDeskAndPays()
+        {
+            var w = Window();
+            var g = Game(w);
+            var events = Play.Events(g);
+            foreach (int stop in new[] { 1, 1, 5, 3 })
+            {
+                if (g.MetroStation != stop) Metro(w, g, stop);
+                Step(w, g, MetroCitySites.Info);
+                Play.Key(w, Keys.E);
+                Assert.Equal(ActivityKind.MetroInfo, g.Activity);
+                Press(w, "ActivityChoice", 2);
+                Play.Key(w, Keys.Escape);
+                if (stop != 1 || g.MetroBagStage == 2) { Step(w, g, MetroLayout.Entrance); Play.Key(w, Keys.E); }
+            }
+            Noted(events, "雨夜失物委托已完成，收到 5.50 元。");
+            Assert.Equal(550, g.Cents);
+        }
+
+        [Fact]
+        public void StormPumpRepairIsTakenAtTheLabourMarketAndPaysInTheOldLine()
+        {
+            var w = Window();
+            var g = Game(w);
+            var events = Play.Events(g);
+            Play.Place(g, SouthDistrict.WorkOffice);
+            Until(w, () => g.MetroStormClosed, 70);
+            Play.Key(w, Keys.E);
+            Assert.Equal(ActivityKind.Work, g.Activity);
+            Press(w, "ActivityChoice", 3);
+            Noted(events, "接下南渠桥站抽水抢修。入口在 B1 站厅右侧。");
+            Play.Key(w, Keys.Escape);
+            Metro(w, g, 4);
+            Step(w, g, MetroCitySites.OldDoor);
+            Play.Key(w, Keys.E);
+            Assert.Equal(MetroVenue.OldLine, g.MetroVenueRoom);
+            Step(w, g, MetroCitySites.Pump);
+            Play.Key(w, Keys.E);
+            Assert.Equal("泵房太暗，请先装备随身提灯。", g.Message);
+            g.Pack.TryAdd(Item.Lantern, 1);
+            g.UseBackpackSlot(Enumerable.Range(0, 16).First(i => g.Pack[i].Item == Item.Lantern));
+            g.Pack.TryAdd(Item.Wood, 2);
+            g.Pack.TryAdd(Item.Rope, 1);
+            Play.Key(w, Keys.E);
+            Noted(events, "排水已恢复，南渠桥站重新开放。抢修工资 7.20 元已结清。");
+            Assert.Equal(720, g.Cents);
+            Assert.True(g.MetroStopOpen(4));
+        }
+
+        [Fact]
+        public void NightRegularsDiceDisputeNeedsTheRightEvidence()
+        {
+            var w = Window();
+            var g = Game(w);
+            var events = Play.Events(g);
+            Metro(w, g, 2);
+            Step(w, g, MetroCommerce.Passage);
+            Play.Key(w, Keys.E);
+            Step(w, g, MetroCitySites.CasinoHost);
+            Play.Key(w, Keys.E);
+            Assert.Equal(ActivityKind.MetroRegulars, g.Activity);
+            Play.Paint(w).Dispose();
+            Press(w, "ActivityChoice", 1);
+            Noted(events, "接下委托 · 骰桌风波。");
+            Play.Key(w, Keys.Escape);
+            Step(w, g, new PointF(9, 5.95f), MetroCommerce.DiceTable);
+            Play.Key(w, Keys.E);
+            Assert.Equal(ActivityKind.CasinoDice, g.Activity);
+            Play.Key(w, Keys.Escape);
+            Step(w, g, new PointF(9, 5.95f), MetroCitySites.CasinoHost);
+            Play.Key(w, Keys.E);
+            Press(w, "ActivityChoice", 4);
+            Assert.Equal("连开同一点也可能是巧合。再想想你在骰盅旁看到的实物。", g.Message);
+            Press(w, "ActivityChoice", 3);
+            Noted(events, "骰桌风波已完成 · 收到 5.20 元。");
+            Assert.Equal(520, g.Cents);
         }
     }
 }
