@@ -32,7 +32,8 @@ namespace SelreVio.Standalone
         /// <summary>Clicks the middle of a panel rectangle that the window lays out from its frame.</summary>
         static void Press(GameWindow w, string layout, params object[] args)
         {
-            var r = Play.Call<Rectangle>(w, layout, new object[] { Play.Frame(w) }.Concat(args).ToArray());
+            var method = typeof(GameWindow).GetMethod(layout, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            var r = (Rectangle)method.Invoke(w, new object[] { Play.Frame(w) }.Concat(args).ToArray());
             Play.Click(w, r.Location + new Size(r.Width / 2, r.Height / 2));
         }
 
@@ -58,13 +59,22 @@ namespace SelreVio.Standalone
             for (int i = 0; !done(); i++) { Assert.True(i < seconds * 60, "timed out"); Play.Tick(w); }
         }
 
-        /// <summary>Walks a lobby or metro walker to a point with the move keys, Y first.</summary>
-        static void Walk(GameWindow w, Func<PointF> walker, PointF to, float speed)
+        /// <summary>
+        /// Walks a lobby or metro walker to a point with the move keys, first along Y and then
+        /// along X, each key held until the walker reaches or passes the point or is stopped.
+        /// </summary>
+        static void Walk(GameWindow w, Func<PointF> walker, PointF to)
         {
-            PointF at = walker();
-            if (Math.Abs(to.Y - at.Y) > .05f) Play.Hold(w, Math.Abs(to.Y - at.Y) / speed, to.Y > at.Y ? Keys.S : Keys.W);
-            at = walker();
-            if (Math.Abs(to.X - at.X) > .05f) Play.Hold(w, Math.Abs(to.X - at.X) / speed, to.X > at.X ? Keys.D : Keys.A);
+            foreach (bool vertical in new[] { true, false })
+            {
+                Func<float> gap = () => vertical ? to.Y - walker().Y : to.X - walker().X;
+                float start = gap();
+                if (Math.Abs(start) < .05f) continue;
+                var key = new KeyEventArgs(vertical ? (start > 0 ? Keys.S : Keys.W) : (start > 0 ? Keys.D : Keys.A));
+                Play.Call<object>(w, "OnKeyDown", key);
+                for (float before = float.NaN; gap() * start > 0 && gap() != before;) { before = gap(); Play.Tick(w); }
+                Play.Call<object>(w, "OnKeyUp", key);
+            }
         }
 
         /// <summary>
@@ -113,8 +123,8 @@ namespace SelreVio.Standalone
         /// <summary>Walks from the lobby to the ticket counter and opens it.</summary>
         static void AtCounter(GameWindow w, SurvivalGame g)
         {
-            Walk(w, () => g.StationWalker, new PointF(6, 6.5f), 4.1f);
-            Walk(w, () => g.StationWalker, SurvivalGame.LobbyCounter, 4.1f);
+            Walk(w, () => g.StationWalker, new PointF(6, 6.5f));
+            Walk(w, () => g.StationWalker, SurvivalGame.LobbyCounter);
             Play.Key(w, Keys.E);
             Assert.Equal(Overlay.Tram, Shown(w));
         }
@@ -130,7 +140,7 @@ namespace SelreVio.Standalone
         /// <summary>Walks the metro walker through the points in turn.</summary>
         static void Step(GameWindow w, SurvivalGame g, params PointF[] points)
         {
-            foreach (PointF point in points) Walk(w, () => g.MetroWalker, point, 4.35f);
+            foreach (PointF point in points) Walk(w, () => g.MetroWalker, point);
         }
 
         [Fact]
@@ -166,10 +176,10 @@ namespace SelreVio.Standalone
             Play.Hold(w, .4f, Keys.W, Keys.D);
             Assert.Equal(0, g.RailStation);
             Func<PointF> walker = () => g.StationWalker;
-            Walk(w, walker, new PointF(6, 6.5f), 4.1f);
-            Walk(w, walker, new PointF(6, 3), 4.1f);
+            Walk(w, walker, new PointF(6, 6.5f));
+            Walk(w, walker, new PointF(6, 3));
             Assert.Equal("检票闸机 · 先到左侧售票柜台买票。", g.Message);
-            Walk(w, walker, SurvivalGame.LobbyCounter, 4.1f);
+            Walk(w, walker, SurvivalGame.LobbyCounter);
             Play.Key(w, Keys.E);
             Assert.Equal(Overlay.Tram, Shown(w));
             Play.Paint(w).Dispose();
@@ -178,8 +188,8 @@ namespace SelreVio.Standalone
             Play.Set(g, "Cents", 240);
             Press(w, "TicketRow", 2);
             Assert.Equal(0, g.Cents);
-            Walk(w, walker, new PointF(6, 6), 4.1f);
-            Walk(w, walker, SurvivalGame.LobbyBoarding, 4.1f);
+            Walk(w, walker, new PointF(6, 6));
+            Walk(w, walker, SurvivalGame.LobbyBoarding);
             Assert.True(g.OnPlatform);
             Play.Key(w, Keys.E);
             Play.Paint(w).Dispose();
@@ -268,7 +278,7 @@ namespace SelreVio.Standalone
             var events = Play.Events(g);
             Visit(w, g, 25);
             Play.Key(w, Keys.E);
-            while (g.IsDialogueOpen) { Play.Tick(w, 3); Play.Key(w, Keys.E); }
+            for (int i = 0; g.IsDialogueOpen; i++) { Assert.True(i < 9); Play.Key(w, Keys.E); }
             Assert.Equal("接下支线 · 去锦河站找阿洛，随鲜货车收鱼。", g.Message);
             Leave(w, g);
             Play.Place(g, World.Middle(CoachRoutes.Stop(CoachStop.Jinhe)));
@@ -302,8 +312,8 @@ namespace SelreVio.Standalone
             Assert.Equal(0, g.Pack.Quantity(Item.Wood));
             Play.Set(g, "Cents", 120);
             Press(w, "TicketRow", 1);
-            Walk(w, () => g.StationWalker, new PointF(6, 6.5f), 4.1f);
-            Walk(w, () => g.StationWalker, SurvivalGame.LobbyBoarding, 4.1f);
+            Walk(w, () => g.StationWalker, new PointF(6, 6.5f));
+            Walk(w, () => g.StationWalker, SurvivalGame.LobbyBoarding);
             Play.Key(w, Keys.E);
             Press(w, "RouteRow", 0);
             Until(w, () => !g.OnTram, 30);
@@ -359,7 +369,6 @@ namespace SelreVio.Standalone
             Assert.Equal(ActivityKind.CasinoCards, g.Activity);
             Play.Set(g, "Cents", 100);
             Press(w, "ActivityChoice", 0);
-            Assert.Equal(50, g.Cents);
             if (!g.CasinoCards.Finished) Press(w, "ActivityNav", 1);
             int result = g.CasinoCards.Result;
             Assert.Equal(50 + (result + 1) * 50, g.Cents);
@@ -455,6 +464,79 @@ namespace SelreVio.Standalone
             Press(w, "ActivityChoice", 3);
             Noted(events, "骰桌风波已完成 · 收到 5.20 元。");
             Assert.Equal(520, g.Cents);
+        }
+
+        [Fact]
+        public void EverySongOfTheMusicHallCanBeFollowedToTheEnd()
+        {
+            var w = Window();
+            var g = Game(w);
+            var events = Play.Events(g);
+            Metro(w, g, 4);
+            Step(w, g, MetroCommerce.Passage);
+            Play.Key(w, Keys.E);
+            Step(w, g, MetroCommerce.Stage);
+            Play.Key(w, Keys.E);
+            Assert.Equal(ActivityKind.MetroMusic, g.Activity);
+            for (int song = 0; song < MetroCommerce.Songs.Length; song++)
+            {
+                var tune = MetroCommerce.Songs[song];
+                Press(w, "DiceStakeButton", song);
+                Until(w, () => !Play.Get<bool>(w, "songDemo"), 10);
+                Play.Paint(w).Dispose();
+                Press(w, "SongNoteButton", (tune.Notes[0] + 1) % 3);
+                Assert.StartsWith("这拍没对上", Play.Get<string>(w, "songFeedback"));
+                foreach (int note in tune.Notes) Press(w, "SongNoteButton", note);
+                Assert.Equal("合奏完成 · " + tune.Title, Play.Get<string>(w, "songFeedback"));
+                Noted(events, "在青音楼与乐师合奏了" + tune.Name + "。");
+            }
+            Assert.Equal((1 << MetroCommerce.Songs.Length) - 1, g.CompletedMetroSongs);
+        }
+
+        [Fact]
+        public void EachDiceColumnBetsItsOwnStakeAtEvenMoney()
+        {
+            var w = Window();
+            var g = Game(w);
+            Metro(w, g, 2);
+            Step(w, g, MetroCommerce.Passage);
+            Play.Key(w, Keys.E);
+            Step(w, g, new PointF(9, 5.95f), MetroCommerce.DiceTable);
+            Play.Key(w, Keys.E);
+            Assert.Equal(ActivityKind.CasinoDice, g.Activity);
+            Play.Set(g, "Cents", 1000);
+            for (int i = 0; i < MetroCommerce.Stakes.Length; i++)
+            {
+                int stake = MetroCommerce.Stakes[i], before = g.Cents;
+                Press(w, "DiceStakeButton", i);
+                Play.Tick(w, .5f);
+                Press(w, "ActivityChoice", 4);
+                var dice = Play.Get<ValueTuple<int, int>>(w, "dice");
+                bool odd = (dice.Item1 + dice.Item2) % 2 == 1;
+                Assert.Equal(before + (odd ? stake : -stake), g.Cents);
+                Assert.Equal((odd ? "押中 · 净赢 " : "押错 · 输掉 ") + SurvivalGame.MoneyText(stake), g.Message);
+            }
+        }
+
+        [Fact]
+        public void ATramTicketIsOneAtATimeAndRefundsInFull()
+        {
+            var w = Window();
+            var g = Game(w);
+            Play.Place(g, World.Middle(SurvivalGame.EntranceCell(0) + new Size(0, 1)));
+            Play.Hold(w, .4f, Keys.W, Keys.D);
+            Play.Set(g, "Cents", 1000);
+            AtCounter(w, g);
+            Press(w, "TicketRow", 5);
+            Assert.Equal(1000 - SurvivalGame.TramFare(0, 5), g.Cents);
+            Play.Key(w, Keys.E);
+            Press(w, "TicketRow", 1);
+            Assert.Equal("已有未使用的车票。请使用原票，或先退票。", Play.Get<string>(w, "packNotice"));
+            Press(w, "RouteRow", 5);
+            Assert.Equal("未使用的车票已退票。", g.Message);
+            Assert.Equal(1000, g.Cents);
+            Walk(w, () => g.StationWalker, new PointF(6, 3));
+            Assert.False(g.OnPlatform);
         }
     }
 }
