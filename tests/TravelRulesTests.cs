@@ -192,40 +192,39 @@ namespace SelreVio.Standalone
         {
             var game = new SurvivalGame();
             Play.Set(game, "Cents", 100000);
-            for (int stop = 0; stop < SouthDistrict.Stops.Length; stop++)
+            int shops = SouthDistrict.Stops.Length + 4;
+            var start = new int[shops][];
+            for (int shop = 0; shop < shops; shop++)
             {
-                Play.Place(game, SouthDistrict.Stops[stop]);
-                game.Interact();
-                Play.Set(game, "MetroWalker", MetroCommerce.Kiosk);
-                Sell(game, MetroCommerce.Kiosks[stop].Goods);
-                Play.Set(game, "MetroStation", -1);
+                Item[] goods = Counter(game, shop);
+                Assert.InRange(goods.Distinct().Count(), 1, 4);
+                start[shop] = goods.Select(game.MetroShopStock).ToArray();
+                Assert.True(start[shop].All(stock => stock >= 0));
+                foreach (Item item in goods)
+                {
+                    game.Pack.TryAdd(item, 1);
+                    game.ShopDeal(item, false, false);
+                    Assert.StartsWith("物品售出", game.Message);
+                }
             }
-            for (int house = 87; house <= 90; house++)
-            {
-                game.Room = VillageMap.Houses[house];
-                Sell(game, RailDistrict.Goods(house));
-            }
-            game.Room = VillageMap.Houses[88];
-            Assert.True(game.MetroShopStock(Item.Soup) >= 0);
+            for (int shop = 0; shop < shops; shop++)
+                Assert.Equal(start[shop].Select(stock => stock + 1), Counter(game, shop).Select(game.MetroShopStock));
         }
 
         /// <summary>
-        /// Buys one of each good on the counter and sells it back, each time moving that good's
-        /// stock alone.
+        /// Stands at a metro counter, the kiosk of a stop or one of the street shops 87 to 90, and
+        /// gives its goods.
         /// </summary>
-        static void Sell(SurvivalGame game, Item[] goods)
+        static Item[] Counter(SurvivalGame game, int shop)
         {
-            Assert.InRange(goods.Distinct().Count(), 1, 4);
-            foreach (Item item in goods)
-            {
-                int[] before = goods.Select(game.MetroShopStock).ToArray();
-                Assert.True(before.All(stock => stock >= 0));
-                game.Pack.TryAdd(item, 1);
-                game.ShopDeal(item, false, false);
-                Assert.StartsWith("物品售出", game.Message);
-                int[] after = goods.Select(game.MetroShopStock).ToArray();
-                for (int i = 0; i < goods.Length; i++) Assert.Equal(before[i] + (goods[i] == item ? 1 : 0), after[i]);
-            }
+            game.Room = null;
+            Play.Set(game, "MetroStation", -1);
+            int stops = SouthDistrict.Stops.Length;
+            if (shop >= stops) { game.Room = VillageMap.Houses[87 + shop - stops]; return RailDistrict.Goods(87 + shop - stops); }
+            Play.Place(game, SouthDistrict.Stops[shop]);
+            game.Interact();
+            Play.Set(game, "MetroWalker", MetroCommerce.Kiosk);
+            return MetroCommerce.Kiosks[shop].Goods;
         }
 
         [Fact]
