@@ -535,6 +535,7 @@ namespace SelreVio.Standalone
             Press(w, "RouteRow", 5);
             Assert.Equal("未使用的车票已退票。", g.Message);
             Assert.Equal(1000, g.Cents);
+            Walk(w, () => g.StationWalker, new PointF(6, 6.5f));
             Walk(w, () => g.StationWalker, new PointF(6, 3));
             Assert.False(g.OnPlatform);
         }
