@@ -82,14 +82,14 @@ namespace SelreVio.Standalone
         }
         /// <summary>
         /// Applies one of three rest-house repairs, each a bit in RestRepairs: index 0 costs 6
-        /// stone, 1 costs 4 stone and 2 costs 5 wood. It does nothing outside the rest house, for
+        /// wood, 1 costs 4 wood and 2 costs 5 stone, as the repair panel lists them. It does nothing outside the rest house, for
         /// an index outside 0..2, or when that bit is already set, so a repair is never charged
         /// twice.
         /// </summary>
         internal void RepairRest(int index)
         {
             if(Room?.Id!=RestHouseId||index<0||index>2||(RestRepairs&(1<<index))!=0)return;
-            var cost=index==2?Item.Wood:Item.Stone;
+            var cost=index==2?Item.Stone:Item.Wood;
             int amount=index==0?6:index==1?4:5;
             if(!Pack.TrySpend(cost,amount))
             {SetMessage("材料不足。先从林中采集修缮材料。");return;}
