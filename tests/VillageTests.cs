@@ -107,7 +107,7 @@ namespace SelreVio.Standalone
             Assert.Equal("北岔向导", game.Speaker);
             Close(game);
             game.Interact();
-            Assert.Equal(TowerTask.Collecting, game.Lookout);
+            Assert.Equal("修复需要 6 石料和 2 绳索。背包工作台可以结绳。", game.Message);
             game.Pack.TryAdd(Item.Stone, 6);
             game.Pack.TryAdd(Item.Rope, 2);
             game.Interact();
@@ -131,6 +131,8 @@ namespace SelreVio.Standalone
                 Assert.Equal("找到一段测绘记录 · 已收入旅行日记。", game.Message);
             }
             Assert.EndsWith("两处记录已拼合。", game.Journal.Last().Text);
+            game.Interact();
+            Assert.Equal("这里的测绘记录已收录。", game.Message);
         }
 
         [Fact]
@@ -239,6 +241,300 @@ namespace SelreVio.Standalone
                 Play.Click(window, Middle(Play.Call<Rectangle>(window, "SupplyButton", Play.Frame(window), 2)));
                 Assert.Equal(Overlay.RestShop, Panel(window));
             }
+        }
+
+        // ---------------- rules: the first night ----------------
+
+        [Fact]
+        public void IntroductionAtNightWaitsForDawnToGather()
+        {
+            var game = new SurvivalGame();
+            var events = Play.Events(game);
+            Play.Run(game, 105f);
+            Visit(game, VillageMap.Houses[0]);
+            Close(game);
+            Assert.Equal(Quest.WaitForDawn, game.Task);
+            Assert.Contains(events, e => e.Type == GameEventType.QuestWaiting);
+            Play.Run(game, 110f);
+            Assert.Equal(Quest.Gather, game.Task);
+        }
+
+        // ---------------- rules: houses and villagers ----------------
+
+        [Fact]
+        public void EveryDoorLeadsIntoItsOwnHouseAndBackOut()
+        {
+            var game = new SurvivalGame();
+            foreach (HouseSite house in VillageMap.Houses)
+            {
+                Assert.Same(house, VillageMap.HouseAt(World.Middle(house.Cell)));
+                if (house.Id == SurvivalGame.AlbumLimit) continue;
+                Play.Place(game, VillageLife.Door(house));
+                game.Interact();
+                Assert.Same(house, game.Room);
+                game.Interact();
+                Assert.Equal(VillageLife.Door(house), game.Player);
+            }
+        }
+
+        [Fact]
+        public void SupplyWoodWaitsForRoomInThePack()
+        {
+            var game = new SurvivalGame();
+            for (int slot = 1; slot < 16; slot++) game.Pack.TryAdd(Item.Canvas, 8);
+            Visit(game, VillageMap.Houses[2]);
+            Close(game);
+            Assert.Equal("背包空间不足。", game.Message);
+            game.Pack.TrySpend(Item.Canvas, 8);
+            game.Interact();
+            Close(game);
+            Assert.Equal(5, game.Wood);
+        }
+
+        [Fact]
+        public void KitchenSoupHealsOnlyTheHurtAndOnlyOnce()
+        {
+            var game = new SurvivalGame();
+            Visit(game, VillageMap.Houses[12]);
+            Close(game);
+            game.Health = 50;
+            game.Interact();
+            Close(game);
+            Assert.Equal("恢复体力 · +20 生命", game.Message);
+            game.Interact();
+            Close(game);
+            Assert.Equal(70, game.Health);
+        }
+
+        [Fact]
+        public void CarpenterAdviceCutsTheWallToThreeWood()
+        {
+            var game = new SurvivalGame();
+            game.Pack.TryAdd(Item.Wood, 3);
+            Assert.False(game.CraftKit(Construction.Wall));
+            Visit(game, VillageMap.Houses[1]);
+            Close(game);
+            Assert.True(game.CraftKit(Construction.Wall));
+        }
+
+        [Fact]
+        public void VillagersRestAtNightIndoorsAndOut()
+        {
+            var game = new SurvivalGame();
+            Play.Run(game, 100f);
+            Visit(game, VillageMap.Houses[1]);
+            Assert.Equal("屋内的人正在休息。这里可以躲雨和避开野兽。", game.Message);
+            Leave(game);
+            Play.Place(game, new PointF(16.5f, 10.2f));
+            game.Interact();
+            Assert.Equal("工匠屋 · 村民已休息，06:00 后再来。", game.Message);
+            Assert.False(game.IsDialogueOpen);
+        }
+
+        [Fact]
+        public void RestHouseBedStandsInTheWayOnlyOnceMade()
+        {
+            var game = new SurvivalGame();
+            var bed = new PointF(1.8f, 2.5f);
+            Play.Place(game, VillageLife.Door(VillageMap.Houses[SurvivalGame.RestHouseId]));
+            game.Interact();
+            WalkIn(game, bed);
+            Assert.True(SurvivalGame.DistanceSquared(game.IndoorPosition, bed) < 0.02f);
+            WalkIn(game, RoomPlan.For(HouseRole.RestStop).Service);
+            game.RepairRest(1);
+            Assert.Equal("材料不足。先从林中采集修缮材料。", game.Message);
+            game.Pack.TryAdd(Item.Wood, 4);
+            game.RepairRest(1);
+            WalkIn(game, bed);
+            Assert.True(game.IndoorPosition.X > 3f);
+        }
+
+        // ---------------- rules: markets ----------------
+
+        [Fact]
+        public void TradeNeedsTheGoodsAndATraderStillInReach()
+        {
+            using (GameWindow window = Play.Window())
+            {
+                SurvivalGame game = window.Game;
+                Play.Place(game, World.Middle(new Point(20, 16)));
+                Play.Key(window, Keys.T);
+                Point swap = Middle(Play.Call<Rectangle>(typeof(GameWindow), "RowButton", Play.Call<Rectangle>(typeof(GameWindow), "RailServiceRow", Play.Frame(window), 0)));
+                Play.Click(window, swap);
+                Assert.Equal("物资不足，或背包没有可用格位。", Play.Get<string>(window, "packNotice"));
+                game.Pack.TryAdd(Item.Wood, 3);
+                Play.Place(game, new PointF(24.5f, 16.5f));
+                Play.Click(window, swap);
+                Assert.Equal("商人已收摊或不在附近。", Play.Get<string>(window, "packNotice"));
+                Assert.Equal(3, game.Wood);
+            }
+        }
+
+        [Fact]
+        public void MarketsCloseAtFive()
+        {
+            using (GameWindow window = Play.Window())
+            {
+                SurvivalGame game = window.Game;
+                Play.Run(game, 80f);
+                Play.Place(game, World.Middle(new Point(20, 16)));
+                Play.Key(window, Keys.T);
+                Assert.Equal(Overlay.None, Panel(window));
+                Assert.Equal("交易时段为 08:00–17:00。", game.Message);
+            }
+        }
+
+        [Fact]
+        public void ShopRunsOutOfAGoodForTheDay()
+        {
+            var game = new SurvivalGame();
+            game.Pack.TryAdd(Item.Canvas, 1);
+            Visit(game, VillageMap.Houses[87]);
+            game.ShopDeal(Item.Canvas, false, false);
+            Assert.Equal("物品售出，收入 2.10 元。", game.Message);
+            game.ShopDeal(Item.SisalFiber, true, false);
+            Assert.Equal(1, game.Pack.Quantity(Item.SisalFiber));
+            game.ShopDeal(Item.SisalFiber, true, false);
+            Assert.Equal("今天已经缺货。可以按收购单帮店家补货。", game.Message);
+        }
+
+        // ---------------- rules: road jobs ----------------
+
+        [Fact]
+        public void FallenLogStaysUntilTheJobIsTaken()
+        {
+            var game = new SurvivalGame();
+            Play.Place(game, new PointF(5.5f, 18.4f));
+            game.Interact();
+            Assert.Equal("红土村委托板上有清理这段路的委托。", game.Message);
+            Walk(game, World.Middle(RiverDistrict.FallenLog));
+            Assert.NotEqual(RiverDistrict.FallenLog, World.Cell(game.Player));
+        }
+
+        [Fact]
+        public void WorkshopMaterialsAreCountedThenTraded()
+        {
+            var game = new SurvivalGame();
+            Play.Place(game, World.Middle(RiverDistrict.Boards[1]));
+            game.Interact();
+            game.ActOnJob();
+            game.Pack.TryAdd(Item.Wood, 6);
+            game.Pack.TryAdd(Item.Stone, 1);
+            game.ActOnJob();
+            Assert.Equal("需要 6 木材和 2 石料。", game.Message);
+            game.Pack.TryAdd(Item.Stone, 1);
+            game.ActOnJob();
+            Assert.Equal(RoadJob.Complete, game.RoadJobs[1]);
+            Assert.Equal(1, game.Pack.Quantity(Item.Canvas));
+            Assert.Equal(0, game.Wood + game.Pack.Quantity(Item.Stone));
+        }
+
+        [Fact]
+        public void CarpenterFollowsToTheWorkshopForHerbs()
+        {
+            var game = new SurvivalGame();
+            Play.Place(game, World.Middle(RiverDistrict.Boards[2]));
+            game.Interact();
+            game.ActOnJob();
+            Play.Place(game, World.Middle(RiverDistrict.EscortStart));
+            game.Interact();
+            Walk(game, World.Middle(RiverDistrict.EscortEnd));
+            Play.Run(game, 1f);
+            Assert.Equal("木匠已到作坊。回河东驿村的委托板领取酬劳。", game.Message);
+            Play.Place(game, World.Middle(RiverDistrict.Boards[2]));
+            game.Interact();
+            game.ActOnJob();
+            Assert.Equal(2, game.Pack.Quantity(Item.Herb));
+        }
+
+        [Fact]
+        public void DownpourWashesTheTracksSoTheWitnessAndClothLead()
+        {
+            var game = new SurvivalGame();
+            Play.Run(game, 65f);
+            Play.Place(game, World.Middle(RiverDistrict.Boards[1]));
+            game.Interact();
+            game.TakeRescue();
+            Play.Place(game, World.Middle(RiverDistrict.GuideTrail[0]));
+            game.InspectTracks();
+            Assert.Equal("大雨冲掉了足迹。问北岔向导，或留意湿地树上的橙色布条。", game.Message);
+            Play.Place(game, World.Middle(new Point(15, -9)));
+            game.Interact();
+            Assert.Equal("北岔向导", game.Speaker);
+            Close(game);
+            Play.Place(game, World.Middle(RiverDistrict.Cloth));
+            game.Interact();
+            Assert.Equal("雨夜搜救 · 到湿地东北侧寻找向导", game.ExpeditionObjective);
+        }
+
+        // ---------------- rules: the rest house ----------------
+
+        [Fact]
+        public void RestHouseSleepsOnlyAtNightTillSixNextDay()
+        {
+            var game = new SurvivalGame();
+            game.Pack.TryAdd(Item.Wood, 10);
+            game.Pack.TryAdd(Item.Stone, 5);
+            Visit(game, VillageMap.Houses[SurvivalGame.RestHouseId]);
+            for (int repair = 0; repair < 3; repair++) game.RepairRest(repair);
+            Assert.False(game.RestUntilDawn());
+            Assert.Equal("晚上 18:00 后可以在这里睡到清晨。", game.Message);
+            Play.Run(game, 110f);
+            game.Health = 50;
+            Assert.True(game.RestUntilDawn());
+            Assert.Equal(2, game.Day);
+            Assert.Equal(6f, game.Hour);
+            Assert.Equal(85, game.Health);
+        }
+
+        [Fact]
+        public void SupplyPointSellsAtTripleUntilExpanded()
+        {
+            var game = new SurvivalGame();
+            game.Pack.TryAdd(Item.Wood, 18);
+            game.Pack.TryAdd(Item.Stone, 5);
+            game.Pack.TryAdd(Item.Canvas, 1);
+            game.Pack.TryAdd(Item.Rope, 2);
+            game.Pack.TryAdd(Item.Ration, 5);
+            Visit(game, VillageMap.Houses[SurvivalGame.RestHouseId]);
+            for (int repair = 0; repair < 3; repair++) game.RepairRest(repair);
+            game.BuildRestSupply();
+            for (int sale = 0; sale < 3; sale++) game.ShopDeal(Item.Ration, false, true);
+            game.ShopDeal(Item.Ration, true, true);
+            Assert.Equal(0, game.Cents);
+            game.BuildRestSupply();
+            Assert.Equal("补给点扩建完成，新增提灯、草药，进货价格下降。", game.Message);
+            for (int sale = 0; sale < 2; sale++) game.ShopDeal(Item.Ration, false, true);
+            game.ShopDeal(Item.Ration, true, true);
+            Assert.Equal(0, game.Cents);
+        }
+
+        // ---------------- rules: the district table ----------------
+
+        [Fact]
+        public void KitsStayOffJobBoards()
+        {
+            var game = new SurvivalGame();
+            game.Pack.TryAdd(Item.Wood, 10);
+            game.CraftKit(Construction.Campfire);
+            Play.Place(game, new PointF(16.5f, 17.5f));
+            game.BeginPlacement(Item.CampfireKit);
+            game.Construct(RiverDistrict.Boards[0]);
+            Assert.Equal("这里被占用或有遮挡，请换一块空地。", game.Message);
+            game.Construct(new Point(17, 17));
+            Assert.Equal("点燃了篝火。", game.Message);
+        }
+
+        [Fact]
+        public void PlaceNamesFollowTheCityStreetsAndTheLongBridge()
+        {
+            var game = new SurvivalGame();
+            Play.Place(game, new PointF(58.5f, 15.5f));
+            Assert.Equal("锦河长桥", game.LocationName());
+            Play.Place(game, new PointF(58.5f, 13.5f));
+            Assert.Equal("河上木桥", game.LocationName());
+            Play.Place(game, new PointF(76.5f, 24.5f));
+            Assert.Equal("锦河城 · 工人街", game.LocationName());
         }
 
         // ---------------- helpers ----------------
