@@ -36,9 +36,10 @@ namespace SelreVio.Standalone
         /// </summary>
         internal static readonly Point Winch = new Point(313, -250);
         /// <summary>
-        /// The lift at the east end of the main lane, past the end of the cart rails.
+        /// The lift at the east end of the main lane, just past the end of the cart rails and out
+        /// of the iron gate's reach, whose prompt would come first.
         /// </summary>
-        internal static readonly Point TunnelExit = new Point(320, -257);
+        internal static readonly Point TunnelExit = new Point(319, -257);
         /// <summary>
         /// Lane cells in front of the closed passes to the copper and the iron gallery.
         /// </summary>
