@@ -218,6 +218,7 @@ namespace SelreVio.Standalone
         {
             var w = Fresh(); var g = w.Game;
             RunChapter(w, 4, camp: 2);
+            Play.Tick(w);
             Assert.Equal(StoryTrail.RiverWest, g.RouteTarget);
             Play.Place(g, StoryTrail.RiverWest);
             Assert.Equal(StoryTrail.RiverWest, g.NearbyFieldSite());
@@ -370,7 +371,7 @@ namespace SelreVio.Standalone
         }
 
         [Fact]
-        public void MineVeins_LieInTheirGalleriesWithinReachAndABrokenOneWaitsForThePlayerToStepOff()
+        public void MineVeins_LieInTheirGalleriesRegrowAroundThePlayerAndKeepTheirStrikesOnLoad()
         {
             var g = new SurvivalGame();
             Play.Place(g, ExpansionSites.Gallery);
@@ -392,6 +393,10 @@ namespace SelreVio.Standalone
             g.Map.SyncVeins(5, World.Middle(ExpansionSites.Gallery));
             Assert.True(g.Map.TryVein(cell0, out _));
             Assert.True(g.Map.SolidTile(cell0, false));
+            g.Map.StrikeVein(1, g.Day); g.Map.StrikeVein(1, g.Day);
+            SurvivalGame loaded = Reload(g);
+            Assert.Equal(2, loaded.Map.VeinDamage(1));
+            Assert.Equal(3, loaded.Map.MineGalleries);
         }
 
         // ---- rules: the site table and the den ----
