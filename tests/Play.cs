@@ -11,6 +11,9 @@ using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 
+// The window and the game share one UI thread's worth of state, so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace System.Runtime.CompilerServices
 {
     /// <summary>
@@ -68,12 +71,15 @@ namespace SelreVio.Standalone
         }
 
         /// <summary>
-        /// A window with no sound, the run's profile folder and settings, and a new expedition
-        /// started in slot 1 through the profile screen's own button.
+        /// A window with no sound, the run's settings, a profile folder of its own (so no other
+        /// test's save is continued), and a new expedition started in slot 1 through the profile
+        /// screen's own button.
         /// </summary>
         internal static GameWindow Window()
         {
-            var window = new GameWindow(false, new ProfileStore(null), null);
+            string profiles = Path.Combine(Folder, "profiles-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(profiles);
+            var window = new GameWindow(false, new ProfileStore(profiles), null);
             Rectangle row = Call<Rectangle>(typeof(GameWindow), "ProfileRow", Frame(window), 0);
             Click(window, Call<Rectangle>(typeof(GameWindow), "ProfileAction", row, false).Location + new Size(4, 4));
             if (Get<Overlay>(window, "overlay") == Overlay.Tutorial) Key(window, Keys.Escape);

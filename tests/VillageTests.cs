@@ -22,10 +22,11 @@ namespace SelreVio.Standalone
             Assert.Equal("村长", game.Speaker);
             Close(game);
             Assert.Equal(Quest.Gather, game.Task);
-            Play.Place(game, new PointF(18.5f, 18.5f));
-            game.Harvest(World.Middle(new Point(20, 18)));
-            game.Harvest(World.Middle(new Point(20, 19)));
+            Play.Place(game, new PointF(14.5f, 20.5f));
+            game.Harvest(World.Middle(new Point(14, 22)));
+            game.Harvest(World.Middle(new Point(15, 22)));
             Assert.Equal(10, game.Collected);
+            Play.Place(game, new PointF(18.5f, 18.5f));
             Assert.True(game.CraftKit(Construction.Campfire));
             game.BeginPlacement(Item.CampfireKit);
             game.Construct(new Point(18, 20));
