@@ -57,6 +57,7 @@ namespace SelreVio.Standalone
             catch (FileNotFoundException) { return null; }
             catch (DirectoryNotFoundException) { return null; }
             catch (InvalidDataException) { unreadable = true; return null; }
+            catch (FormatException) { unreadable = true; return null; }
             catch (IOException) { unreadable = true; return null; }
             catch (UnauthorizedAccessException) { unreadable = true; return null; }
         }
