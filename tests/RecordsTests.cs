@@ -31,6 +31,12 @@ namespace SelreVio.Standalone
             Play.Key(window, Keys.M);
             Assert.Equal(Overlay.Map, Panel(window));
             Rectangle frame = Play.Frame(window), field = Box(window, "MapField", frame);
+            Play.Click(window, Mid(field), MouseButtons.Right);
+            Assert.NotNull(game.RouteTarget);
+            Play.Click(window, Mid(field), MouseButtons.Right);
+            Assert.Null(game.RouteTarget);
+            Play.Key(window, Keys.Home);
+            Assert.Equal(new PointF(game.Player.X - 38, game.Player.Y - 28), game.AtlasOrigin);
             Play.Click(window, Mid(Box("PinButton", field, 1)));
             Play.Click(window, Mid(field), MouseButtons.Right);
             Assert.Equal("已标记地图。", game.Message);
