@@ -9,12 +9,10 @@ using Xunit;
 namespace SelreVio.Standalone
 {
     /// <summary>
-    /// These tests write the shared key, audio and default save files, so they run alone.
+    /// These tests write the run's shared key, audio and default save files, so they run alone.
     /// </summary>
-    [CollectionDefinition("SaveFiles", DisableParallelization = true)]
-    public class SaveFilesCollection { }
-
-    [Collection("SaveFiles")]
+    [CollectionDefinition("SaveTests shared files", DisableParallelization = true)]
+    [Collection("SaveTests shared files")]
     public class SaveTests
     {
         static Point Mid(Rectangle r) { return new Point(r.X + r.Width / 2, r.Y + r.Height / 2); }
