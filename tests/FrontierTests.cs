@@ -3,6 +3,7 @@
  * through the desk panel's own buttons, then the rules the desks and the driven vehicles rest on.
  */
 using System.Drawing;
+using System.Linq;
 using System.IO;
 using System.Windows.Forms;
 using Xunit;
@@ -53,14 +54,14 @@ namespace SelreVio.Standalone
         private static void Pay(SurvivalGame game, int cents) { Play.Call<object>(game, "Credit", cents); }
 
         /// <summary>
-        /// Drives the vehicle with W held whenever it runs below 3 cells/s, which stays under the
-        /// hard-stop speed, until it stops at the end of its run.
+        /// Drives the vehicle with W held whenever it runs below the speed (3 cells/s stays under the
+        /// hard-stop speed) until it stops at the end of its run.
         /// </summary>
-        private static void Drive(GameWindow window)
+        private static void Drive(GameWindow window, float speed = 3)
         {
             do
             {
-                if (window.Game.VehicleSpeed < 3) Play.Hold(window, 1 / 60f, Keys.W);
+                if (window.Game.VehicleSpeed < speed) Play.Hold(window, 1 / 60f, Keys.W);
                 else Play.Tick(window);
             } while (window.Game.VehicleSpeed > 0);
         }
@@ -232,6 +233,336 @@ namespace SelreVio.Standalone
             Play.Key(window, Keys.E);
             Assert.Equal("已结算 1.80 元。", Choose(window, 2));
             Assert.Equal((0, 180), (game.StoreStock, game.Cents));
+        }
+
+        /// <summary>
+        /// A model-only desk visit: Interact at the desk, then its actions in order.
+        /// </summary>
+        private static void Act(SurvivalGame game, FrontierSite desk, params int[] actions)
+        {
+            Play.Place(game, FrontierLocations.Get(desk).At);
+            game.Interact();
+            foreach (int action in actions) game.ActFrontier(action);
+        }
+
+        [Fact]
+        public void DesksAreStandableReachableOpenAtTheirCellAndRefuseEarthworks()
+        {
+            var game = new SurvivalGame();
+            foreach (var desk in FrontierLocations.All)
+            {
+                Assert.Equal((desk.kind, desk.cell), (FrontierLocations.Get(desk.kind).Kind, FrontierLocations.Get(desk.kind).At));
+                Play.Place(game, desk.cell);
+                Assert.True(Play.Call<bool>(game, "CanStand", World.Middle(desk.cell), 0.22f, false), desk.title);
+                Assert.Equal(desk.title, game.FrontierPrompt());
+                game.Interact();
+                Assert.Equal((ActivityKind.FrontierDesk, desk.kind), (game.Activity, game.FrontierDesk));
+                Assert.Equal(desk.kind == FrontierSite.MineCart, ExpansionSites.Mine.Contains(desk.cell));
+                if (desk.kind == FrontierSite.MineCart) continue;
+                Assert.Equal("这格属于建筑、交通设施或任务点。", game.EarthReason(desk.cell));
+                Play.Place(game, new PointF(18.5f, 18.5f));
+                game.SetRoute(desk.cell);
+                for (int i = 0; i < 5000 && game.TrailStatus == "正在规划前往目的地"; i++) game.UpdateRoute();
+                Assert.True(game.Trail != null, desk.title + " " + game.TrailStatus);
+            }
+            foreach (Point spot in FrontierLocations.Mail.Concat(FrontierLocations.Rescue))
+            {
+                Play.Place(game, spot);
+                Assert.True(Play.Call<bool>(game, "CanStand", World.Middle(spot), 0.22f, false), spot.ToString());
+            }
+        }
+
+        [Fact]
+        public void IndexSendsTheMineCartSearchToTheMineGateAboveGround()
+        {
+            GameWindow window = Window();
+            Play.Key(window, Keys.F7);
+            for (int page = 0; page < 2; page++)
+                Play.Click(window, Play.Call<Rectangle>(typeof(GameWindow), "FrontierPageButton", Play.Frame(window), 1).Location + new Size(4, 4));
+            Choose(window, 3);
+            Assert.Equal(ExpansionSites.MineGate, window.Game.RouteTarget);
+        }
+
+        [Fact]
+        public void SettlementKeepsToOneSiteAndResidentsNeedTheirFixture()
+        {
+            GameWindow window = Window();
+            SurvivalGame game = window.Game;
+            Visit(window, FrontierSite.RiversideCamp);
+            Choose(window, 0);
+            game.Pack.TryAdd(Item.Ration, 2);
+            Assert.Equal("先完成对应的水井、厨房或工棚。", Choose(window, 4));
+            Assert.Equal("需要木材和石料。", Choose(window, 1));
+            game.Pack.TryAdd(Item.Wood, 6);
+            game.Pack.TryAdd(Item.Stone, 2);
+            Choose(window, 1);
+            Choose(window, 4);
+            Assert.Equal("炊事员送来一份每日口粮。", Choose(window, 4));
+            Assert.Equal("这位村民已经入住。", Choose(window, 4));
+            Assert.Equal(2, game.Pack.Quantity(Item.Ration));
+            Visit(window, FrontierSite.Camp);
+            Assert.Equal("聚落已在另一处选址。", Choose(window, 0));
+        }
+
+        [Fact]
+        public void FarmPlotsAreWateredByHandOrByADitchFromTheRiver()
+        {
+            GameWindow window = Window();
+            SurvivalGame game = window.Game;
+            Visit(window, FrontierSite.Farm);
+            game.Pack.TryAdd(Item.Vine, 1);
+            game.Pack.TryAdd(Item.Berry, 1);
+            Assert.Equal("已播种，可再交互给田垄浇水。", Choose(window, 1));
+            Choose(window, 2);
+            Assert.Equal("已给田垄浇水，作物成熟提前。", Choose(window, 2));
+            Assert.Equal("作物还在生长。", Choose(window, 2));
+            Play.Key(window, Keys.Escape);
+            Play.Place(game, new Point(28, 8));
+            game.SetEarthTool(EarthMode.Dig);
+            game.ApplyEarthTool(new Point(28, 7));
+            Assert.Equal("河水已流入这段沟渠。", game.Message);
+            Assert.Equal((2, 2), (game.CropStage(1), game.CropStage(2)));
+        }
+
+        [Fact]
+        public void WorkshopWorkerShortensOrdersAndSparesOrdersRefuseWithoutParts()
+        {
+            GameWindow window = Window();
+            SurvivalGame game = window.Game;
+            Visit(window, FrontierSite.Workshop);
+            Pay(game, 850 + 340);
+            Choose(window, 0);
+            Assert.Equal("木工已到岗，后续生产提速。", Choose(window, 2));
+            game.Pack.TryAdd(Item.Rope, 2);
+            Assert.Equal("矿务订单需要 2 零件、2 绳索。", Choose(window, 3));
+            game.Pack.TryAdd(Item.Wood, 5);
+            game.Pack.TryAdd(Item.Canvas, 2);
+            Choose(window, 1);
+            game.Hour += 2f;
+            Assert.Equal("在订单窗口查看生产进度。", Choose(window, 0));
+            game.Hour += 0.25f;
+            Choose(window, 0);
+            Assert.Equal((1320, 2), (game.Cents, game.Pack.Quantity(Item.Rope)));
+        }
+
+        [Fact]
+        public void FerryCrossesTheLaneAndCarriesPassengersOnceBothDocksStand()
+        {
+            GameWindow window = Window();
+            SurvivalGame game = window.Game;
+            game.Pack.TryAdd(Item.Wood, 8);
+            game.Pack.TryAdd(Item.Rope, 2);
+            Visit(window, FrontierSite.FerryWest);
+            Assert.Equal("先修好当前码头。", Choose(window, 1));
+            Choose(window, 0);
+            Assert.Equal("两岸都验收后，才能接载客委托。", Choose(window, 2));
+            Choose(window, 1);
+            Drive(window);
+            Play.Key(window, Keys.E);
+            Assert.Equal(("木渡船已靠岸。", World.Middle(FrontierLocations.Get(FrontierSite.FerryEast).At)), (game.Message, game.Player));
+            Visit(window, FrontierSite.FerryEast);
+            Choose(window, 0);
+            Choose(window, 2);
+            Drive(window);
+            Play.Key(window, Keys.E);
+            Assert.Equal(("乘客已下船 · 车资 3.90 元。", World.Middle(FrontierLocations.Get(FrontierSite.FerryWest).At)), (game.Message, game.Player));
+            Assert.Equal((390, 2), (game.Cents, game.FerryTrips));
+        }
+
+        [Fact]
+        public void DownpourCurrentPushesTheFerryOffTheLandingUntilSteeredBack()
+        {
+            GameWindow window = Window();
+            SurvivalGame game = window.Game;
+            game.Hour = 16;
+            game.Pack.TryAdd(Item.Wood, 4);
+            game.Pack.TryAdd(Item.Rope, 1);
+            Visit(window, FrontierSite.FerryWest);
+            Choose(window, 0);
+            Choose(window, 1);
+            Drive(window);
+            Play.Key(window, Keys.E);
+            Assert.Equal("靠偏了，用 A/D 将船头对准渡口。", game.Message);
+            while (game.Player.Y > FrontierLocations.Get(FrontierSite.FerryEast).At.Y + 1.2f) Play.Hold(window, 1 / 60f, Keys.A);
+            Play.Key(window, Keys.E);
+            Assert.Equal("木渡船已靠岸。", game.Message);
+        }
+
+        [Fact]
+        public void MineCartNeedsRailAndOneKindOfOreAndItsLoadSmeltsFirst()
+        {
+            GameWindow window = Window();
+            SurvivalGame game = window.Game;
+            Visit(window, FrontierSite.MineCart);
+            Assert.Equal("铺矿车轨需要 2 木材、1 绳索。", Choose(window, 0));
+            game.Pack.TryAdd(Item.Wood, 2);
+            game.Pack.TryAdd(Item.Rope, 1);
+            game.Pack.TryAdd(Item.CopperOre, 1);
+            game.Pack.TryAdd(Item.IronOre, 1);
+            Choose(window, 0);
+            Assert.Equal("装车需要 2 份同类矿石。", Choose(window, 0));
+            game.Pack.TryAdd(Item.IronOre, 1);
+            Choose(window, 0);
+            Drive(window);
+            Assert.Equal("矿车到站 · E 卸矿并出井", game.FrontierVehicleStatus);
+            Play.Key(window, Keys.E);
+            Assert.Equal((2, World.Middle(FrontierLocations.Get(FrontierSite.Smelter).At)), (game.LiftedOre, game.Player));
+            Visit(window, FrontierSite.Smelter);
+            Assert.Equal("已冶炼矿车运出的矿，得到 3 零件。", Choose(window, 0));
+            Assert.Equal((3, 1), (game.Parts, game.Pack.Quantity(Item.CopperOre)));
+        }
+
+        [Fact]
+        public void FreightPaysOnlyAtItsTargetYardAndLessAfterAHardStop()
+        {
+            GameWindow window = Window();
+            SurvivalGame game = window.Game;
+            game.Pack.TryAdd(Item.Wood, 2);
+            Visit(window, FrontierSite.Freight);
+            Choose(window, 0);
+            Play.Key(window, Keys.E);
+            Assert.Equal("道岔扳向 " + RailDistrict.StationNames[5] + "。", game.Message);
+            Drive(window);
+            Play.Key(window, Keys.E);
+            Assert.Equal("到错货站。货物退回背包，下次在起点扳道岔。", game.Message);
+            Assert.True(Play.Call<bool>(game, "CanStand", game.Player, 0.22f, false));
+            Assert.Equal((0, 0, 2), (game.Cents, game.FreightRuns, game.Pack.Quantity(Item.Wood)));
+            Visit(window, FrontierSite.Freight);
+            Choose(window, 0);
+            Drive(window, 99);
+            Play.Key(window, Keys.E);
+            Assert.Equal("卸货完成 · 工资 5.45 元，急停扣除了部分工资。", game.Message);
+            Assert.Equal(545, game.Cents);
+        }
+
+        [Fact]
+        public void NightMailIsLeftAsANoteUntilAKnownNeighbourTakesIt()
+        {
+            GameWindow window = Window();
+            SurvivalGame game = window.Game;
+            Visit(window, FrontierSite.Post);
+            Choose(window, 0);
+            game.Hour = 20;
+            Visit(window, FrontierLocations.Mail[0]);
+            Assert.StartsWith("收件人不在。", game.Message);
+            Play.Key(window, Keys.E);
+            Assert.StartsWith("邻居还不认识你。", game.Message);
+            game.Pack.TryAdd(Item.Berry, 2);
+            Visit(window, FrontierSite.Neighbors);
+            Choose(window, 0);
+            Visit(window, FrontierLocations.Mail[0]);
+            Assert.Equal(FrontierLocations.MailNames[0] + "已经签收。", game.Message);
+        }
+
+        [Fact]
+        public void EscortedSurveyorMustReachThePostAndHerbPlanNeedsAHerb()
+        {
+            GameWindow window = Window();
+            SurvivalGame game = window.Game;
+            Visit(window, FrontierSite.Rescue);
+            Choose(window, 0);
+            foreach (Point clue in FrontierLocations.Rescue) Visit(window, clue);
+            Assert.Equal("先找 1 份草药，或换一种救援方式。", Choose(window, 1));
+            Choose(window, 0);
+            Visit(window, FrontierSite.Rescue);
+            Assert.Equal("带上测量员本人回救援哨。", Choose(window, 0));
+            Play.Key(window, Keys.Escape);
+            Play.Tick(window, 4);
+            Play.Key(window, Keys.E);
+            Choose(window, 0);
+            Assert.Equal((5, 890), (game.RescueStage, game.Cents));
+        }
+
+        [Fact]
+        public void ReinforcedToolsNeedPartsAndWearAtHalfCost()
+        {
+            GameWindow window = Window();
+            SurvivalGame game = window.Game;
+            Visit(window, FrontierSite.Toolsmith);
+            Assert.Equal("改装需要 2 零件。", Choose(window, 3));
+            Assert.Equal("工具耐久已满。", Choose(window, 0));
+            game.Pack.TryAdd(Item.CopperOre, 1);
+            game.Pack.TryAdd(Item.IronOre, 1);
+            Act(game, FrontierSite.Smelter, 0);
+            Visit(window, FrontierSite.Toolsmith);
+            Assert.Equal("工具已强化，磨损速度下降。", Choose(window, 3));
+            game.WearTool(0, 5);
+            Assert.Equal("完整维修需要 2 石料。", Choose(window, 0));
+            Assert.Equal((98, 0), (game.ToolHealth(0), game.Parts));
+        }
+
+        [Fact]
+        public void PowerLinesAfterTheFirstCostPartsAndTheClinicNeedsPower()
+        {
+            GameWindow window = Window();
+            SurvivalGame game = window.Game;
+            game.Health = 50;
+            Visit(window, FrontierSite.Clinic);
+            Assert.Equal("诊所仪器需要锦河电站供电。", Choose(window, 0));
+            Visit(window, FrontierSite.Power);
+            Assert.Equal("需要 3 零件和 3 木材。", Choose(window, 0));
+            game.Pack.TryAdd(Item.CopperOre, 2);
+            game.Pack.TryAdd(Item.IronOre, 2);
+            Act(game, FrontierSite.Smelter, 0, 0);
+            game.Pack.TryAdd(Item.Wood, 3);
+            Visit(window, FrontierSite.Power);
+            Choose(window, 0);
+            Choose(window, 2);
+            Assert.Equal("新增支线需要 2 零件。", Choose(window, 3));
+            Assert.Equal((2, 1), (game.PowerGrid, game.Parts));
+        }
+
+        [Fact]
+        public void StorePriceCyclesAndDearGoodsSellOnlyEveryTwoHours()
+        {
+            GameWindow window = Window();
+            SurvivalGame game = window.Game;
+            Visit(window, FrontierSite.Store);
+            Pay(game, 960);
+            Choose(window, 0);
+            Assert.Equal("新零售价 · 2.00 元", Choose(window, 1));
+            game.Pack.TryAdd(Item.Ration, 2);
+            Choose(window, 0);
+            Choose(window, 0);
+            Play.Key(window, Keys.Escape);
+            Play.Tick(window, 6);
+            Assert.Equal(2, game.StoreStock);
+            Play.Tick(window, 5);
+            Assert.Equal((1, 200), (game.StoreStock, game.StorePayable));
+            Play.Key(window, Keys.E);
+            for (int i = 0; i < 3; i++) Choose(window, 1);
+            Assert.Equal("新零售价 · 1.20 元", Choose(window, 1));
+        }
+
+        [Fact]
+        public void FrontierStateComesBackFromASaveMidFerryRide()
+        {
+            var game = new SurvivalGame();
+            Pay(game, 5000);
+            foreach (var (item, count) in new[] { (Item.Wood, 13), (Item.Stone, 4), (Item.Ration, 4), (Item.Berry, 1), (Item.Canvas, 2), (Item.Rope, 1) })
+                Assert.True(game.Pack.TryAdd(item, count));
+            Act(game, FrontierSite.Camp, 0, 0, 3);
+            Act(game, FrontierSite.Farm, 0);
+            Act(game, FrontierSite.Workshop, 0, 1);
+            Act(game, FrontierSite.Post, 0);
+            Act(game, FrontierSite.Neighbors, 1);
+            Act(game, FrontierSite.Store, 0, 0, 1);
+            Act(game, FrontierSite.Rescue, 0);
+            foreach (Point clue in FrontierLocations.Rescue) { Play.Place(game, clue); game.Interact(); }
+            game.ChooseFrontierRescue(1);
+            game.WearTool(1, 30);
+            Act(game, FrontierSite.FerryWest, 0, 1);
+            Play.Run(game, 1, new PointF(-0.7f, -0.7f));
+            string path = Path.Combine(Play.Folder, "frontier.sav"), again = Path.Combine(Play.Folder, "frontier-again.sav");
+            Assert.True(SaveStore.Write(path, game));
+            SurvivalGame loaded = SaveStore.Load(path, out bool unreadable);
+            Assert.False(unreadable);
+            Assert.True(SaveStore.Write(again, loaded));
+            Assert.Equal(File.ReadAllBytes(path), File.ReadAllBytes(again));
+            Assert.Equal((FrontierVehicle.Ferry, game.Player, game.RescueWalker, 1, 70), (loaded.DrivenVehicle, loaded.Player, loaded.RescueWalker, loaded.CropStage(0) == 0 ? 0 : 1, loaded.ToolHealth(1)));
+            Play.Run(loaded, 4, new PointF(-0.7f, -0.7f));
+            loaded.Interact();
+            Assert.Equal(1, loaded.FerryTrips);
         }
     }
 }
