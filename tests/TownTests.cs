@@ -219,7 +219,7 @@ namespace SelreVio.Standalone
             Play.Key(window, Keys.E);
             Play.Hold(window, 1f, Keys.W);
             Play.Key(window, Keys.E);
-            Assert.Equal((65, ActivityKind.Work), (game.Room.Id, game.Activity));
+            Assert.Equal((65, Overlay.Activities, ActivityKind.Work), (game.Room.Id, Play.Get<Overlay>(window, "overlay"), game.Activity));
             Choose(window, 1);
             Choose(window, 2);
             Assert.Equal("先完成当前工作，再回来结算。", Notice(window));
