@@ -445,11 +445,11 @@ namespace SelreVio.Standalone
                 case Item.FloatBelt: return "浮带";
                 case Item.DryBag: return "防水袋";
                 default:
-                    // Kit items from CampfireKit to GateKit map to Construction by their offset from
+                    // Kit items from CampfireKit to ShelterKit map to Construction by their offset from
                     // CampfireKit, so CampfireKit gives Construction 0. This relies on both enums
                     // listing kits in the same order. Anything else unnamed gets the select-a-slot
                     // prompt.
-                    return item >= Item.CampfireKit && item <= Item.GateKit
+                    return item >= Item.CampfireKit && item <= Item.ShelterKit
                         ? SurvivalGame.BuildName((Construction)(item - Item.CampfireKit)) : "选择一个格位";
             }
         }
@@ -483,9 +483,9 @@ namespace SelreVio.Standalone
                 case Item.FloatBelt: return "带在背包可降低游泳体力消耗，加快划水。";
                 case Item.DryBag: return "带在背包可防止提灯进水。";
                 default:
-                    // Uses the same CampfireKit–GateKit range as ItemName to give every kit one
+                    // Uses the same CampfireKit–ShelterKit range as ItemName to give every kit one
                     // shared placement hint. Anything else gets the general backpack instructions.
-                    return item >= Item.CampfireKit && item <= Item.GateKit
+                    return item >= Item.CampfireKit && item <= Item.ShelterKit
                         ? "已加工的成品。点选后在室外空地左键放置，右键取消。" : "点击物品查看用途。拖动可移动物品，或把同类物品合到一格。";
             }
         }
