@@ -160,6 +160,7 @@ namespace SelreVio.Standalone
             Play.Click(w, Layout("SlotRect", Play.Frame(w), 1).Location + new Size(20, 20));
             Assert.Equal("物资已存入储物箱。", g.Message);
             Assert.Equal(3, chest.Quantity(Item.Stone));
+            Play.Paint(w).Dispose();
         }
 
         [Fact]
@@ -216,6 +217,7 @@ namespace SelreVio.Standalone
             ClickWorld(w, beast.Position);
             Assert.Equal("击中变异野兽，它暂时退开。", g.Message);
             Assert.True(beast.Retreat > 0);
+            Play.Paint(w).Dispose();
         }
 
         [Fact]
