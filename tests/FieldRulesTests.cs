@@ -111,6 +111,26 @@ namespace SelreVio.Standalone
             Assert.False(Reads(true, (Item.Axe, 1), ((Item)30, 1)));
         }
 
+        [Fact]
+        public void FoodAndTeaAreKeptWhenTheyWouldBeWasted()
+        {
+            SurvivalGame g = At(18.5f, 18.5f);
+            g.Pack.TryAdd(Item.Herb, 2);
+            g.Pack.TryAdd(Item.Tea, 1);
+            g.UseBackpackSlot(1);
+            Assert.Equal("生命已满，补给已保留。", g.Message);
+            g.UseBackpackSlot(2);
+            Assert.Equal("体力已满，热茶已保留。", g.Message);
+            Assert.Equal(3, g.Pack.Quantity(Item.Herb) + g.Pack.Quantity(Item.Tea));
+            g.Health = 90;
+            g.UseBackpackSlot(1);
+            Assert.Equal("使用草药 · 回复 10 点生命", g.Message);
+            Assert.Equal(100, g.Health);
+            g.Pack.TryAdd(Item.Wood, 2);
+            g.UseBackpackSlot(Slot(g.Pack, Item.Wood));
+            Assert.Equal("靠近篝火后再添柴。", g.Message);
+        }
+
         // ---------------- walking and water ----------------
 
         [Fact]
@@ -136,6 +156,20 @@ namespace SelreVio.Standalone
             Assert.True(g.Map.SolidTile(RiverDistrict.FallenLog, true));
             g.Map.RoadCleared = true;
             Assert.False(g.Map.SolidTile(RiverDistrict.FallenLog, true));
+        }
+
+        [Fact]
+        public void AreasLoadAroundTheTravellerAndDropBehind()
+        {
+            SurvivalGame g = At(31.5f, 18.5f);
+            var events = Play.Events(g);
+            Assert.False(g.Map.TryGround(new Point(100, 18), out _));
+            Play.Run(g, .5f, new PointF(1, 0));
+            Assert.Contains(events, e => e.Type == GameEventType.AreaEntered);
+            Assert.True(g.Map.TryGround(new Point(100, 18), out _));
+            Play.Place(g, new PointF(300.5f, 18.5f));
+            Assert.False(g.Map.TryGround(new Point(18, 18), out _));
+            Assert.True(g.Map.SolidTile(new Point(18, 18), true));
         }
 
         [Fact]
@@ -656,8 +690,12 @@ namespace SelreVio.Standalone
             g.Cook(Meal.Ration);
             Assert.Equal(2, g.Pack.Quantity(Item.Ration));
             Assert.Equal(0, g.Pack.Quantity(Item.Berry));
-            fire.Fuel = 0;
             g.Pack.TryAdd(Item.Fish, 1);
+            Build(g, Construction.Wall, new Point(17, 18));
+            g.Cook(Meal.GrilledFish);
+            Assert.Equal("靠近正在燃烧的篝火才能烹饪。", g.Message);
+            Play.Place(g, new PointF(16.5f, 19.6f));
+            fire.Fuel = 0;
             g.Pack.TryAdd(Item.Wood, 1);
             g.Cook(Meal.GrilledFish);
             Assert.Equal("靠近正在燃烧的篝火才能烹饪。", g.Message);
