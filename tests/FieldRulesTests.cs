@@ -486,6 +486,8 @@ namespace SelreVio.Standalone
             g.TransferStorage(Slot(g.Pack, Item.Stone), true);
             g.SetEarthTool(EarthMode.Dig);
             g.ApplyEarthTool(new Point(19, 17));
+            Play.Place(g, new PointF(14.5f, 2.5f));
+            g.Harvest(new PointF(13.5f, 2.5f));
             string path = Path.Combine(Play.SaveFolder, "camp-test.sav");
             Assert.True(SaveStore.Write(path, g));
             SurvivalGame loaded = SaveStore.Load(path, out bool unreadable);
@@ -496,6 +498,7 @@ namespace SelreVio.Standalone
             Assert.False(loaded.Map.HasTree(new Point(20, 18)));
             Assert.Equal(EarthTile.Trench, loaded.Map.EarthAt(new Point(19, 17)));
             Assert.Equal(1, loaded.LooseSoil);
+            Assert.False(loaded.Map.TryResource(new Point(13, 2), out _));
         }
 
         [Fact]
