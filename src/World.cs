@@ -791,8 +791,10 @@ namespace SelreVio.Standalone
             foreach (Point site in VillageMap.RelicCaches) around(site);
             foreach (Point site in SouthDistrict.Stops) around(site);
             around(VillageMap.Tower); around(SouthDistrict.WorkOffice); around(SurvivalGame.RestRally);
-            // The new game's start, (18.5, 18.5) by Red Clay, stays open so no tree hides the player.
-            for (int dy = -2; dy <= 2; dy++) for (int dx = -2; dx <= 2; dx++) clear.Add(new Point(18 + dx, 18 + dy));
+            // The new game's start, (18.5, 18.5) by Red Clay, and the cells just in front of it on
+            // screen stay open, so no tree hides the player at the start.
+            around(new Point(18, 18));
+            for (int dy = 1; dy <= 2; dy++) for (int dx = 1; dx <= 2; dx++) if (dx + dy >= 3) clear.Add(new Point(18 + dx, 18 + dy));
             foreach (ValueTuple<string, Point, Item, int, int> order in SurvivalGame.WorkOrders) { around(order.Item2); around(new Point(order.Item2.X, order.Item2.Y + 1)); }
             foreach (Point site in ResourceSites.Keys) clear.Add(site);
             // Frontier boards keep two cells free around them: a camp's fixtures stand two rows below.
