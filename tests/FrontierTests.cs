@@ -13,21 +13,6 @@ namespace SelreVio.Standalone
     public class FrontierTests
     {
         /// <summary>
-        /// Play.Window's new expedition in slot 1, but with this class's own empty profile folder,
-        /// so a save made by another test never becomes the next test's game.
-        /// </summary>
-        private static GameWindow Window()
-        {
-            string folder = Path.Combine(Play.Folder, nameof(FrontierTests));
-            if (Directory.Exists(folder)) Directory.Delete(folder, true);
-            var window = new GameWindow(false, new ProfileStore(folder), null);
-            Rectangle row = Play.Call<Rectangle>(typeof(GameWindow), "ProfileRow", Play.Frame(window), 0);
-            Play.Click(window, Play.Call<Rectangle>(typeof(GameWindow), "ProfileAction", row, false).Location + new Size(4, 4));
-            if (Play.Get<Overlay>(window, "overlay") == Overlay.Tutorial) Play.Key(window, Keys.Escape);
-            return window;
-        }
-
-        /// <summary>
         /// Walks up to a desk (or any cell) and presses Interact there, closing any open panel first.
         /// </summary>
         private static void Visit(GameWindow window, Point cell)
@@ -69,7 +54,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void FacilityIndexRoutesToADeskThatOpensWithinReach()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             SurvivalGame game = window.Game;
             Play.Key(window, Keys.F7);
             Assert.Equal(ActivityKind.FrontierIndex, game.Activity);
@@ -86,7 +71,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void SettlementIsFoundedBuiltAndSettledAndTheFarmGrows()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             SurvivalGame game = window.Game;
             Visit(window, FrontierSite.Camp);
             Assert.Equal("已选定聚落地点 · 聚落营地。", Choose(window, 0));
@@ -107,7 +92,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void WorkshopOrderIsPaidAndOreIsSmeltedIntoParts()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             SurvivalGame game = window.Game;
             Visit(window, FrontierSite.Workshop);
             Pay(game, 850);
@@ -129,7 +114,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void FreightTrainIsDrivenToItsYardAndPaysTheFullWage()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             SurvivalGame game = window.Game;
             Visit(window, FrontierSite.Freight);
             game.Pack.TryAdd(Item.Wood, 2);
@@ -147,7 +132,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void MailRoundIsDeliveredAndPaidAndNeighboursThank()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             SurvivalGame game = window.Game;
             Visit(window, FrontierSite.Post);
             Assert.StartsWith("领取三封待投递信件", Choose(window, 0));
@@ -170,7 +155,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void SurveyorIsFoundByHisCluesAndFetchedByTheTeam()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             SurvivalGame game = window.Game;
             Visit(window, FrontierSite.Rescue);
             Assert.StartsWith("测量员没回哨", Choose(window, 0));
@@ -194,7 +179,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void ToolsArePoweredRepairedAndTheClinicHeals()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             SurvivalGame game = window.Game;
             game.WearTool(0, 100);
             Visit(window, FrontierSite.Toolsmith);
@@ -221,7 +206,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void RentedStoreSellsEachHalfHourAndPaysOut()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             SurvivalGame game = window.Game;
             Visit(window, FrontierSite.Store);
             Pay(game, 960);
@@ -275,7 +260,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void IndexSendsTheMineCartSearchToTheMineGateAboveGround()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             Play.Key(window, Keys.F7);
             for (int page = 0; page < 2; page++)
                 Play.Click(window, Play.Call<Rectangle>(typeof(GameWindow), "FrontierPageButton", Play.Frame(window), 1).Location + new Size(4, 4));
@@ -286,7 +271,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void SettlementKeepsToOneSiteAndResidentsNeedTheirFixture()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             SurvivalGame game = window.Game;
             Visit(window, FrontierSite.RiversideCamp);
             Choose(window, 0);
@@ -307,7 +292,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void FarmPlotsAreWateredByHandOrByADitchFromTheRiver()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             SurvivalGame game = window.Game;
             Visit(window, FrontierSite.Farm);
             game.Pack.TryAdd(Item.Vine, 1);
@@ -327,7 +312,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void WorkshopWorkerShortensOrdersAndSparesOrdersRefuseWithoutParts()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             SurvivalGame game = window.Game;
             Visit(window, FrontierSite.Workshop);
             Pay(game, 850 + 340);
@@ -348,7 +333,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void FerryCrossesTheLaneAndCarriesPassengersOnceBothDocksStand()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             SurvivalGame game = window.Game;
             game.Pack.TryAdd(Item.Wood, 8);
             game.Pack.TryAdd(Item.Rope, 2);
@@ -372,7 +357,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void DownpourCurrentPushesTheFerryOffTheLandingUntilSteeredBack()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             SurvivalGame game = window.Game;
             game.Hour = 16;
             game.Pack.TryAdd(Item.Wood, 4);
@@ -391,7 +376,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void MineCartNeedsRailAndOneKindOfOreAndItsLoadSmeltsFirst()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             SurvivalGame game = window.Game;
             Visit(window, FrontierSite.MineCart);
             Assert.Equal("铺矿车轨需要 2 木材、1 绳索。", Choose(window, 0));
@@ -415,7 +400,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void FreightPaysOnlyAtItsTargetYardAndLessAfterAHardStop()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             SurvivalGame game = window.Game;
             game.Pack.TryAdd(Item.Wood, 2);
             Visit(window, FrontierSite.Freight);
@@ -438,7 +423,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void NightMailIsLeftAsANoteUntilAKnownNeighbourTakesIt()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             SurvivalGame game = window.Game;
             Visit(window, FrontierSite.Post);
             Choose(window, 0);
@@ -457,7 +442,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void EscortedSurveyorMustReachThePostAndHerbPlanNeedsAHerb()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             SurvivalGame game = window.Game;
             Visit(window, FrontierSite.Rescue);
             Choose(window, 0);
@@ -476,7 +461,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void ReinforcedToolsNeedPartsAndWearAtHalfCost()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             SurvivalGame game = window.Game;
             Visit(window, FrontierSite.Toolsmith);
             Assert.Equal("改装需要 2 零件。", Choose(window, 3));
@@ -494,7 +479,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void PowerLinesAfterTheFirstCostPartsAndTheClinicNeedsPower()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             SurvivalGame game = window.Game;
             game.Health = 50;
             Visit(window, FrontierSite.Clinic);
@@ -515,7 +500,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void StorePriceCyclesAndDearGoodsSellOnlyEveryTwoHours()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             SurvivalGame game = window.Game;
             Visit(window, FrontierSite.Store);
             Pay(game, 960);

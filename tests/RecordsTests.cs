@@ -14,20 +14,10 @@ namespace SelreVio.Standalone
         static Rectangle Box(string name, params object[] args) { return Play.Call<Rectangle>(typeof(GameWindow), name, args); }
         static Overlay Panel(GameWindow window) { return Play.Get<Overlay>(window, "overlay"); }
 
-        /// <summary>
-        /// A new expedition in slot 1 of a private profile folder, with default keys.
-        /// </summary>
-        static GameWindow Window()
-        {
-            var window = new GameWindow(false, new ProfileStore(Path.Combine(Play.Folder, Guid.NewGuid().ToString("N"))), new InputSettings { TutorialSeen = true });
-            Play.Click(window, Mid(Box("ProfileAction", Box("ProfileRow", Play.Frame(window), 0), false)));
-            return window;
-        }
-
         [Fact]
         public void MapPinsRouteAndTradeDirectory()
         {
-            var window = Window(); var game = window.Game;
+            var window = Play.Window(); var game = window.Game;
             Play.Key(window, Keys.M);
             Assert.Equal(Overlay.Map, Panel(window));
             Rectangle frame = Play.Frame(window), field = Box(window, "MapField", frame);
@@ -53,7 +43,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void TaskPanelTracksAJobAndOpensTheDiary()
         {
-            var window = Window(); var game = window.Game;
+            var window = Play.Window(); var game = window.Game;
             foreach (VillageSite village in VillageMap.Villages.Skip(1)) { Play.Place(game, village.Center); Play.Tick(window); }
             Play.Key(window, Keys.J);
             Assert.Equal(Overlay.Tasks, Panel(window));
@@ -76,7 +66,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void PhotoLogsTheHabitatAndTheDeskPaysForIt()
         {
-            var window = Window(); var game = window.Game;
+            var window = Play.Window(); var game = window.Game;
             Play.Place(game, FrontierLocations.Habitats[0]);
             Play.Key(window, Keys.F2);
             Assert.Equal("图鉴已记录 · 河滩斑鸠。", game.Message);
@@ -151,7 +141,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void PhotoIsRefusedWhenTheAlbumIsFullOrCannotBeWritten()
         {
-            var window = Window(); var game = window.Game;
+            var window = Play.Window(); var game = window.Game;
             string folder = Path.Combine(Play.SaveFolder, "standalone-photos");
             Directory.CreateDirectory(folder);
             Directory.Move(folder, folder + "-kept");

@@ -21,7 +21,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void Chapter1_RedClayCase_RunsFromTheNoticeToTheArchive()
         {
-            var w = Fresh(); var g = w.Game;
+            var w = Play.Window(); var g = w.Game;
             Visit(w, StoryTrail.Notice);
             Assert.Equal(1, g.FieldStep);
             Assert.Equal(TrackedJob.Chapter, g.Tracked);
@@ -61,7 +61,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void Chapter2_JinheShutdown_RunsFromTheArchiveToTheHearing()
         {
-            var w = Fresh(); var g = w.Game;
+            var w = Play.Window(); var g = w.Game;
             FinishChapter1(g);
             Assert.Equal(Terrain.Bridge, Ground(g, Weir));
             Enter(w, 21); Press(w);
@@ -106,7 +106,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void MineShortcut_ValveSwimWinchAndLiftJoinTheMineToTheCity()
         {
-            var w = Fresh(); var g = w.Game;
+            var w = Play.Window(); var g = w.Game;
             Play.Place(g, ExpansionSites.MineGate); Press(w);
             Assert.Equal(World.Middle(ExpansionSites.Gallery), g.Player);
             Assert.Equal("旧矿里光线很暗，背包里的提灯可以照明。", g.Message);
@@ -135,7 +135,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void MineOre_GalleriesOpenAndVeinsBreakAndGrowBack()
         {
-            var w = Fresh(); var g = w.Game;
+            var w = Play.Window(); var g = w.Game;
             Play.Place(g, ExpansionSites.CopperGate); Press(w);
             Assert.Equal("先带上工匠石镐，再清理封住的矿道。", g.Message);
             g.Pack.TryAdd(Item.Pick, 1); g.Pack.TryAdd(Item.Wood, 10); Press(w);
@@ -164,7 +164,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void BeastDen_TracksLeadToTheDenAndTheReportPays()
         {
-            var w = Fresh(); var g = w.Game;
+            var w = Play.Window(); var g = w.Game;
             Play.Place(g, ExpansionSites.Sighting); Press(w);
             Assert.Equal("巡林人发现几串兽迹。到北边第一处痕迹旁按追踪键。", g.Message);
             Assert.Equal(ExpansionSites.Tracks[0], g.RouteTarget);
@@ -188,7 +188,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void NorthForkBridge_IsRebuiltAndTheCoachCrossesIt()
         {
-            var w = Fresh(); var g = w.Game;
+            var w = Play.Window(); var g = w.Game;
             Play.Place(g, CoachRoutes.Stop(CoachStop.NorthFork)); Press(w);
             Assert.DoesNotContain(Rows(w), row => row.StartsWith("走新渡桥"));
             Play.Key(w, Keys.Escape);
@@ -216,7 +216,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void FieldBranches_RiverLeadAndShelterNeedWhatTheyName()
         {
-            var w = Fresh(); var g = w.Game;
+            var w = Play.Window(); var g = w.Game;
             RunChapter(w, 4, camp: 2);
             Play.Tick(w);
             Assert.Equal(StoryTrail.RiverWest, g.RouteTarget);
@@ -239,7 +239,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void FieldBranches_LedgerNeedsRationOrRearWindowOrWakesTheBeast()
         {
-            var w = Fresh(); var g = w.Game;
+            var w = Play.Window(); var g = w.Game;
             RunChapter(w, 10);
             Visit(w, StoryTrail.Cache);
             Choose(w, 0);
@@ -255,7 +255,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void FieldBranches_ArchivePaysLessWithoutTheStitchingAndOffersTwoChoices()
         {
-            var w = Fresh(); var g = w.Game;
+            var w = Play.Window(); var g = w.Game;
             RunChapter(w, 13, camp: 1);
             Enter(w, 21); Press(w);
             Assert.Equal("", g.FieldPrompt().third);
@@ -269,7 +269,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void CityBranches_SlipColdStoreAndJointHearingSetPayAndPrices()
         {
-            var w = Fresh(); var g = w.Game;
+            var w = Play.Window(); var g = w.Game;
             FinishChapter1(g);
             RunCity(w, 5);
             Visit(w, CityStory.NightDock); Choose(w, 2);
@@ -289,7 +289,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void FieldEscort_IsSavedAndReadBackMidWay()
         {
-            var w = Fresh(); var g = w.Game;
+            var w = Play.Window(); var g = w.Game;
             RunChapter(w, 6);
             int ticks = 0;
             Walk(w, () => ++ticks > 90);
@@ -304,7 +304,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void CityFlood_FollowsTheGatesAndIsRestoredOnLoad()
         {
-            var w = Fresh(); var g = w.Game;
+            var w = Play.Window(); var g = w.Game;
             FinishChapter1(g);
             RunCity(w, 3);
             Assert.Equal(Terrain.Water, Ground(g, Weir));
@@ -465,17 +465,6 @@ namespace SelreVio.Standalone
         // ---- helpers ----
 
         static readonly Point Weir = new Point(58, 13), Ditch = new Point(54, 8);
-
-        /// <summary>
-        /// A window on a new expedition: slot 1 may hold another test's checkpoint, which
-        /// Play.Window continues, so the profile screen's new-game start is run again.
-        /// </summary>
-        static GameWindow Fresh()
-        {
-            var w = Play.Window();
-            Play.Call<object>(w, "StartGame", (object)null);
-            return w;
-        }
 
         static Overlay Panel(GameWindow w) { return Play.Get<Overlay>(w, "overlay"); }
 

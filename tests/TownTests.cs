@@ -16,25 +16,10 @@ namespace SelreVio.Standalone
         /// </summary>
         private static GameWindow Open(Point cell, out SurvivalGame game)
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             game = window.Game;
             Play.Place(game, cell);
             Play.Key(window, Keys.E);
-            return window;
-        }
-
-        /// <summary>
-        /// Play.Window's new expedition in slot 1, but with this class's own empty profile folder,
-        /// so a save made by another test never becomes the next test's game.
-        /// </summary>
-        private static GameWindow Window()
-        {
-            string folder = Path.Combine(Play.Folder, nameof(TownTests));
-            if (Directory.Exists(folder)) Directory.Delete(folder, true);
-            var window = new GameWindow(false, new ProfileStore(folder), null);
-            Rectangle row = Play.Call<Rectangle>(typeof(GameWindow), "ProfileRow", Play.Frame(window), 0);
-            Play.Click(window, Play.Call<Rectangle>(typeof(GameWindow), "ProfileAction", row, false).Location + new Size(4, 4));
-            if (Play.Get<Overlay>(window, "overlay") == Overlay.Tutorial) Play.Key(window, Keys.Escape);
             return window;
         }
 
@@ -213,7 +198,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void LabourMarketRoomOpensTheBoardAndOrdersNeedTheirGoods()
         {
-            GameWindow window = Window();
+            GameWindow window = Play.Window();
             SurvivalGame game = window.Game;
             Play.Place(game, VillageLife.Door(VillageMap.Houses[65]));
             Play.Key(window, Keys.E);

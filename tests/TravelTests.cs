@@ -13,19 +13,6 @@ namespace SelreVio.Standalone
 {
     public class TravelTests
     {
-        /// <summary>
-        /// Play.Window, but with the profiles in a folder of this test's own: the profile screen
-        /// continues any save it finds, and other tests leave checkpoints in the shared one.
-        /// </summary>
-        static GameWindow Window()
-        {
-            var window = new GameWindow(false, new ProfileStore(Path.Combine(Play.Folder, Guid.NewGuid().ToString("N"))), null);
-            Rectangle row = Play.Call<Rectangle>(typeof(GameWindow), "ProfileRow", Play.Frame(window), 0);
-            Play.Click(window, Play.Call<Rectangle>(typeof(GameWindow), "ProfileAction", row, false).Location + new Size(4, 4));
-            if (Shown(window) == Overlay.Tutorial) Play.Key(window, Keys.Escape);
-            return window;
-        }
-
         static SurvivalGame Game(GameWindow w) { return Play.Get<SurvivalGame>(w, "Game"); }
         static Overlay Shown(GameWindow w) { return Play.Get<Overlay>(w, "overlay"); }
 
@@ -146,7 +133,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void CoachRideChargesTheFareAndArrives()
         {
-            var w = Window();
+            var w = Play.Window();
             var g = Game(w);
             var events = Play.Events(g);
             Play.Place(g, World.Middle(CoachRoutes.Stop(CoachStop.RedClay)));
@@ -169,7 +156,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void TramRideBuysATicketPassesTheGateAndStops()
         {
-            var w = Window();
+            var w = Play.Window();
             var g = Game(w);
             var events = Play.Events(g);
             Play.Place(g, World.Middle(SurvivalGame.EntranceCell(0) + new Size(0, 1)));
@@ -205,7 +192,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void RoadsideInspectionWantsTheRightEntryBeforeTheCoachGoesOn()
         {
-            var w = Window();
+            var w = Play.Window();
             var g = Game(w);
             Play.Place(g, World.Middle(CoachRoutes.Stop(CoachStop.EastBank)));
             Play.Key(w, Keys.E);
@@ -233,7 +220,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void CoachFreightIsLoadedRiddenAndSignedFor()
         {
-            var w = Window();
+            var w = Play.Window();
             var g = Game(w);
             var events = Play.Events(g);
             g.Pack.TryAdd(Item.Fish, 2);
@@ -253,7 +240,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void OldBridgeWatchRunsSixChecksAndPaysThreeRopes()
         {
-            var w = Window();
+            var w = Play.Window();
             var g = Game(w);
             var events = Play.Events(g);
             Play.Place(g, World.Middle(CoachRoutes.Stop(CoachStop.EastBank)));
@@ -273,7 +260,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void NightShiftDinnerFetchesFishRidesBackFreeAndCooks()
         {
-            var w = Window();
+            var w = Play.Window();
             var g = Game(w);
             var events = Play.Events(g);
             Visit(w, g, 25);
@@ -300,7 +287,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void RailCargoIsConsignedRiddenAndSignedFor()
         {
-            var w = Window();
+            var w = Play.Window();
             var g = Game(w);
             var events = Play.Events(g);
             g.Pack.TryAdd(Item.Wood, 3);
@@ -326,7 +313,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void MetroRideTakesAFreeTicketThroughTheGatesToAnotherStop()
         {
-            var w = Window();
+            var w = Play.Window();
             var g = Game(w);
             Metro(w, g, 1);
             Step(w, g, MetroLayout.Counter);
@@ -359,7 +346,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void CasinoHandIsStakedAndSettledAndTheTeaTableMarksARumour()
         {
-            var w = Window();
+            var w = Play.Window();
             var g = Game(w);
             Metro(w, g, 2);
             Step(w, g, MetroCommerce.Passage);
@@ -373,7 +360,7 @@ namespace SelreVio.Standalone
             int result = g.CasinoCards.Result;
             Assert.Equal(50 + (result + 1) * 50, g.Cents);
             Assert.Equal(new[] { "负局 · 输掉 0.50 元", "平局 · 退还下注", "胜局 · 净赢 0.50 元" }[result + 1], g.Message);
-            w = Window();
+            w = Play.Window();
             g = Game(w);
             Metro(w, g, 4);
             Step(w, g, MetroCommerce.Passage);
@@ -390,7 +377,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void LostMedicineBagIsTracedDeskByDeskAndPays()
         {
-            var w = Window();
+            var w = Play.Window();
             var g = Game(w);
             var events = Play.Events(g);
             foreach (int stop in new[] { 1, 1, 5, 3 })
@@ -410,7 +397,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void StormPumpRepairIsTakenAtTheLabourMarketAndPaysInTheOldLine()
         {
-            var w = Window();
+            var w = Play.Window();
             var g = Game(w);
             var events = Play.Events(g);
             Play.Place(g, SouthDistrict.WorkOffice);
@@ -440,7 +427,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void NightRegularsDiceDisputeNeedsTheRightEvidence()
         {
-            var w = Window();
+            var w = Play.Window();
             var g = Game(w);
             var events = Play.Events(g);
             Metro(w, g, 2);
@@ -469,7 +456,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void EverySongOfTheMusicHallCanBeFollowedToTheEnd()
         {
-            var w = Window();
+            var w = Play.Window();
             var g = Game(w);
             var events = Play.Events(g);
             Metro(w, g, 4);
@@ -496,7 +483,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void EachDiceColumnBetsItsOwnStakeAtEvenMoney()
         {
-            var w = Window();
+            var w = Play.Window();
             var g = Game(w);
             Metro(w, g, 2);
             Step(w, g, MetroCommerce.Passage);
@@ -521,7 +508,7 @@ namespace SelreVio.Standalone
         [Fact]
         public void ATramTicketIsOneAtATimeAndRefundsInFull()
         {
-            var w = Window();
+            var w = Play.Window();
             var g = Game(w);
             Play.Place(g, World.Middle(SurvivalGame.EntranceCell(0) + new Size(0, 1)));
             Play.Hold(w, .4f, Keys.W, Keys.D);
