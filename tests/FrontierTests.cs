@@ -538,12 +538,7 @@ namespace SelreVio.Standalone
             game.WearTool(1, 30);
             Act(game, FrontierSite.FerryWest, 0, 1);
             Play.Run(game, 1, new PointF(-0.7f, -0.7f));
-            string path = Path.Combine(Play.Folder, "frontier.sav"), again = Path.Combine(Play.Folder, "frontier-again.sav");
-            Assert.True(SaveStore.Write(path, game));
-            SurvivalGame loaded = SaveStore.Load(path, out bool unreadable);
-            Assert.False(unreadable);
-            Assert.True(SaveStore.Write(again, loaded));
-            Assert.Equal(File.ReadAllBytes(path), File.ReadAllBytes(again));
+            SurvivalGame loaded = Play.ReadBack(game);
             Assert.Equal((FrontierVehicle.Ferry, game.Player, game.RescueWalker, 1, 70), (loaded.DrivenVehicle, loaded.Player, loaded.RescueWalker, loaded.CropStage(0) == 0 ? 0 : 1, loaded.ToolHealth(1)));
             Play.Run(loaded, 4, new PointF(-0.7f, -0.7f));
             loaded.Interact();

@@ -61,6 +61,21 @@ namespace SelreVio.Standalone
         internal static void Place(SurvivalGame game, Point cell) { Place(game, World.Middle(cell)); }
 
         /// <summary>
+        /// Writes the game to a real save file, reads it back, and checks that the game read back
+        /// writes the same bytes again; returns the game read back.
+        /// </summary>
+        internal static SurvivalGame ReadBack(SurvivalGame game)
+        {
+            string path = Path.Combine(Folder, Guid.NewGuid().ToString("N") + ".sav"), again = path + ".again";
+            Xunit.Assert.True(SaveStore.Write(path, game));
+            SurvivalGame loaded = SaveStore.Load(path, out bool unreadable);
+            Xunit.Assert.False(unreadable);
+            Xunit.Assert.True(SaveStore.Write(again, loaded));
+            Xunit.Assert.Equal(File.ReadAllBytes(path), File.ReadAllBytes(again));
+            return loaded;
+        }
+
+        /// <summary>
         /// Collects every event the game emits from now on.
         /// </summary>
         internal static List<GameEvent> Events(SurvivalGame game)

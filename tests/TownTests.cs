@@ -377,12 +377,7 @@ namespace SelreVio.Standalone
             Play.Place(game, ActivitySites.RaftLaunch);
             game.LaunchRaft();
             Play.Run(game, 1);
-            string path = Path.Combine(Play.Folder, "town.sav"), again = Path.Combine(Play.Folder, "town-again.sav");
-            Assert.True(SaveStore.Write(path, game));
-            SurvivalGame loaded = SaveStore.Load(path, out bool unreadable);
-            Assert.False(unreadable);
-            Assert.True(SaveStore.Write(again, loaded));
-            Assert.Equal(File.ReadAllBytes(path), File.ReadAllBytes(again));
+            SurvivalGame loaded = Play.ReadBack(game);
             Assert.Equal((true, game.Player, 2, 1, 1, 535), (loaded.RaftActive, loaded.Player, loaded.WorkOrder, loaded.StallStock, loaded.LetterRecipient, loaded.MarketPrice(3)));
             Play.Run(loaded, 20);
             Assert.False(loaded.RaftActive);
