@@ -4,7 +4,6 @@
  */
 using System.Drawing;
 using System.Linq;
-using System.IO;
 using System.Windows.Forms;
 using Xunit;
 

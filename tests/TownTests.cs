@@ -3,7 +3,6 @@
  * through the activity panel's own buttons, then the rules those activities rest on.
  */
 using System.Drawing;
-using System.IO;
 using System.Windows.Forms;
 using Xunit;
 
