@@ -264,7 +264,7 @@ namespace SelreVio.Standalone
             string home = VillageMap.Location(photo.Cell, terrain);
             // The stored day is zero-based, so it is shown plus one. Minutes become hh:mm, so
             // minute 425 reads 07:05.
-            Write(g, $"{photoIndex + 1} / {Game.Photos.Count}  ·  {home}  ·  第 {photo.Day + 1} 天 {photo.Minute / 60:00}:{photo.Minute % 60:00}  ·  {SurvivalGame.WeatherLabel(photo.Sky)}", smallFont, Cream, canvas.X, canvas.Bottom + 11);
+            Write(g, $"{photoIndex + 1} / {Game.Photos.Count}  ·  {home}  ·  第 {photo.Day} 天 {photo.Minute / 60:00}:{photo.Minute % 60:00}  ·  {SurvivalGame.WeatherLabel(photo.Sky)}", smallFont, Cream, canvas.X, canvas.Bottom + 11);
             DrawMenuButton(g, ActivityNav(frame, 0), "上一张"); DrawMenuButton(g, ActivityNav(frame, 1), "下一张");
         }
 

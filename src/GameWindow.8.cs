@@ -371,7 +371,7 @@ namespace SelreVio.Standalone
             var time = new Rectangle(toolbar.Right - 247, toolbar.Y, 247, toolbar.Height);
             Panel(graphics, time, 0x3D3128, 0x8E6A4A);
             // Day is shown counting from 1.
-            Write(graphics, $"第 {Game.Day + 1} 天  {minutes / 60:00}:{minutes % 60:00}   {SurvivalGame.WeatherLabel(Game.Sky)}", smallFont, Cream, time.X + 11, time.Y + 8);
+            Write(graphics, $"第 {Game.Day} 天  {minutes / 60:00}:{minutes % 60:00}   {SurvivalGame.WeatherLabel(Game.Sky)}", smallFont, Cream, time.X + 11, time.Y + 8);
             if (!Game.Indoors && !Game.MetroInterior)
             {
                 // The fire panel appears only outdoors, and only when NearbyFire finds a fire near

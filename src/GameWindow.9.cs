@@ -510,7 +510,7 @@ namespace SelreVio.Standalone
                 graphics.FillRectangle(BrushOf(offset % 2 == 0 ? 0x4e3a2e : 0x46352b), left, row, frame.Width - 52, 38);
                 // Day is shown counting from 1, and the time comes from minutes since midnight.
                 // For example, Minute 405 shows as 06:45.
-                Write(graphics, $"第 {entry.Day + 1} 天 {entry.Minute / 60:00}:{entry.Minute % 60:00}", smallFont, Gold, left + 8, row + 9);
+                Write(graphics, $"第 {entry.Day} 天 {entry.Minute / 60:00}:{entry.Minute % 60:00}", smallFont, Gold, left + 8, row + 9);
                 graphics.DrawString(entry.Text, labelFont, BrushOf(Cream), new RectangleF(left + 130f, row + 5f, frame.Width - 193f, 34f));
             }
             Write(graphics, $"{journalPage + 1} / {JournalLastPage + 1}", smallFont, Gold, left, frame.Bottom - 43);

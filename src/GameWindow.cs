@@ -425,12 +425,12 @@ namespace SelreVio.Standalone {
                     break;
                 case ActivityKind.Mail:
                     // A negative LetterRecipient means no letter is out. Otherwise the pickup day
-                    // is shown as LetterDay + 1.
+                    // is shown as LetterDay.
                     detail = Game.LetterRecipient < 0
                         ? "寄信邮资 0.35 元。花两天送达并带回回信。" :
                           string.Format(CultureInfo.InvariantCulture,
                                         "已寄给{0} · 第 {1} 天可取信",
-                                        SurvivalGame.PenPals[Game.LetterRecipient], Game.LetterDay + 1);
+                                        SurvivalGame.PenPals[Game.LetterRecipient], Game.LetterDay);
                     for (int i = 0; i < SurvivalGame.PenPals.Length; i++)
                         DrawMenuButton(g, ActivityChoice(f, i), "寄信给 · " + SurvivalGame.PenPals[i]);
                     DrawMenuButton(g, ActivityChoice(f, 3), "领取回信");
