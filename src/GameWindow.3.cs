@@ -262,7 +262,7 @@ namespace SelreVio.Standalone
             else CenterText(g, "照片文件在这台电脑上找不到", labelFont, Gold, canvas, 100);
             Terrain terrain; World.TrySurveyTerrain(photo.Cell, out terrain);
             string home = VillageMap.Location(photo.Cell, terrain);
-            // The stored day is zero-based, so it is shown plus one. Minutes become hh:mm, so
+            // The day is shown as it is kept, counting from 1. Minutes become hh:mm, so
             // minute 425 reads 07:05.
             Write(g, $"{photoIndex + 1} / {Game.Photos.Count}  ·  {home}  ·  第 {photo.Day} 天 {photo.Minute / 60:00}:{photo.Minute % 60:00}  ·  {SurvivalGame.WeatherLabel(photo.Sky)}", smallFont, Cream, canvas.X, canvas.Bottom + 11);
             DrawMenuButton(g, ActivityNav(frame, 0), "上一张"); DrawMenuButton(g, ActivityNav(frame, 1), "下一张");
