@@ -239,7 +239,7 @@ namespace SelreVio.Standalone {
   /// <summary>
   /// When parked, depots 3 and 5 face down the map and all others face right.
   /// </summary>
-  internal PointF TramHeading{get{if(!OnTram)return TramDepot==3||TramDepot==5?new PointF(0,1):new PointF(1,0);bool reversed;RailPath path=RailNetwork.Path(TramLeg,TramNext,out reversed);PointF heading;path.Sample(reversed?path.Length-tramProgress:tramProgress,out heading);return heading;}}
+  internal PointF TramHeading{get{if(!OnTram)return TramDepot==3||TramDepot==5?new PointF(0,1):new PointF(1,0);bool reversed;RailPath path=RailNetwork.Path(TramLeg,TramNext,out reversed);PointF heading;path.Sample(reversed?path.Length-tramProgress:tramProgress,out heading);return reversed?new PointF(-heading.X,-heading.Y):heading;}}
   internal bool TramWaiting{get{return tramPause>0;}}
   internal PointF TramPosition{get{return OnTram?Player:World.Middle(RailDistrict.Stations[TramDepot]);}}
   internal string TramPrompt{get{if(!OnTram)return InRailStation?(AtRailCounter?"售票与托运柜台":AtBoardingPoint?"站台 · 乘车牌":null):null;return TramWaiting?"电车中途停站 · 可以下车":"慢速电车 · 下一站 "+RailDistrict.StationNames[TramNext];}}

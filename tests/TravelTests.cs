@@ -187,6 +187,17 @@ namespace SelreVio.Standalone
             Until(w, () => !g.OnTram, 30);
             Noted(events, "电车到站 · 长坡站");
             Assert.Equal(2, g.RailStation);
+            // The ride back runs its track from the far end, and the tram still faces the way it goes.
+            Play.Set(g, "Cents", 120);
+            AtCounter(w, g);
+            Press(w, "TicketRow", 1);
+            Walk(w, walker, new PointF(6, 6.5f));
+            Walk(w, walker, SurvivalGame.LobbyBoarding);
+            Play.Key(w, Keys.E);
+            Press(w, "RouteRow", 0);
+            PointF from = g.Player;
+            Play.Tick(w);
+            Assert.True(g.TramHeading.X * (g.Player.X - from.X) + g.TramHeading.Y * (g.Player.Y - from.Y) > 0);
         }
 
         [Fact]
