@@ -219,7 +219,7 @@ namespace SelreVio.Standalone
                     if (Game.MetroBagStage < 4 && ActivityChoice(f, 2).Contains(at))
                         if (Game.MetroBagTarget == World.Cell(Game.Player)) Game.AdvanceMetroBag();
                         else Game.MarkManualRoute(Game.MetroBagTarget);
-                    if (Game.MetroStation == 5 && ActivityChoice(f, 3).Contains(at))
+                    if (Game.MetroStation == 5 && Game.MetroNightJob(2) == 1 && ActivityChoice(f, 3).Contains(at))
                         Game.ActOnMetroNightJob(2);
                     break;
                 case ActivityKind.MetroRegulars:

@@ -131,7 +131,7 @@ namespace SelreVio.Standalone
                     Credit(wages);
                     StoryNote("卸货完成 · 工资 " + MoneyText(wages) + (FreightHardStop ? "，急停扣除了部分工资。" : "。"));
                 }
-                else { Pack.TryAdd(Item.Wood, 2); SetMessage("到错货站。货物退回背包，下次在起点扳道岔。"); }
+                else SetMessage(Pack.TryAdd(Item.Wood, 2) ? "到错货站。货物退回背包，下次在起点扳道岔。" : "到错货站。背包已满，货物无法退回。");
                 site = EntranceCell(actual);
                 // Steps one cell off the station entrance, down for station 0 and right for the
                 // others.

@@ -400,7 +400,7 @@ namespace SelreVio.Standalone
         /// Service starts at 06:00 and ends at 23:00, or runs to midnight with ElectricStations.
         /// </summary>
         internal bool MetroServiceHours { get { return Hour >= 6 && (Hour < 23 || ElectricStations); } }
-        internal bool MetroInLastHour { get { return Hour >= 22 && MetroServiceHours; } }
+        internal bool MetroInLastHour { get { return Hour >= (ElectricStations ? 23 : 22) && MetroServiceHours; } }
         /// <summary>
         /// The storm closes only station 4.
         /// </summary>

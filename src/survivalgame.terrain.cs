@@ -96,8 +96,9 @@ namespace SelreVio.Standalone
                     if ((current & EarthTile.Block) != 0){Pack.TryAdd (Item.Stone,1);Map.EditEarth (cell,current&~EarthTile.Block);SetMessage ("已拆除方块，回收 1 石料。");}
                     else {bool filled=(current & EarthTile.Fill)!=0;LooseSoil++;Map.EditEarth (cell,filled?EarthTile.Base:EarthTile.Trench);Terrain after;SetMessage (Map.EarthGround (cell,out after)&&after==Terrain.Water ? "河水已流入这段沟渠。" : "挖掘完成，获得 1 份土。");}
                     break;
-                // Soil is always above zero here, because EarthReason already checked it.
-                case EarthMode.Fill:LooseSoil--;Map.EditEarth (cell,EarthTile.Fill);SetMessage ("地面已填平，连通水渠已重新计算。");break;
+                // Soil is always above zero here, because EarthReason already checked it. A trench
+                // is filled back to Base, so digging and filling keep the soil count balanced.
+                case EarthMode.Fill:LooseSoil--;Map.EditEarth (cell,(current & EarthTile.Trench)!=0?EarthTile.Base:EarthTile.Fill);SetMessage ("地面已填平，连通水渠已重新计算。");break;
                 // The block flag is added to the existing flags instead of replacing them.
                 case EarthMode.Block:Pack.TrySpend (Item.Stone,1);Map.EditEarth (cell,current|EarthTile.Block);SetMessage ("石方块已放置。");break;
             }

@@ -427,6 +427,8 @@ namespace SelreVio.Standalone
             g.ApplyEarthTool(near);
             Assert.Equal("地面已填平，连通水渠已重新计算。", g.Message);
             Assert.False(g.Map.SwimmingWater(World.Middle(far)));
+            Assert.Equal(EarthTile.Base, g.Map.EarthAt(near));
+            g.ApplyEarthTool(near);
             Assert.Equal("这格已经填平。", g.EarthReason(near));
             g.SetEarthTool(EarthMode.Block);
             Assert.Equal("先填平水格，再放方块。", g.EarthReason(river));
