@@ -1,6 +1,6 @@
 /*
- * Jobs 1-13 of jobs.md, "In the field": each starts as the player does, through the window's own
- * keys and clicks where the job lives there, and checks what the player gets.
+ * What the player does in the field: each case starts as the player does, through the window's
+ * own keys and clicks where the action lives there, and checks what the player gets.
  */
 using System.Drawing;
 using System.Windows.Forms;

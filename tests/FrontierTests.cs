@@ -1,5 +1,5 @@
 /*
- * The frontier facilities of jobs 51 to 58, each opened with the Interact key at its desk and worked
+ * The frontier facilities, each opened with the Interact key at its desk and worked
  * through the desk panel's own buttons, then the rules the desks and the driven vehicles rest on.
  */
 using System.Drawing;

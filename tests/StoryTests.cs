@@ -1,5 +1,5 @@
 /*
- * Section D of jobs.md: the two story chapters and the expansion jobs (mine shortcut, ore,
+ * The two story chapters and the expansion jobs (mine shortcut, ore,
  * beast den, North Fork bridge), each played through the window as the player does, and then
  * the rules they rest on: the story branches and their money and prices, the mine's layout,
  * the bridge and flood overlays, the site table and the den's spawn slowdown.
@@ -16,7 +16,7 @@ namespace SelreVio.Standalone
 {
     public class StoryTests
     {
-        // ---- job tests ----
+        // ---- played through the window ----
 
         [Fact]
         public void Chapter1_RedClayCase_RunsFromTheNoticeToTheArchive()

@@ -1,5 +1,5 @@
 /*
- * The town activities of jobs 44 to 50, each started at its site with the Interact key and worked
+ * The town activities, each started at its site with the Interact key and worked
  * through the activity panel's own buttons, then the rules those activities rest on.
  */
 using System.Drawing;

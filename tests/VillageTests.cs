@@ -1,5 +1,5 @@
 /*
- * Jobs 17 to 25 of jobs.md: the first night for the chief of 红土村, houses and villagers, the
+ * Village life: the first night for the chief of 红土村, houses and villagers, the
  * medicine delivery, the North Fork lookout, the survey notes, trade, the village job boards, the
  * rainy-night guide search and the old rest house.
  */
