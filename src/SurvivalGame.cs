@@ -25,7 +25,7 @@ namespace SelreVio.Standalone
         /// </summary>
         const int ChapterComplete = 9;
         /// <summary>
-        /// Also used as the health ceiling when food is eaten in UseBackpackSlot.
+        /// The coach fare in cents.
         /// </summary>
         const int PassengerFare = 100;
 
@@ -155,7 +155,7 @@ namespace SelreVio.Standalone
         /// </summary>
         internal void UseBackpackSlot(int slot)
         {
-            if (slot < 0 || slot >= 16 || Health <= 0 || IsDialogueOpen) return;
+            if (slot < 0 || slot >= Backpack.SlotCount || Health <= 0 || IsDialogueOpen) return;
             var item = Pack[slot].Item;
             if (item == Item.Wood) { FeedFire(); return; }
             if (Backpack.IsGear(item)) { ToggleEquipment(item); return; }
@@ -174,11 +174,11 @@ namespace SelreVio.Standalone
                 return;
             }
             // Food is refused at full health before ConsumeFood, so nothing is used up.
-            if (Health >= PassengerFare) { SetMessage("生命已满，补给已保留。"); Emit(GameEventType.InventoryRejected, Player); return; }
+            if (Health >= 100) { SetMessage("生命已满，补给已保留。"); Emit(GameEventType.InventoryRejected, Player); return; }
             if (!Pack.ConsumeFood(slot)) return;
             // Grilled fish gives 25, soup 30, herb 35 and other food 20, capped at what reaches
             // 100. An herb at health 90 gives min(35, 10) = 10.
-            int gained = Math.Min(item == Item.GrilledFish ? 25 : item == Item.Soup ? 30 : item == Item.Herb ? 35 : 20, PassengerFare - Health);
+            int gained = Math.Min(item == Item.GrilledFish ? 25 : item == Item.Soup ? 30 : item == Item.Herb ? 35 : 20, 100 - Health);
             Health += gained;
             SetMessage((item == Item.GrilledFish ? "吃下烤鱼" : item == Item.Soup ? "喝下热汤" : item == Item.Herb ? "使用草药" : "吃下干粮") + " · 回复 " + gained + " 点生命");
             Emit(GameEventType.HerbUsed, Player);
@@ -212,15 +212,15 @@ namespace SelreVio.Standalone
             var fire = Map.NearbyFire(Player);
             // A fire with more than 104 fuel counts as full. The message below reports the first
             // failing check, in the same order as this test.
-            if (fire == null || Wood < 2 || fire.Fuel > 104)
+            if (fire == null || Wood < Campfire.WoodPerRefill || fire.Fuel > 104)
             {
-                SetMessage(fire == null ? "靠近篝火后再添柴。" : Wood < 2 ? "添柴需要 2 个木材。" : "这堆篝火的燃料已经充足。");
+                SetMessage(fire == null ? "靠近篝火后再添柴。" : Wood < Campfire.WoodPerRefill ? "添柴需要 2 个木材。" : "这堆篝火的燃料已经充足。");
                 Emit(GameEventType.FeedRejected, fire == null ? Player : fire.Center);
                 return;
             }
             // Read before the refill, so the message can tell a relit fire from a topped-up one.
             bool extinguished = fire.Fuel <= 0;
-            if (!Pack.TrySpend(Item.Wood, 2)) return;
+            if (!Pack.TrySpend(Item.Wood, Campfire.WoodPerRefill)) return;
             Map.RefillFire(fire);
             SetMessage(extinguished ? "篝火重新点燃 · 野兽退回黑暗。" : "添入 2 个木材 · 火势变旺了。");
             Emit(GameEventType.FireFed, fire.Center);
@@ -329,7 +329,7 @@ namespace SelreVio.Standalone
             var chest = LodgeChestOpen ? LodgeChest : RestChest;
             if ((!LodgeChestOpen && !RestChestOpen) && (!OpenChestCell.HasValue || !Map.TryChest(OpenChestCell.Value, out chest))) return false;
             // Equipped items must be taken off first, so gear in use never leaves the pack.
-            if (fromPack && slot >= 0 && slot < 16 && Equipped(Pack[slot].Item))
+            if (fromPack && slot >= 0 && slot < Backpack.SlotCount && Equipped(Pack[slot].Item))
             { SetMessage("卸下装备后才能存入储物箱。"); return false; }
             var done = fromPack ? Pack.Transfer(slot, chest) : chest.Transfer(slot, Pack);
             SetMessage(done ? fromPack ? "物资已存入储物箱。" : "物资已取回背包。" : "该物品无法转移，或目标空间不足。");
@@ -576,8 +576,8 @@ namespace SelreVio.Standalone
         internal bool IsChapterLeg(CoachStop stop) { return (ChapterStep & 1) == 1 && ChapterStep < ChapterComplete && CoachRoutes.Chapter[ChapterStep / 2].From == stop; }
         internal bool IsStationNearby(CoachStop stop)
         {
-            // FieldReach is compared with a squared distance, so the reach is about 1.34 units.
-            return DistanceSquared(Player, World.Middle(Map.CoachPlatform(stop))) <= FieldReach;
+            // The squared distance is compared with 1.8, so the reach is about 1.34 units.
+            return DistanceSquared(Player, World.Middle(Map.CoachPlatform(stop))) <= 1.8F;
         }
         internal string CoachHint
         {
@@ -590,7 +590,7 @@ namespace SelreVio.Standalone
                 if (CoachMoving) return CoachRoute.Name + " · 至" + CoachRoutes.Name(CoachRoute.To);
                 if (HasInspection && CoachPhase == CoachPhase.Inspecting && DistanceSquared(Player, InspectionPosition) <= 3) return InspectionName;
                 if (HasInspection && DistanceSquared(Player, CoachPosition) <= 4.5F) return "阿洛的马车 · 回到车上";
-                for (int i = 0; i < 6; i++) if (IsStationNearby((CoachStop)i)) return "驿路马车 · 车夫阿洛";
+                for (int i = 0; i < CoachRoutes.MaxStops; i++) if (IsStationNearby((CoachStop)i)) return "驿路马车 · 车夫阿洛";
                 return null;
             }
         }
@@ -627,7 +627,7 @@ namespace SelreVio.Standalone
             // During a journey every other case returns false; the station menu opens only with no
             // journey under way.
             if (Journey != JourneyKind.None) return false;
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < CoachRoutes.MaxStops; i++)
                 if (IsStationNearby((CoachStop)i))
                 {
                     CoachMenuStop = (CoachStop)i;
