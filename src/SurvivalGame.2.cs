@@ -96,12 +96,12 @@ namespace SelreVio.Standalone {
 		}
 		/// <summary>
 		/// Returns false when not seated, so the caller can handle the player normally. Passenger
-		/// and crossing coaches move 5 units per unit of delta; other kinds move ChopRange per
+		/// and crossing coaches move 5 units per unit of delta; other kinds move 3.5 per
 		/// unit.
 		/// </summary>
 		private bool AdvanceCoach(float delta){
 			if(!CoachSeated)return false;if(!CoachMoving)return true;
-			float speed=Journey==JourneyKind.Passenger||Journey==JourneyKind.Crossing?5f:ChopRange;
+			float speed=Journey==JourneyKind.Passenger||Journey==JourneyKind.Crossing?CoachRoutes.PassengerSpeed:CoachRoutes.FreightSpeed;
 			float destination=CoachRoute.Length;
 			// The coach aims at the next inspection while any remain, otherwise at the route end,
 			// and Math.Min stops it exactly there. Example: at 38 with an inspection at 40, delta
@@ -158,10 +158,10 @@ namespace SelreVio.Standalone {
 		internal void ReadCoachJourney(BinaryReader reader,int version){
 			ChapterStep=reader.ReadByte();SurveyStep=reader.ReadByte();DinnerStep=reader.ReadByte();Journey=(JourneyKind)reader.ReadByte();
 			// Counters and kind are range-checked before anything else uses them.
-			if(ChapterStep>9||SurveyStep>3||DinnerStep>4||(int)Journey>6)throw new InvalidDataException();
+			if(ChapterStep>ChapterComplete||SurveyStep>3||DinnerStep>4||(int)Journey>6)throw new InvalidDataException();
 			if(Journey==JourneyKind.None)return;
 			CoachStop from=(CoachStop)reader.ReadByte(),to=(CoachStop)reader.ReadByte();
-			CoachPhase=(CoachPhase)reader.ReadByte();if((int)from>=6||(int)to>=6||(int)CoachPhase>3)throw new InvalidDataException();
+			CoachPhase=(CoachPhase)reader.ReadByte();if((int)from>=CoachRoutes.MaxStops||(int)to>=CoachRoutes.MaxStops||(int)CoachPhase>3)throw new InvalidDataException();
 			// The route is rebuilt from the kind and stops, not stored. Crossing and cargo
 			// rebuilds need version 11 or later. A chapter leg uses Chapter[ChapterStep/2], so
 			// step 5 gives Chapter[2]. Survey and dinner rebuild only at step 1, the only step at
@@ -287,9 +287,9 @@ namespace SelreVio.Standalone {
 				OpenDialogue("北岔向导", new[] { "风暴吹垮了旧瞭望台。沿附近小路采 6 份石料和 8 份藤蔓。", "打开背包工作台结绳，每 4 份藤蔓做 1 捆。带回 6 份石料和 2 捆绳索，再到瞭望台交互。" }, Conversation.Tower, center);
 				Emit(GameEventType.TowerDiscovered, center);
 			} else if (Lookout == TowerTask.Restored) SetMessage("瞭望台已点亮 · M 查看资源点和林间捷径。");
-			else if (Pack.Quantity(Item.Stone) < 6 || Pack.Quantity(Item.Rope) < 2) SetMessage("修复需要 6 石料和 2 绳索。背包工作台可以结绳。");
+			else if (Pack.Quantity(Item.Stone) < TowerStone || Pack.Quantity(Item.Rope) < TowerRope) SetMessage("修复需要 6 石料和 2 绳索。背包工作台可以结绳。");
 			else {
-				Pack.TrySpend(Item.Stone, 6); Pack.TrySpend(Item.Rope, 2); Lookout = TowerTask.Restored;
+				Pack.TrySpend(Item.Stone, TowerStone); Pack.TrySpend(Item.Rope, TowerRope); Lookout = TowerTask.Restored;
 				SetMessage("瞭望台已修复 · 地图已标出资源点和林间捷径。"); Emit(GameEventType.TowerRepaired, center);
 			}
 			return true;
@@ -368,10 +368,10 @@ namespace SelreVio.Standalone {
 		private void Credit(int amount) { Cents = Math.Min(WalletCap, Cents + amount); }
 		internal int ShopPrice(Item item) {
 			switch (item) {
-			case Item.Wood: return 18; case Item.Stone: return 26; case Item.Vine: return RestHouseId;
-			case Item.Berry: return 28; case Item.Fish: return (Shutdown>=6&&FactoryPriority==1?155:PassengerFare)+(HearingChoice==2?CanteenRoom:0); case Item.Rope: return 76; case Item.SisalFiber: return 42;
+			case Item.Wood: return 18; case Item.Stone: return 26; case Item.Vine: return 15;
+			case Item.Berry: return 28; case Item.Fish: return (Shutdown>=6&&FactoryPriority==1?155:100)+(HearingChoice==2?25:0); case Item.Rope: return 76; case Item.SisalFiber: return 42;
 			case Item.Canvas: return 210; case Item.GrilledFish: return 160; case Item.Ration: return 85;
-			case Item.Lantern: return 480; case Item.Herb: return MaxJournal; case Item.Pick: return 310; case Item.CopperOre: return 145;
+			case Item.Lantern: return 480; case Item.Herb: return 120; case Item.Pick: return 310; case Item.CopperOre: return 145;
 			case Item.IronOre: return 205; case Item.Soup: return 140; case Item.Tea: return 34;
 			case Item.RainCape: return 340; case Item.FloatBelt: return 280; case Item.DryBag: return 425; case Item.Revolver: return 1350; default: return 0;
 			}
@@ -379,7 +379,7 @@ namespace SelreVio.Standalone {
 		/// <summary>
 		/// Purchases cost double the base price, or triple at a level-1 rest house.
 		/// </summary>
-		internal int ShopBuyPrice(Item item, bool rest) { int basePrice = ShopPrice(item) * (rest && RestLevel == 1 ? 3 : 2); return rest&&HearingChoice==3?basePrice*80/PassengerFare:basePrice; }
+		internal int ShopBuyPrice(Item item, bool rest) { int basePrice = ShopPrice(item) * (rest && RestLevel == 1 ? 3 : 2); return rest&&HearingChoice==3?basePrice*80/100:basePrice; }
 		internal void ShopDeal(Item item, bool buying, bool rest) {
 			// Rest trades need the rest house at level 1 or higher. Counter trades need the item
 			// in that counter's goods list.
@@ -406,7 +406,7 @@ namespace SelreVio.Standalone {
 			}
 			Emit(GameEventType.TradeMade, Player);
 		}
-		internal static string MoneyText(int cents) { return string.Format("{0}.{1:00} 元", cents / PassengerFare, cents % PassengerFare); }
+		internal static string MoneyText(int cents) { return string.Format("{0}.{1:00} 元", cents / 100, cents % 100); }
 		internal void BuildRestSupply() {
 			if (!RestReady || RestLevel >= 2 || Room == null || Room.Id != RestHouseId) return;
 			// Level 0 to 1 needs 5 wood and 1 canvas; 1 to 2 needs 3 wood and 2 rope. On failure
