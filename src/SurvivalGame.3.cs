@@ -104,7 +104,7 @@ namespace SelreVio.Standalone
                 switch (Day % 3)
                 {
                     case 0: return new Point(181, 17);
-                    case 1: return new Point(CanteenRoom, 32);
+                    case 1: return new Point(25, 32);
                     default: return new Point(22, -64);
                 }
             }
@@ -383,7 +383,7 @@ namespace SelreVio.Standalone
                     // Only the first two choices are valid, and only inside the archive room.
                     // archiveDecision stores 1 or 2, and FieldAdvance then moves to step 14.
                     if (choice > 1 || Room == null || Room.Id != ArchiveRoom) return false;
-                    archiveDecision = choice + 1; ChapterStep = 9;
+                    archiveDecision = choice + 1; ChapterStep = ChapterComplete;
                     FieldAdvance(choice == 0 ? "档案员收到完整账本，安排公开复核。第一章完成。" : "档案员会核对副本，并保护提供消息的人。第一章完成。");
                     // The higher reward needs both the stitching bit 8 and the ledger bit 16. For
                     // example, 1+4+16 = 21 pays 720, while 1+4+8+16 = 29 pays 840. The other bits
@@ -432,8 +432,8 @@ namespace SelreVio.Standalone
             if (DistanceSquared(Player, courier) > 160f) return;
             // A breadcrumb is added each time the player moves about 0.81 units (squared 0.65)
             // from the last one. Nothing is recorded while swimming, and recording stops once the
-            // queue reaches AlbumLimit, which keeps the saved count within its bound.
-            if (DistanceSquared(Player, lastEscortTrail) > 0.65f && footprints.Count < AlbumLimit && !Swimming)
+            // queue reaches 64, which keeps the saved count within its bound.
+            if (DistanceSquared(Player, lastEscortTrail) > 0.65f && footprints.Count < 64 && !Swimming)
             { lastEscortTrail = Player; footprints.Enqueue(Player); }
             if (footprints.Count > 0)
             {
@@ -515,7 +515,7 @@ namespace SelreVio.Standalone
             if (FieldStep == 6)
             {
                 courier = ReadStoryPoint(reader); lastEscortTrail = ReadStoryPoint(reader);
-                for (int count = SaveStore.ReadIntByte(reader, AlbumLimit), i = 0; i < count; i++) footprints.Enqueue(ReadStoryPoint(reader));
+                for (int count = SaveStore.ReadIntByte(reader, 64), i = 0; i < count; i++) footprints.Enqueue(ReadStoryPoint(reader));
             }
         }
         private static PointF ReadStoryPoint(BinaryReader r)
@@ -625,7 +625,7 @@ namespace SelreVio.Standalone
             // argument of Math.Max.
             for (int i = 0; i < crops.Length; i++)
                 if (CropStage(i) == 1 && PlotHasWater(FrontierLocations.Plots[i]))
-                { watered[i] = true; crops[i] = Math.Max(FrontierMinutes + RestHouseId, crops[i] - 85); }
+                { watered[i] = true; crops[i] = Math.Max(FrontierMinutes + 15, crops[i] - 85); }
         }
         internal bool AtFrontier(FrontierSite site)
         {
