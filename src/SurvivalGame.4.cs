@@ -178,11 +178,11 @@ internal sealed partial class SurvivalGame {
 
 		/// <summary>
 		/// MailRun bit 0 marks a run and bits 1–3 delivered letters; action 0 starts a run or pays
-		/// 650 cents once MailRun equals RestHouseId, and actions 1–3 only set a route marker.
+		/// 650 cents once MailRun equals 15, and actions 1–3 only set a route marker.
 		/// </summary>
 		private void WorkPost(int action) {
 			if (action == 0 && MailRun == 0) { MailRun = 1; MailNotes = 0; StoryNote("领取三封待投递信件，可以自行决定投递顺序。"); }
-			else if (action == 0 && MailRun == RestHouseId) { Credit(650); MailRun = MailNotes = 0; StoryNote("投递完成 · 领取 6.50 元。"); }
+			else if (action == 0 && MailRun == 15) { Credit(650); MailRun = MailNotes = 0; StoryNote("投递完成 · 领取 6.50 元。"); }
 			else if (action >= 1 && action <= 3 && MailRun != 0) MarkManualRoute(FrontierLocations.Mail[action - 1]);
 		}
 		/// <summary>
@@ -198,7 +198,7 @@ internal sealed partial class SurvivalGame {
 				if (friends[index] < 1) { SetMessage("邻居还不认识你。等白天回来，或在红土村帮一次街坊。"); return; }
 			}
 			MailRun |= mail; StoryNote(FrontierLocations.MailNames[index] + "已经签收。");
-			if (MailRun == RestHouseId) MarkManualRoute(FrontierLocations.Get(FrontierSite.Post).At);
+			if (MailRun == 15) MarkManualRoute(FrontierLocations.Get(FrontierSite.Post).At);
 		}
 
 		/// <summary>
@@ -278,16 +278,16 @@ internal sealed partial class SurvivalGame {
 		/// </summary>
 		private void WorkStore(int action) {
 			if (!StoreRented) {
-				if (action == 0) { if (!TryPay(960)) SetMessage("租店需要 9.60 元。"); else { StoreRented = true; StorePrice = TrackLimit; SetMessage("南坊店铺已开业。"); } }
+				if (action == 0) { if (!TryPay(960)) SetMessage("租店需要 9.60 元。"); else { StoreRented = true; StorePrice = 180; SetMessage("南坊店铺已开业。"); } }
 				return;
 			}
-			// Price steps by 20 and returns to MaxJournal at 260 or more. Collecting pays at most
+			// Price steps by 20 and returns to 120 at 260 or more. Collecting pays at most
 			// WalletCap − Cents: with room for 100 and 300 owed, 200 stays in StorePayable.
 			if (action == 0) {
 				Item good = StoreGoods[StoreGoodIndex]; string name = GameWindow.ItemName(good);
 				if (StoreStock >= 18 || !Pack.TrySpend(good, 1)) SetMessage("需要 1 " + name + "，且货架须有空位。"); else { StoreStock++; SetMessage("已上架" + name + "。"); }
 			}
-			else if (action == 1) { StorePrice = StorePrice >= 260 ? MaxJournal : StorePrice + 20; SetMessage("新零售价 · " + MoneyText(StorePrice)); }
+			else if (action == 1) { StorePrice = StorePrice >= 260 ? 120 : StorePrice + 20; SetMessage("新零售价 · " + MoneyText(StorePrice)); }
 			else if (action == 2) { int paid = Math.Min(StorePayable, WalletCap - Cents); Credit(paid); StorePayable -= paid; SetMessage("已结算 " + MoneyText(paid) + "。"); }
 			else if (action == 3) { if (StoreStock > 0) SetMessage("先卖完当前货品，再切换品类。"); else { StoreGoodIndex = (StoreGoodIndex + 1) % StoreGoods.Length; SetMessage("货架可上新 · " + GameWindow.ItemName(StoreGoods[StoreGoodIndex]) + "。"); } }
 		}
@@ -310,7 +310,7 @@ internal sealed partial class SurvivalGame {
 			// farther off he stays put.
 			if (RescueStage == 4 && RescuePlan is 1 or 2 && FrontierCanAct && !Underground && DistanceSquared(Player, RescueWalker) > 1.1f && DistanceSquared(Player, RescueWalker) < 50f) {
 				PointF dir = Normalize(new PointF(Player.X - RescueWalker.X, Player.Y - RescueWalker.Y));
-				RescueWalker = Move(RescueWalker, Scale(dir, delta * (RescuePlan == 2 ? 3.65f : HouseReach)), 0.2f, false, false);
+				RescueWalker = Move(RescueWalker, Scale(dir, delta * (RescuePlan == 2 ? 3.65f : 2.35f)), 0.2f, false, false);
 			}
 			// A lit lamp in darkness wears the lantern by 2 every 9 units of delta; the clock
 			// keeps its value while not dark.
@@ -347,9 +347,9 @@ internal sealed partial class SurvivalGame {
 			NatureLog = SaveStore.ReadIntByte(r, 15); NatureClaimed = SaveStore.ReadIntByte(r, 15); for (int i = 0; i < friends.Length; i++) friends[i] = (byte)SaveStore.ReadIntByte(r, 3); for (int i = 0; i < toolHealth.Length; i++) toolHealth[i] = (byte)SaveStore.ReadIntByte(r, 100); reinforcedTools = SaveStore.ReadIntByte(r, 7);
 			for (int i = 0; i < crops.Length; i++) { crops[i] = SaveStore.ReadInt(r, 0, int.MaxValue); watered[i] = r.ReadBoolean(); }
 			// Rejects combinations the handlers never produce: counters over 999, a rented price
-			// outside MaxJournal–260, powered lines before repair, claimed but unlogged habitats.
+			// outside 120–260, powered lines before repair, claimed but unlogged habitats.
 			// Before 28, a mine-cart ride or lifted ore implies the rail exists.
-			if (LooseSoil > 999 || Parts > 999 || LiftedOre > 999 || StorePrice > 260 || (StoreRented && StorePrice < MaxJournal) || (!PowerRepaired && PowerGrid != 0) || (NatureClaimed & ~NatureLog) != 0) throw new InvalidDataException(); ReadDrivenVehicle(r); if (version >= 28) { WorkshopWorker = r.ReadBoolean(); MineRailBuilt = r.ReadBoolean(); } else if (DrivenVehicle == FrontierVehicle.MineCart || LiftedOre > 0) MineRailBuilt = true;
+			if (LooseSoil > 999 || Parts > 999 || LiftedOre > 999 || StorePrice > 260 || (StoreRented && StorePrice < 120) || (!PowerRepaired && PowerGrid != 0) || (NatureClaimed & ~NatureLog) != 0) throw new InvalidDataException(); ReadDrivenVehicle(r); if (version >= 28) { WorkshopWorker = r.ReadBoolean(); MineRailBuilt = r.ReadBoolean(); } else if (DrivenVehicle == FrontierVehicle.MineCart || LiftedOre > 0) MineRailBuilt = true;
 		}
 		internal FrontierVehicle DrivenVehicle { get; private set; }
 		internal bool OnFrontierVehicle => DrivenVehicle != FrontierVehicle.None;
