@@ -10,7 +10,7 @@ namespace SelreVio.Standalone
   /// Picks the nearest lit fire within 2.9 whose raycast hits nothing, or hits only the fire's own
   /// cell.
   /// </summary>
-  internal Campfire CookingFire{get{if(Health<=0||Indoors||IsDialogueOpen||CoachSeated||Swimming)return null;Campfire best=null;float bestDistance=2.9f*2.9f;foreach(Campfire fire in Map.LitFires){float distance=DistanceSquared(Player,fire.Center);if(distance>bestDistance)continue;Point? hit=Raycast(Player,fire.Center,2.9f);if(!hit.HasValue||hit.Value==fire.Cell){bestDistance=distance;best=fire;}}return best;}}
+  internal Campfire CookingFire{get{if(Health<=0||Indoors||IsDialogueOpen||CoachSeated||Swimming)return null;Campfire best=null;float bestDistance=Campfire.InteractionRange*Campfire.InteractionRange;foreach(Campfire fire in Map.LitFires){float distance=DistanceSquared(Player,fire.Center);if(distance>bestDistance)continue;Point? hit=Raycast(Player,fire.Center,Campfire.InteractionRange);if(!hit.HasValue||hit.Value==fire.Cell){bestDistance=distance;best=fire;}}return best;}}
   internal void Cook(Meal meal) {
    Campfire fire=CookingFire;if(fire==null){SetMessage("靠近正在燃烧的篝火才能烹饪。");return;}
    // Grilled fish takes 1 raw fish; stew takes 2 berries; rations take 3 berries. Every recipe
