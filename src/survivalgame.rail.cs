@@ -18,7 +18,7 @@ namespace SelreVio.Standalone
   /// <summary>
   /// Platform is the area above the gate line at Y = 4.
   /// </summary>
-  internal bool OnPlatform{get{return InRailStation&&StationWalker.Y<4;}}
+  internal bool OnPlatform{get{return InRailStation&&StationWalker.Y<LobbyGateY;}}
   internal bool AtRailCounter{get{return InRailStation&&!OnPlatform&&DistanceSquared(StationWalker,LobbyCounter)<1.45f;}}
   internal bool AtBoardingPoint{get{return OnPlatform&&DistanceSquared(StationWalker,LobbyBoarding)<2.45f;}}
   /// <summary>
@@ -48,7 +48,7 @@ namespace SelreVio.Standalone
   /// Lobby walls, a counter block, and the gate line: that line can be crossed only within 0.79 of
   /// its centre, and crossing upward from the lobby needs a valid ticket.
   /// </summary>
-  bool StationStepAllowed(PointF next){if(next.X<.45f||next.X>11.55f||next.Y<.55f||next.Y>7.83f)return false;if(next.X>1.15f&&next.X<4.9f&&next.Y>4.35f&&next.Y<5.04f)return false;if(Math.Abs(next.Y-4)<.32f&&(Math.Abs(next.X-6)>.79f||(!OnPlatform&&next.Y<StationWalker.Y&&!AtTicketGate))){if(Math.Abs(next.X-6)<=.79f){SetMessage("检票闸机 · 先到左侧售票柜台买票。");}return false;}return true;}
+  bool StationStepAllowed(PointF next){if(next.X<.45f||next.X>11.55f||next.Y<.55f||next.Y>7.83f)return false;if(next.X>1.15f&&next.X<4.9f&&next.Y>4.35f&&next.Y<5.04f)return false;if(Math.Abs(next.Y-LobbyGateY)<.32f&&(Math.Abs(next.X-6)>.79f||(!OnPlatform&&next.Y<StationWalker.Y&&!AtTicketGate))){if(Math.Abs(next.X-6)<=.79f){SetMessage("检票闸机 · 先到左侧售票柜台买票。");}return false;}return true;}
 
   void InteractRailLobby(){if(AtRailCounter||AtBoardingPoint){TramMenu=RailStation;Emit(GameEventType.TramOpened,Player,new PointF(),null);}else SetMessage(OnPlatform?"沿站台走到乘车牌旁。":"左侧是售票和托运柜台，中央是检票闸机。");}
   /// <summary>
