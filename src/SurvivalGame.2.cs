@@ -179,17 +179,17 @@ namespace SelreVio.Standalone {
 				// original line while occupying save data; never allocate it.
 				if(turns==1)throw new InvalidDataException();
 				if(turns>0){
-					System.Collections.Generic.List<Point> sent=new System.Collections.Generic.List<Point>(turns);
+					System.Collections.Generic.List<Point> detourTurns=new System.Collections.Generic.List<Point>(turns);
 					for(int i=0;i<turns;i++){
 						Point turn=new Point(SaveStore.ReadInt(reader,-1600,1599),SaveStore.ReadInt(reader,-1600,1599));
 						// Consecutive turns must differ on exactly one axis. (3,4)→(3,9) passes;
 						// (3,4)→(5,9) and a repeated (3,4) both throw.
-						if(i>0&&(turn.X==sent[i-1].X)==(turn.Y==sent[i-1].Y))throw new InvalidDataException();
-						sent.Add(turn);
+						if(i>0&&(turn.X==detourTurns[i-1].X)==(turn.Y==detourTurns[i-1].Y))throw new InvalidDataException();
+						detourTurns.Add(turn);
 					}
 					// The detour replaces the rebuilt base route, so the length checks below use
 					// the detour length.
-					CoachRoute=new CoachRoute(CoachRoute,sent);
+					CoachRoute=new CoachRoute(CoachRoute,detourTurns);
 				}
 			}
 			if(CoachDistance>CoachRoute.Length)throw new InvalidDataException();

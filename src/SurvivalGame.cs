@@ -49,12 +49,12 @@ namespace SelreVio.Standalone
         /// <summary>
         /// Position of the escorted worker; it is saved only while CityStep is 4.
         /// </summary>
-        PointF dockWorker;
+        PointF workerPosition;
         /// <summary>
         /// Set once the player meets the worker at the spillway in step 4. From then on
         /// UpdateCityEscort makes him follow, and CityTarget points at the refuge.
         /// </summary>
-        bool workerInShelter;
+        bool workerFollowing;
         bool dinnerReturnTaken;
 
         internal TowerTask Lookout;
@@ -227,20 +227,20 @@ namespace SelreVio.Standalone
         }
 
         /// <summary>
-        /// hostile is the protection the beast stands inside, and occupied falls back to the
-        /// protection around the player. Returns false and clears AtFireEdge when neither exists,
+        /// beastProtection is the protection the beast stands inside, and protection falls back
+        /// to the one around the player. Returns false and clears AtFireEdge when neither exists,
         /// or when the beast is outside and more than 1.4 beyond the edge of the player's fire.
         /// </summary>
         bool AvoidCampfire(Beast beast, float delta)
         {
-            var hostile = Map.ProtectionAt(beast.Position);
-            var occupied = hostile ?? Map.ProtectionAt(Player);
-            if (occupied == null || hostile == null && DistanceSquared(beast.Position, occupied.Center) > (occupied.Radius + 1.4F) * (occupied.Radius + 1.4F))
+            var beastProtection = Map.ProtectionAt(beast.Position);
+            var protection = beastProtection ?? Map.ProtectionAt(Player);
+            if (protection == null || beastProtection == null && DistanceSquared(beast.Position, protection.Center) > (protection.Radius + 1.4F) * (protection.Radius + 1.4F))
             {
                 beast.AtFireEdge = false;
                 return false;
             }
-            var away = Normalize(new PointF(beast.Position.X - occupied.Center.X, beast.Position.Y - occupied.Center.Y));
+            var away = Normalize(new PointF(beast.Position.X - protection.Center.X, beast.Position.Y - protection.Center.Y));
             // A beast exactly on the centre would get a zero vector, so it is pushed along +X
             // instead.
             if (away == PointF.Empty) away = new PointF(1, 0);
@@ -249,12 +249,12 @@ namespace SelreVio.Standalone
             beast.AtFireEdge = true;
             // Clearing wind-up and recovery cancels any attack in progress.
             beast.Windup = beast.Recovery = 0;
-            if (hostile != null) { MoveBeast(beast, away, delta * 1.22F, false); return true; }
-            var distance = (float)Math.Sqrt(DistanceSquared(beast.Position, occupied.Center));
+            if (beastProtection != null) { MoveBeast(beast, away, delta * 1.22F, false); return true; }
+            var distance = (float)Math.Sqrt(DistanceSquared(beast.Position, protection.Center));
             // Positive inside Radius + 0.6 and negative beyond it, so the beast settles on that
             // ring. With radius 5 at distance 6: (5.6 − 6) × 1.35 = −0.54, pulling it inward while
             // Orbit carries it sideways.
-            float pressure = (occupied.Radius + .6F - distance) * 1.35F;
+            float pressure = (protection.Radius + .6F - distance) * 1.35F;
             var around = Normalize(new PointF(-away.Y * beast.Orbit + away.X * pressure, away.X * beast.Orbit + away.Y * pressure));
             MoveBeast(beast, around, delta * .64F, true);
             // A blocked beast reverses its orbit and circles the other way.
@@ -299,9 +299,9 @@ namespace SelreVio.Standalone
         /// </summary>
         bool InteractCamp()
         {
-            var object_ = Map.NearestCampObject(Player);
-            if (!object_.HasValue) return false;
-            var cell = object_.Value;
+            var campObject = Map.NearestCampObject(Player);
+            if (!campObject.HasValue) return false;
+            var cell = campObject.Value;
             var center = World.Middle(cell);
             Backpack chest;
             if (Map.TryChest(cell, out chest))
@@ -341,7 +341,7 @@ namespace SelreVio.Standalone
         internal int CityStep { get; private set; }
         internal int HearingChoice { get; private set; }
         internal bool CityWorkerVisible { get { return CityStep == 4; } }
-        internal PointF CityWorker { get { return dockWorker; } }
+        internal PointF CityWorker { get { return workerPosition; } }
         /// <summary>
         /// Objective text for each step. Step 3 changes with gateSequence, and step 8 or above gets
         /// the closing line.
@@ -375,7 +375,7 @@ namespace SelreVio.Standalone
                     case 1: return (statements & 1) == 0 ? CityStory.Picketers : (statements & 2) == 0 ? VillageMap.Houses[29].Cell : VillageMap.Houses[CanteenRoom].Cell;
                     case 2: return CityStory.Spillway;
                     case 3: return gateSequence == 0 ? CityStory.WestGate : CityStory.EastGate;
-                    case 4: return workerInShelter ? CityStory.Refuge : CityStory.Spillway;
+                    case 4: return workerFollowing ? CityStory.Refuge : CityStory.Spillway;
                     // Once bit 32 is set, the target moves from the dock to house 29 for the slip.
                     case 5: return (statements & 32) != 0 ? VillageMap.Houses[29].Cell : CityStory.NightDock;
                     case 6: return CityStory.Relief;
@@ -418,9 +418,9 @@ namespace SelreVio.Standalone
             { statements |= 16; AdvanceCity("仓管签发了实际存单。备件在港库，账上记的收货人却是城外承包商。"); return true; }
             return false;
         }
-        void CityStatement(int flag, string who, string line)
+        void CityStatement(int bit, string who, string line)
         {
-            statements |= flag;
+            statements |= bit;
             // Bits 1, 2 and 4 together make 7. The third testimony moves the story to the spillway
             // in any order, and earlier ones only refresh the tracker.
             if ((statements & 7) == 7) AdvanceCity("三份口供都对上了。维修工可能困在泄洪渠，先把人找回来。");
@@ -447,12 +447,12 @@ namespace SelreVio.Standalone
                 // it, places the worker at the spillway and advances to step 4. Any other pull
                 // only repeats the order.
                 if (gateSequence == 0 && Near(CityStory.WestGate, 1.35F)) { gateSequence = 1; Map.SetCityFlood(2); StoryNote("西闸打开，水流改道，轮到东闸了。"); RefreshJob(); }
-                else if (gateSequence == 1 && Near(CityStory.EastGate, 1.35F)) { gateSequence = 2; Map.SetCityFlood(0); dockWorker = World.Middle(CityStory.Spillway); workerInShelter = false; AdvanceCity("东闸开启，阿芒可以动了。回泄洪渠边接他。"); }
+                else if (gateSequence == 1 && Near(CityStory.EastGate, 1.35F)) { gateSequence = 2; Map.SetCityFlood(0); workerPosition = World.Middle(CityStory.Spillway); workerFollowing = false; AdvanceCity("东闸开启，阿芒可以动了。回泄洪渠边接他。"); }
                 else SetMessage("先西后东，沿泄洪渠检查闸柄。");
                 return true;
             }
-            if (CityStep == 4 && !workerInShelter && Near(CityStory.Spillway, 1.4F))
-            { workerInShelter = true; RefreshJob(); StoryNote("阿芒会跟着你。带他到西门的高地。"); return true; }
+            if (CityStep == 4 && !workerFollowing && Near(CityStory.Spillway, 1.4F))
+            { workerFollowing = true; RefreshJob(); StoryNote("阿芒会跟着你。带他到西门的高地。"); return true; }
             // Dock and relief choices open through the event, and ChooseCityAction resolves them.
             if (CityStep == 5 && Near(CityStory.NightDock, 1.3F)) { Emit(GameEventType.CityDecision, Player); return true; }
             if (CityStep == 6 && Near(CityStory.Relief, 1.35F)) { Emit(GameEventType.CityDecision, Player); return true; }
@@ -512,11 +512,11 @@ namespace SelreVio.Standalone
         {
             // The worker follows only outdoors, off the coach, with no dialogue open, and only
             // after being met.
-            if (!CityWorkerVisible || !workerInShelter || IsDialogueOpen || Indoors || CoachSeated) return;
-            FollowRoadTraveler(ref dockWorker, delta);
+            if (!CityWorkerVisible || !workerFollowing || IsDialogueOpen || Indoors || CoachSeated) return;
+            FollowRoadTraveler(ref workerPosition, delta);
             // Arrival needs the player within 1.9 of the refuge and the worker within 3 units (9
             // squared) of its centre.
-            if (Near(CityStory.Refuge, 1.9F) && DistanceSquared(dockWorker, World.Middle(CityStory.Refuge)) < 9)
+            if (Near(CityStory.Refuge, 1.9F) && DistanceSquared(workerPosition, World.Middle(CityStory.Refuge)) < 9)
                 AdvanceCity("阿芒已安全抵达。他说备件的原封条在河港，官方货单有人动过。");
         }
 
@@ -527,16 +527,16 @@ namespace SelreVio.Standalone
         void WriteCityStory(BinaryWriter writer)
         {
             writer.Write((byte)CityStep); writer.Write((byte)statements); writer.Write((byte)gateSequence);
-            writer.Write((byte)reliefChoice); writer.Write((byte)HearingChoice); writer.Write(workerInShelter);
-            if (CityStep == 4) { writer.Write(dockWorker.X); writer.Write(dockWorker.Y); }
+            writer.Write((byte)reliefChoice); writer.Write((byte)HearingChoice); writer.Write(workerFollowing);
+            if (CityStep == 4) { writer.Write(workerPosition.X); writer.Write(workerPosition.Y); }
         }
         void ReadCityStory(BinaryReader r)
         {
             // Each field is read with its largest value in the story as the second argument: step
             // 8, evidence bits 63, gate 2, choices 3.
             CityStep = SaveStore.ReadIntByte(r, 8); statements = SaveStore.ReadIntByte(r, 63); gateSequence = SaveStore.ReadIntByte(r, 2);
-            reliefChoice = SaveStore.ReadIntByte(r, 3); HearingChoice = SaveStore.ReadIntByte(r, 3); workerInShelter = r.ReadBoolean();
-            if (CityStep == 4) dockWorker = ReadStoryPoint(r);
+            reliefChoice = SaveStore.ReadIntByte(r, 3); HearingChoice = SaveStore.ReadIntByte(r, 3); workerFollowing = r.ReadBoolean();
+            if (CityStep == 4) workerPosition = ReadStoryPoint(r);
             // Steps 1–3 restore flood 1 before the west gate and 2 after it; every other step
             // clears the flood.
             Map.SetCityFlood(CityStep > 0 && CityStep < 4 ? gateSequence == 0 ? 1 : 2 : 0);

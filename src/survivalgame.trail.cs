@@ -47,7 +47,7 @@ namespace SelreVio.Standalone {
   /// Example: (0.5, -0.8) gives north-east, while (0.2, -0.9) gives just north. (0.1, 0.1) has no
   /// vertical part, so it falls back to east.
   /// </summary>
-  static string Compass(PointF direction) {string vertical=direction.Y<-.35f?"北":direction.Y>.35f?"南":"";string west=direction.X<0?"西":"东";return Math.Abs(direction.X)>.35f||vertical.Length==0?west+vertical:vertical;}
+  static string Compass(PointF direction) {string vertical=direction.Y<-.35f?"北":direction.Y>.35f?"南":"";string horizontal=direction.X<0?"西":"东";return Math.Abs(direction.X)>.35f||vertical.Length==0?horizontal+vertical:vertical;}
   internal void WriteTrailcraft(BinaryWriter writer) {writer.Write((byte)gear);writer.Write(Tracks.Count);foreach(TrailMark mark in Tracks){writer.Write(mark.Position.X);writer.Write(mark.Position.Y);writer.Write(mark.Direction.X);writer.Write(mark.Direction.Y);writer.Write(mark.Branch);writer.Write(mark.Age);}}
   /// <summary>
   /// Three gear bits allow at most 7. Every equipped item must still be in the pack, and a
