@@ -606,7 +606,7 @@ namespace SelreVio.Standalone
                     // The player is set down 1.35 behind the coach, clamped at the route start. If
                     // that spot is blocked, the player stays put and is moved off an obstacle only
                     // if the current spot is blocked.
-                    PointF edge; edge = CoachRoute.Sample(Math.Max(0, CoachDistance - 1.35F), out edge);
+                    PointF edge = CoachRoute.Sample(Math.Max(0, CoachDistance - 1.35F), out _);
                     if (CanStand(edge, 0.22F)) Player = edge; else if (!CanStand(Player, 0.22F)) MoveOffNewObstacle();
                     SetMessage("往车头方向走，找到路边的查验旗。");
                     Emit(GameEventType.CoachAction, Player);
