@@ -32,8 +32,7 @@ namespace SelreVio.Standalone
             // stage 4 is final and later calls do nothing.
             if (!AtMetroInfo || MetroBagStage >= 4 || World.Cell(Player) != MetroBagTarget) return;
             MetroBagStage++;
-            // The credit appears to be in hundredths, since the completion note reports 550 as
-            // 5.50.
+            // The credit is in cents: the completion note reports 550 as 5.50.
             if (MetroBagStage == 4) Credit(550);
             string note = MetroBagStage == 1 ? "乘客阿川的药包遗落在末班车。先查发车记录。"
                         : MetroBagStage == 2 ? "记录显示药包随车到了南埠。清车人员将它存到了 B1 服务台。"
