@@ -83,20 +83,20 @@ namespace SelreVio.Standalone {
    writer.Write(MetroWalker.X);writer.Write(MetroWalker.Y);writer.Write(metroClock);writer.Write((byte)(metroArrivingDirection+1));
   }
   /// <summary>
-  /// Venue bytes exist only from version 24, and the CanteenRoom version raises the upper bound
+  /// Venue bytes exist only from version 24, and version 25 raises the upper bound
   /// from 2 to 3.
   /// </summary>
   private void ReadMetroStation(BinaryReader reader,int version){
    MetroStation=SaveStore.ReadIntByte(reader,SouthDistrict.Stops.Length)-1;if(!InMetroStation)return;
    InMetroPlatform=reader.ReadBoolean();MetroPass=reader.ReadBoolean();MetroPaidArea=reader.ReadBoolean();
-   if(version>=24)MetroVenueRoom=(MetroVenue)SaveStore.ReadIntByte(reader,version>=CanteenRoom?3:2);
+   if(version>=24)MetroVenueRoom=(MetroVenue)SaveStore.ReadIntByte(reader,version>=25?3:2);
    MetroWalker=new PointF(SaveStore.ReadReal(reader,.45f,17.55f),SaveStore.ReadReal(reader,.65f,9.58f));
    metroClock=SaveStore.ReadReal(reader,0,16);metroArrivingDirection=SaveStore.ReadIntByte(reader,2)-1;
    // Rejects saves that are also in another transport or interior, that have a paid area without a
    // pass, that are on the platform outside the paid area, that have a venue in the wrong state,
    // or that put the player off the station's stop cell. Older saves are also rejected when the
    // walker is not on a walkable spot.
-   if(OnMetro||Indoors||Underground||InRailStation||OnTram||CoachSeated||RaftActive||MetroPaidArea&&!MetroPass||InMetroPlatform&&!MetroPaidArea||MetroVenueRoom!=MetroVenue.None&&(!ValidMetroVenue()||InMetroPlatform||MetroPaidArea)||World.Cell(Player)!=SouthDistrict.Stops[MetroStation]||version<CanteenRoom&&!MetroWalkable(MetroWalker))throw new InvalidDataException();
+   if(OnMetro||Indoors||Underground||InRailStation||OnTram||CoachSeated||RaftActive||MetroPaidArea&&!MetroPass||InMetroPlatform&&!MetroPaidArea||MetroVenueRoom!=MetroVenue.None&&(!ValidMetroVenue()||InMetroPlatform||MetroPaidArea)||World.Cell(Player)!=SouthDistrict.Stops[MetroStation]||version<25&&!MetroWalkable(MetroWalker))throw new InvalidDataException();
   }
   /// <summary>
   /// OldLine needs an old door at this station. Any other venue must equal the commerce venue
@@ -201,10 +201,10 @@ namespace SelreVio.Standalone {
    // Seeing needs the player within range and a raycast that reports no hit.
    bool seesPlayer=DistanceSquared(Player,beast.Position)<=sight*sight&&!Raycast(beast.Position,Player,sight).HasValue;
    bool heardPlayer=noiseUntil>PlayTime&&DistanceSquared(noiseAt,beast.Position)<=noiseRadius*noiseRadius;
-   // Sight sets Alert to 5 and targets the player. Noise sets ChopRange and targets the noise
+   // Sight sets Alert to 5 and targets the player. Noise sets 3.5 and targets the noise
    // point. The alert event fires only when Alert rises from zero or below, and otherwise Alert
    // decays by delta.
-   if(seesPlayer||heardPlayer){if(beast.Alert<=0)Emit(GameEventType.BeastAlerted,beast.Position);beast.Alert=seesPlayer?5:ChopRange;beast.KnownTarget=seesPlayer?Player:noiseAt;}else beast.Alert=Math.Max(0,beast.Alert-delta);
+   if(seesPlayer||heardPlayer){if(beast.Alert<=0)Emit(GameEventType.BeastAlerted,beast.Position);beast.Alert=seesPlayer?5:3.5f;beast.KnownTarget=seesPlayer?Player:noiseAt;}else beast.Alert=Math.Max(0,beast.Alert-delta);
    if(beast.Alert>0)return beast.KnownTarget;
    // The first calm call fixes the patrol center at the current position. The beast then circles
    // it at radius 3.3, at a speed set by Orbit.
@@ -267,8 +267,8 @@ namespace SelreVio.Standalone {
    PointF heading;Player=line.Sample(reversed?line.Length-tramProgress:tramProgress,out heading);if(reversed)heading=new PointF(-heading.X,-heading.Y);Map.Refresh(Player,heading);Map.LoadNextArea();
    if(tramProgress<line.Length)return true;
    tramProgress=0;if(RailCargo==2&&next==RailCargoStop)RailCargo=3;TramLeg=next;
-   // Intermediate stops pause for ChopRange seconds, and the final stop leaves the tram.
-   if(next==TramEnd)LeaveTram(next);else{tramPause=ChopRange;SetMessage(RailDistrict.StationNames[next]+" · 停站，可以下车。");Emit(GameEventType.CoachAction,Player);}
+   // Intermediate stops pause for 3.5 seconds, and the final stop leaves the tram.
+   if(next==TramEnd)LeaveTram(next);else{tramPause=3.5f;SetMessage(RailDistrict.StationNames[next]+" · 停站，可以下车。");Emit(GameEventType.CoachAction,Player);}
    return true;
   }
   /// <summary>
@@ -290,7 +290,7 @@ namespace SelreVio.Standalone {
   /// point on the path. An on-tram save that is indoors, not camping, ending where it stands or
   /// past the leg length is rejected. Every pending area is loaded at once.
   /// </summary>
-  private void ReadRailState(BinaryReader r,int version){TramDepot=SaveStore.ReadIntByte(r,RailDistrict.Stations.Length-1);TramLeg=SaveStore.ReadIntByte(r,RailDistrict.Stations.Length)-1;TramEnd=SaveStore.ReadIntByte(r,RailDistrict.Stations.Length-1);tramPause=SaveStore.ReadReal(r,0,ChopRange);RailCargo=SaveStore.ReadIntByte(r,3);RailCargoStop=SaveStore.ReadIntByte(r,RailDistrict.Stations.Length-1);float savedProgress=version>=16?SaveStore.ReadReal(r,0,10000):0;if(OnTram){if(Indoors||Journey!=JourneyKind.None||TramEnd==TramLeg)throw new InvalidDataException();bool reversed;RailPath line=RailNetwork.Path(TramLeg,TramNext,out reversed);if(version<16){float nearest=line.NearestDistance(Player);savedProgress=reversed?line.Length-nearest:nearest;}if(savedProgress>line.Length)throw new InvalidDataException();tramProgress=savedProgress;PointF heading;Player=line.Sample(reversed?line.Length-tramProgress:tramProgress,out heading);Map.Refresh(Player,PointF.Empty);while(Map.LoadPending)Map.LoadNextArea();}}
+  private void ReadRailState(BinaryReader r,int version){TramDepot=SaveStore.ReadIntByte(r,RailDistrict.Stations.Length-1);TramLeg=SaveStore.ReadIntByte(r,RailDistrict.Stations.Length)-1;TramEnd=SaveStore.ReadIntByte(r,RailDistrict.Stations.Length-1);tramPause=SaveStore.ReadReal(r,0,3.5f);RailCargo=SaveStore.ReadIntByte(r,3);RailCargoStop=SaveStore.ReadIntByte(r,RailDistrict.Stations.Length-1);float savedProgress=version>=16?SaveStore.ReadReal(r,0,10000):0;if(OnTram){if(Indoors||Journey!=JourneyKind.None||TramEnd==TramLeg)throw new InvalidDataException();bool reversed;RailPath line=RailNetwork.Path(TramLeg,TramNext,out reversed);if(version<16){float nearest=line.NearestDistance(Player);savedProgress=reversed?line.Length-nearest:nearest;}if(savedProgress>line.Length)throw new InvalidDataException();tramProgress=savedProgress;PointF heading;Player=line.Sample(reversed?line.Length-tramProgress:tramProgress,out heading);Map.Refresh(Player,PointF.Empty);while(Map.LoadPending)Map.LoadNextArea();}}
   internal int BoardIndex{get;private set;}
   internal bool GuideWalking{get;private set;}
   internal bool EscortWalking{get;private set;}
