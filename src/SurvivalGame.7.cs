@@ -181,8 +181,8 @@ namespace SelreVio.Standalone
             // Standing up puts the walker in the aisle on the same side as the seat, at 1.86 or
             // 3.13 depending on which half of the cabin the seat lies in.
             if (CabinSeated) { CabinSeated = false; CabinWalker = new PointF(CabinWalker.X, CabinWalker.Y < 2.5f ? 1.86f : 3.13f); return; }
-            // Only X positions below TramSpeed or above 10.3 count as being at a door.
-            if ((MetroWaiting || TramWaiting) && (CabinWalker.X < TramSpeed || CabinWalker.X > 10.3f))
+            // Only X positions below 1.7 or above 10.3 count as being at a door.
+            if ((MetroWaiting || TramWaiting) && (CabinWalker.X < 1.7f || CabinWalker.X > 10.3f))
             {
                 if (OnMetro) LeaveMetro(); else LeaveTram(TramLeg);
                 return;
@@ -408,9 +408,9 @@ namespace SelreVio.Standalone
                 if (!Pack.TryAdd(Item.Herb, 1)) { BackpackFull(); return; }
                 claimedHouses.Add(house.Id); note = "草药已收入背包";
             }
-            else if ((house.Role == HouseRole.Kitchen || house.Role == HouseRole.Inn) && Health < PassengerFare && claimedHouses.Add(house.Id))
+            else if ((house.Role == HouseRole.Kitchen || house.Role == HouseRole.Inn) && Health < 100 && claimedHouses.Add(house.Id))
             {
-                int gained = Math.Min(20, PassengerFare - Health); Health += gained; note = $"恢复体力 · +{gained} 生命";
+                int gained = Math.Min(20, 100 - Health); Health += gained; note = $"恢复体力 · +{gained} 生命";
             }
             if (note != null) { SetMessage(note); Emit(GameEventType.HouseService, World.Middle(house.Cell), PointF.Empty, note); }
         }
