@@ -396,10 +396,10 @@ namespace SelreVio.Standalone {
             !Map.SolidTile(World.Cell(new PointF(point.X + radius, point.Y + radius)), canSwim);
 
         /// <summary>
-        /// Every message stays up for ChopRange units of time, and Update clears it when the timer
+        /// Every message stays up for 3.5 units of time, and Update clears it when the timer
         /// runs out.
         /// </summary>
-        private void SetMessage(string message) { Message = message; messageTime = ChopRange; }
+        private void SetMessage(string message) { Message = message; messageTime = 3.5f; }
         private void Emit(GameEventType type, PointF position, PointF direction = default(PointF), string text = null) {
             // Each event is recorded before listeners are notified.
             GameEvent item = new GameEvent(type, position, direction, text); Record(item); Feedback?.Invoke(item);
