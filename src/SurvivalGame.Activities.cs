@@ -92,9 +92,9 @@ namespace SelreVio.Standalone
             float nextDistance = VehicleDistance + VehicleSpeed * delta;
             if (nextDistance >= VehicleLength)
             {
-                // Arriving faster than ChopRange marks a hard stop, which later cuts the freight
+                // Arriving faster than 3.5 marks a hard stop, which later cuts the freight
                 // wage from 820 to 545.
-                if (DrivenVehicle == FrontierVehicle.Freight && VehicleSpeed > ChopRange) FreightHardStop = true;
+                if (DrivenVehicle == FrontierVehicle.Freight && VehicleSpeed > 3.5f) FreightHardStop = true;
                 VehicleDistance = VehicleLength;
                 VehicleSpeed = 0;
             }
