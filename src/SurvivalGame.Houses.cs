@@ -21,10 +21,10 @@ namespace SelreVio.Standalone
 
         private bool TryEnterHouse()
         {
-            // The house with Id AlbumLimit is the lodge and opens only once rented. The first
+            // The house with Id 64 is the lodge and opens only once rented. The first
             // house whose door is in reach wins, and the avatar starts at the room entrance.
             foreach (HouseSite house in VillageMap.Houses)
-                if ((house.Id != AlbumLimit || LodgeRented) && DistanceSquared(Player, VillageLife.Door(house)) <= DoorReachSquared)
+                if ((house.Id != 64 || LodgeRented) && DistanceSquared(Player, VillageLife.Door(house)) <= DoorReachSquared)
                 { Room = house; IndoorPosition = RoomPlan.Entrance; Emit(GameEventType.EnteredHouse, Player, PointF.Empty, LocationName()); return true; }
             return false;
         }
@@ -48,7 +48,7 @@ namespace SelreVio.Standalone
             // The checks run in priority order, and the first one that handles the interaction
             // ends it.
             if (Room.Id == 65) { OpenActivity(ActivityKind.Work); return; }
-            if (Room.Id == AlbumLimit) { OpenActivity(ActivityKind.Lodge); return; }
+            if (Room.Id == 64) { OpenActivity(ActivityKind.Lodge); return; }
             if (ExpansionCounter(Room) || StoryAtHouse(Room)) return;
             if (Room.Role == HouseRole.RestStop) { Emit(GameEventType.RestOpened, Player); return; }
             if (SpeakToWitness(Room)) return;
@@ -70,9 +70,9 @@ namespace SelreVio.Standalone
             // X and Y move separately, so a blocked axis still lets the avatar slide along the
             // other.
             PointF nextX = new PointF(IndoorPosition.X + motion.X * delta * 4.1f * speedMultiplier, IndoorPosition.Y);
-            if (Room.Id == AlbumLimit ? LodgeWalkable(nextX) : room.Walkable(nextX, rest)) IndoorPosition = nextX;
+            if (Room.Id == 64 ? LodgeWalkable(nextX) : room.Walkable(nextX, rest)) IndoorPosition = nextX;
             PointF nextY = new PointF(IndoorPosition.X, IndoorPosition.Y + motion.Y * delta * 4.1f * speedMultiplier);
-            if (Room.Id == AlbumLimit ? LodgeWalkable(nextY) : room.Walkable(nextY, rest)) IndoorPosition = nextY;
+            if (Room.Id == 64 ? LodgeWalkable(nextY) : room.Walkable(nextY, rest)) IndoorPosition = nextY;
         }
 
         internal string LocationName()
@@ -226,9 +226,9 @@ namespace SelreVio.Standalone
         internal int MarketPrice(int i)
         {
             if (marketDay != Day) return MarketGoods[i].Item2;
-            // Each bargain takes 45 off the base price, with a floor of base×75/PassengerFare.
+            // Each bargain takes 45 off the base price, with a floor of base×75/100.
             // Bids count only on marketDay, so another day shows base prices.
-            return Math.Max(MarketGoods[i].Item2 * 75 / PassengerFare, MarketGoods[i].Item2 - marketBids[i] * 45);
+            return Math.Max(MarketGoods[i].Item2 * 75 / 100, MarketGoods[i].Item2 - marketBids[i] * 45);
         }
         internal bool MarketAvailable(int i) { return marketDay != Day || (marketSold & 1 << i) == 0; }
 
@@ -264,7 +264,7 @@ namespace SelreVio.Standalone
                 LodgeRented = true; StoryNote("铁路小屋已租下，从门口进屋布置。");
                 return;
             }
-            if (Room == null || Room.Id != AlbumLimit) return;
+            if (Room == null || Room.Id != 64) return;
             if (action < 3)
             {
                 if ((LodgeFurniture & 1 << action) != 0) { SetMessage("这件家具已经装好了。"); return; }
@@ -275,10 +275,10 @@ namespace SelreVio.Standalone
             }
             else if (action == 3 && (LodgeFurniture & 1) != 0)
             {
-                // Sleeping needs piece 0. It advances to the next day at 06:00, heals capped at
-                // PassengerFare, restores stamina and weather, then fires DawnCheckpoint if anyone
+                // Sleeping needs piece 0. It advances to the next day at 06:00, heals 25 capped at
+                // 100, restores stamina and weather, then fires DawnCheckpoint if anyone
                 // listens.
-                Day++; Hour = 6; Health = Math.Min(PassengerFare, Health + CanteenRoom); RestoreStamina(MaxStamina); RefreshWeather(false); StoryNote("在自己的铁路小屋休息到天亮。"); DawnCheckpoint?.Invoke();
+                Day++; Hour = 6; Health = Math.Min(100, Health + 25); RestoreStamina(MaxStamina); RefreshWeather(false); StoryNote("在自己的铁路小屋休息到天亮。"); DawnCheckpoint?.Invoke();
             }
             else if (action == 4 && (LodgeFurniture & 2) != 0) { LodgeChestOpen = true; Emit(GameEventType.ChestOpened, Player); }
             else SetMessage("先安装对应家具。");
@@ -372,7 +372,7 @@ namespace SelreVio.Standalone
             // offset.
             WorkOrder = SaveStore.ReadIntByte(r, WorkOrders.Length) - 1; WorkStage = SaveStore.ReadIntByte(r, 1); workCompletedDay = SaveStore.ReadInt(r, -1, 1000000);
             StallGood = SaveStore.ReadIntByte(r, StallGoods.Length - 1); StallStock = SaveStore.ReadIntByte(r, 12); StallCash = SaveStore.ReadInt(r, 0, WalletCap);
-            marketDay = SaveStore.ReadInt(r, -1, 1000000); marketSold = SaveStore.ReadIntByte(r, RestHouseId); for (int i = 0; i < marketBids.Length; i++) marketBids[i] = SaveStore.ReadIntByte(r, 3);
+            marketDay = SaveStore.ReadInt(r, -1, 1000000); marketSold = SaveStore.ReadIntByte(r, 15); for (int i = 0; i < marketBids.Length; i++) marketBids[i] = SaveStore.ReadIntByte(r, 3);
             LodgeRented = r.ReadBoolean(); LodgeFurniture = SaveStore.ReadIntByte(r, 7); LodgeChest.Read(r, false);
             RaftActive = r.ReadBoolean(); RaftSalvage = SaveStore.ReadIntByte(r, 7); raftDay = SaveStore.ReadInt(r, -1, 1000000);
             // LetterDay allows up to 1000002 because it is set to Day+2.
