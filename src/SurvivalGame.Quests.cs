@@ -117,9 +117,9 @@ namespace SelreVio.Standalone
             Hour=6f;
             // Weather and phase are refreshed after the clock jump so they match the new hour.
             RefreshWeather(true);
-            // Heals 35, capped at PassengerFare, the same upper bound ReadSnapshot accepts for
+            // Heals 35, capped at 100, the same upper bound ReadSnapshot accepts for
             // Health.
-            Health=Math.Min(PassengerFare,Health+35);
+            Health=Math.Min(100,Health+35);
             RoadNote("在木棉驿站休息到清晨 06:00。",null);
             ChangePhase();
             SetMessage("06:00 · 在驿站休息后恢复最多 35 点生命。");
@@ -149,11 +149,11 @@ namespace SelreVio.Standalone
                 if(Near(p,1.55f)&&(Sky!=Weather.Downpour||p!=RiverDistrict.FishingSpots[0]))
                 {spot=p;break;}
             if(spot==null){SetMessage("找岸边的钓点旗。暴雨涨水时避开浅滩。");return;}
-            // The bite comes TramSpeed seconds after the cast plus 0.2 s times World.Hash(spot X,
+            // The bite comes 1.7 seconds after the cast plus 0.2 s times World.Hash(spot X,
             // Day) % 4, so it stays fixed for a spot within a day; a remainder of 3, for example,
             // adds 0.6 s. The fish stays hooked for 1.55 s, and castFrom records where the player
             // stood so that walking away cancels the cast.
-            FishingSpot=spot;castFrom=Player;FishingBiteAt=PlayTime+TramSpeed+World.Hash(spot.Value.X,Day)%4*0.2f;FishingEndsAt=FishingBiteAt+1.55f;SetMessage("已抛线。浮标沉下时再收线。");Emit(GameEventType.FishingCast,World.Middle(spot.Value));
+            FishingSpot=spot;castFrom=Player;FishingBiteAt=PlayTime+1.7f+World.Hash(spot.Value.X,Day)%4*0.2f;FishingEndsAt=FishingBiteAt+1.55f;SetMessage("已抛线。浮标沉下时再收线。");Emit(GameEventType.FishingCast,World.Middle(spot.Value));
         }
         void UpdateRoadLife(float delta)
         {
@@ -232,7 +232,7 @@ namespace SelreVio.Standalone
             Rescue=(GuideSearch)reader.ReadByte();GuideClues=reader.ReadByte();RestRepairs=reader.ReadByte();EscortStarted=reader.ReadBoolean();
             // RestRepairs holds three bits, so 7 is the largest valid mask. An escort flag with
             // job 2 in any state but Active is rejected.
-            if(Rescue>GuideSearch.Complete||GuideClues>RestHouseId||RestRepairs>7||(EscortStarted&&RoadJobs[2]!=RoadJob.Active))throw new InvalidDataException();
+            if(Rescue>GuideSearch.Complete||GuideClues>15||RestRepairs>7||(EscortStarted&&RoadJobs[2]!=RoadJob.Active))throw new InvalidDataException();
             GuidePosition=ReadTraveler(reader);EscortPosition=ReadTraveler(reader);
         }
         /// <summary>
@@ -283,7 +283,7 @@ namespace SelreVio.Standalone
         /// </summary>
         internal void ReadSnapshot(BinaryReader reader,int version)
         {
-            Player=new PointF(SaveStore.ReadReal(reader,-1600f,1599.999f),SaveStore.ReadReal(reader,-1600f,1599.999f));Health=SaveStore.ReadInt(reader,1,PassengerFare);
+            Player=new PointF(SaveStore.ReadReal(reader,-1600f,1599.999f),SaveStore.ReadReal(reader,-1600f,1599.999f));Health=SaveStore.ReadInt(reader,1,100);
             // Version 1 saves held only a wood count, which is imported into the pack.
             if(version==1)Pack.ImportLegacyWood(SaveStore.ReadInt(reader,0,int.MaxValue));else Pack.Read(reader,true);
             // From version 4 on, Selected may be 0..4; before that only 0 or 1.
@@ -342,18 +342,18 @@ namespace SelreVio.Standalone
             }
             if(version>=19)dinnerReturnTaken=reader.ReadBoolean();
             if(version>=20)revolverSelected=reader.ReadBoolean();
-            if(version>=ArchiveRoom)ReadActivities(reader);
+            if(version>=21)ReadActivities(reader);
             // For saves before version 22, a route pointing at OldWorkOffice is moved to
             // WorkOffice.
             if(version>=22)ReadMetro(reader,version);
             else if(snapshotRoute==SouthDistrict.OldWorkOffice)snapshotRoute=SouthDistrict.WorkOffice;
             if(version>=23)ReadMetroStation(reader,version);
             if(version>=24)ReadMetroNightlife(reader);
-            if(version>=CanteenRoom)ReadMetroCity(reader);
+            if(version>=25)ReadMetroCity(reader);
             if(version>=26)ReadFrontier(reader,version);
-            // The room whose Id equals AlbumLimit uses LodgeWalkable instead of the room plan
+            // The room whose Id equals 64, the lodge, uses LodgeWalkable instead of the room plan
             // check above.
-            if(Room?.Id==AlbumLimit&&!LodgeWalkable(IndoorPosition))IndoorPosition=RoomPlan.Entrance;
+            if(Room?.Id==64&&!LodgeWalkable(IndoorPosition))IndoorPosition=RoomPlan.Entrance;
             Map.SyncVeins(Day,Player);
             // Only when the player is plainly outdoors, not in a station, vehicle, cabin or raft,
             // is the position checked again now that all terrain sections are loaded.
