@@ -113,13 +113,13 @@ namespace SelreVio.Standalone {
    Item[] line=shop<MetroCommerce.Kiosks.Length?MetroCommerce.Kiosks[shop].Item2:RailDistrict.Goods(FirstMetroStreetShop+shop-MetroCommerce.Kiosks.Length);
    // Each shop owns four consecutive slots. Shop 2, offer 3 gives slot 11, and an item the shop
    // does not sell gives -1.
-   int offer=Array.IndexOf(line,item);return offer<0?-1:shop*4+offer;
+   int offer=Array.IndexOf(line,item);return offer<0?-1:shop*MetroStockWidth+offer;
   }
   /// <summary>
   /// One focus offer per shop each day starts at 0 or 1, and the others start at 4 to 6. Day 5,
   /// shop 1: focus is 0, so offer 0 gets 0, and slot 5 (offer 1) gets 4+(10%3)=5.
   /// </summary>
-  private int InitialMetroStock(int slot){int shop=slot/4,offer=slot%4,focus=(Day+shop)%3;return offer==focus?(Day+shop)%2:4+(Day+slot)%3;}
+  private int InitialMetroStock(int slot){int shop=slot/MetroStockWidth,offer=slot%MetroStockWidth,focus=(Day+shop)%3;return offer==focus?(Day+shop)%2:4+(Day+slot)%3;}
   /// <summary>
   /// The stored array counts only for metroStockDay. On any other day the value is recomputed, so a
   /// day change resets stock without any writes.
