@@ -646,7 +646,7 @@ namespace SelreVio.Standalone
         internal PointF EscortPosition = World.Middle(RiverDistrict.EscortStart);
         internal int MetroFrom { get; private set; } = -1;
 
-        internal float Stamina { get; private set; } = 100f;
+        internal float Stamina { get; private set; } = MaxStamina;
         internal int RailStation { get; private set; } = -1;
         internal int TicketFrom { get; private set; } = -1;
         internal int TicketTo { get; private set; } = -1;

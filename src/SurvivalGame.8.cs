@@ -179,7 +179,7 @@ namespace SelreVio.Standalone {
                 WearTool(0, 4);
                 // Gather progress is capped at 10, the amount the campfire step in Construct
                 // requires. Two chops reach it.
-                if (Task == Quest.Gather) Collected = Math.Min(10, Collected + 5);
+                if (Task == Quest.Gather) Collected = Math.Min(RequiredWood, Collected + 5);
                 SetMessage("获得 5 个木材");
                 Emit(GameEventType.TreeChopped, World.Middle(hit.Value), direction);
                 MakeNoise(World.Middle(hit.Value), 16);
@@ -234,7 +234,7 @@ namespace SelreVio.Standalone {
             // beast, and cells hidden behind a solid tile or house within 4 units.
             if (CoachRoutes.Reserved(cell) || CoachRoutes.VillageCrossing.Contains(cell) || CoachRoute?.Contains(cell) == true) return "车道需要留空，请在路肩外放置。"; if (!RiverDistrict.CanBuild(cell) || Map.Solid(cell) || VillageMap.HouseAt(target, 0.5f) != null || Map.TryBuilding(cell, out _) || Map.TryGround(cell, out Terrain ground) && ground == Terrain.Ford ||
                 DistanceSquared(Player, target) < 0.9f || Beasts.Exists(beast => DistanceSquared(beast.Position, target) < 0.9f) ||
-                Raycast(Player, target, 4) != null) return "这里被占用或有遮挡，请换一块空地。";
+                Raycast(Player, target, BuildRange) != null) return "这里被占用或有遮挡，请换一块空地。";
             return null;
         }
 
@@ -250,7 +250,7 @@ namespace SelreVio.Standalone {
             Emit(GameEventType.ConstructionPlaced, target); MakeNoise(target, 9);
             // Building a campfire after collecting 10 during the gather quest moves the quest on
             // to SurviveNight.
-            if (Selected == Construction.Campfire && Task == Quest.Gather && Collected >= 10) {
+            if (Selected == Construction.Campfire && Task == Quest.Gather && Collected >= RequiredWood) {
                 Task = Quest.SurviveNight; SetMessage("营地已点燃 · 守到天亮，再回红土村。"); Emit(GameEventType.CampEstablished, target);
             } else SetMessage(Selected == Construction.Campfire ? "点燃了篝火。" : "建造了" + BuildName(Selected) + "。");
         }

@@ -287,7 +287,7 @@ namespace SelreVio.Standalone
             // Version 1 saves held only a wood count, which is imported into the pack.
             if(version==1)Pack.ImportLegacyWood(SaveStore.ReadInt(reader,0,int.MaxValue));else Pack.Read(reader,true);
             // From version 4 on, Selected may be 0..4; before that only 0 or 1.
-            Collected=SaveStore.ReadInt(reader,0,10);Hour=SaveStore.ReadReal(reader,0f,23.99999f);Task=(Quest)SaveStore.ReadInt(reader,0,7);Selected=(Construction)SaveStore.ReadInt(reader,0,version>=4?4:1);
+            Collected=SaveStore.ReadInt(reader,0,RequiredWood);Hour=SaveStore.ReadReal(reader,0f,23.99999f);Task=(Quest)SaveStore.ReadInt(reader,0,7);Selected=(Construction)SaveStore.ReadInt(reader,0,version>=4?4:1);
             carpenterAdvice=reader.ReadBoolean();ReadIds(reader,claimedHouses,VillageMap.Houses.Length);ReadIds(reader,discoveredVillages,VillageMap.Villages.Length);Map.ReadTerrainChanges(reader,Player);
             if(version>=3)ReadExpedition(reader);
             if(version>=4)ReadWayfarer(reader);
