@@ -184,8 +184,8 @@ namespace SelreVio.Standalone {
    if(!CheckTool(1))return;
    if(PlayTime<nextMiningSwing)return;
    var vein=World.Veins[index];
-   int health=Map.VeinDamage(index);
-   bool broke=health+1==vein.Item3;
+   int damage=Map.VeinDamage(index);
+   bool broke=damage+1==vein.Item3;
    if(broke&&!Pack.TryAdd(vein.Item2,vein.Item4)){BackpackFull();return;}
    nextMiningSwing=PlayTime+.23f;
    Map.StrikeVein(index,Day);WearTool(1,4);string ore=vein.Item2==Item.CopperOre?"铜矿":"铁矿";string text=broke?"+"+vein.Item4+" "+ore:ore+" · "+Map.VeinDamage(index)+"/"+vein.Item3;SetMessage(text);Emit(GameEventType.ResourceGathered,World.Middle(cell),default(PointF),text);

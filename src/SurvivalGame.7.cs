@@ -37,13 +37,13 @@ namespace SelreVio.Standalone
             lastRouteCell = World.Cell(Player);
             plannedRevision = Map.TerrainRevision;
             plannedFlood = Map.FordsClosed; plannedLog = Map.RoadCleared;
-            var target0 = target.Value;
+            var targetCell = target.Value;
             // When the target lies on a house, the route ends at that house's door; otherwise it
             // ends at the walkable cell nearest the target cell's centre.
-            HouseSite house, home = VillageMap.TryHouse(target0, out house) ? house : VillageMap.HouseAt(World.Middle(target0), 0);
+            HouseSite house, targetHouse = VillageMap.TryHouse(targetCell, out house) ? house : VillageMap.HouseAt(World.Middle(targetCell), 0);
             // The finish is searched without the line-of-walk check, because only the player's
             // start must be reachable in a straight line.
-            Point? finish = FindAccess(home == null ? World.Middle(target0) : VillageLife.Door(home), false);
+            Point? finish = FindAccess(targetHouse == null ? World.Middle(targetCell) : VillageLife.Door(targetHouse), false);
             Point? start = FindAccess(Player, true);
             // If either end has no walkable cell within three rings, no search is made and the
             // status text explains why.
@@ -58,7 +58,7 @@ namespace SelreVio.Standalone
         /// </summary>
         private Point? FindAccess(PointF spot, bool fromPlayer)
         {
-            var maybeOriginCell = World.Cell(spot);
+            var spotCell = World.Cell(spot);
             Point? access = null;
             float best = float.MaxValue;
             for (int ring = 0; ring <= 3 && access == null; ring++)
@@ -68,7 +68,7 @@ namespace SelreVio.Standalone
                     // Keeps only cells on the ring's border, so each cell is tested once across
                     // all rings. For example, ring 2 tests 16 of its 25 cells.
                     if (Math.Max(Math.Abs(dx), Math.Abs(dy)) != ring) continue;
-                    var candidate = new Point(maybeOriginCell.X + dx, maybeOriginCell.Y + dy);
+                    var candidate = new Point(spotCell.X + dx, spotCell.Y + dy);
                     // A walking cost of 0 marks a cell that cannot be entered, and such cells are
                     // never chosen.
                     if (Map.WalkingCost(candidate, false) == 0) continue;

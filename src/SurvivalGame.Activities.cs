@@ -22,18 +22,18 @@ namespace SelreVio.Standalone
         /// </summary>
         private void WorkFerry(int action, bool east)
         {
-            int flag = east ? 2 : 1;
+            int dockBit = east ? 2 : 1;
             if (action == 0)
             {
-                if ((DockWorks & flag) != 0) { SetMessage("这侧码头已经修好。"); return; }
+                if ((DockWorks & dockBit) != 0) { SetMessage("这侧码头已经修好。"); return; }
                 if (!Pack.TrySpendPair(Item.Wood, 4, Item.Rope, 1)) { SetMessage("修码头需要 4 木材和 1 绳索。"); return; }
                 // The dock bit is set only after the wood and rope are spent.
-                DockWorks |= flag;
+                DockWorks |= dockBit;
                 StoryNote("这侧木渡口已修好。");
             }
             else if (action == 1 || action == 2)
             {
-                if ((DockWorks & flag) == 0) { SetMessage("先修好当前码头。"); return; }
+                if ((DockWorks & dockBit) == 0) { SetMessage("先修好当前码头。"); return; }
                 // Passenger runs need both banks, so DockWorks must be exactly 3.
                 if (action == 2 && DockWorks != 3) { SetMessage("两岸都验收后，才能接载客委托。"); return; }
                 FerryPassenger = action == 2;

@@ -89,9 +89,9 @@ namespace SelreVio.Standalone
         internal void RepairRest(int index)
         {
             if(Room?.Id!=RestHouseId||index<0||index>2||(RestRepairs&(1<<index))!=0)return;
-            var cost=index==2?Item.Stone:Item.Wood;
+            var material=index==2?Item.Stone:Item.Wood;
             int amount=index==0?6:index==1?4:5;
-            if(!Pack.TrySpend(cost,amount))
+            if(!Pack.TrySpend(material,amount))
             {SetMessage("材料不足。先从林中采集修缮材料。");return;}
             RestRepairs|=1<<index;
             // RestReady is checked after the bit is set, so whichever repair comes last adds the
