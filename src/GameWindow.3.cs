@@ -31,14 +31,14 @@ namespace SelreVio.Standalone
             if (overlay == Overlay.FieldDecision || overlay == Overlay.CityDecision)
             {
                 var prompt = overlay == Overlay.FieldDecision ? Game.FieldPrompt() : Game.CityPrompt();
-                Write(g, prompt.name, bodyFont, Gold, frame.X + MiniSide, frame.Y + 74);
-                g.DrawString(prompt.prompt, labelFont, BrushOf(Cream), new RectangleF(frame.X + MiniSide, frame.Y + 108, frame.Width - 70, 86));
+                Write(g, prompt.name, bodyFont, Gold, frame.X + 32, frame.Y + 74);
+                g.DrawString(prompt.prompt, labelFont, BrushOf(Cream), new RectangleF(frame.X + 32, frame.Y + 108, frame.Width - 70, 86));
                 DrawMenuButton(g, RouteRow(frame, 2), prompt.first);
                 DrawMenuButton(g, RouteRow(frame, 3), prompt.second);
                 // The third button is drawn only when its text is non-empty, so a prompt can offer
                 // just two choices.
                 if (prompt.third.Length > 0) DrawMenuButton(g, RouteRow(frame, 4), prompt.third);
-                Write(g, packNotice, smallFont, Gold, frame.X + MiniSide, frame.Bottom - 55);
+                Write(g, packNotice, smallFont, Gold, frame.X + 32, frame.Bottom - 55);
                 return;
             }
 
@@ -199,9 +199,8 @@ namespace SelreVio.Standalone
         /// </summary>
         private void CaptureExpeditionPhoto()
         {
-            // SlotSide is used here as the album capacity, so once it is reached the capture is
-            // refused before any file is made.
-            if (Game.Photos.Count >= SlotSide) { DrawMessageForAlbum("相册已满。"); return; }
+            // A full album refuses the capture before any file is made.
+            if (Game.Photos.Count >= SurvivalGame.AlbumLimit) { DrawMessageForAlbum("相册已满。"); return; }
             Guid id = Guid.NewGuid();
             try
             {
@@ -436,7 +435,7 @@ namespace SelreVio.Standalone
             // The gap alternates between .64 and 1.02 with the parity of the whole half-units of
             // coach distance, giving an uneven rhythm.
             if (Game.CoachMoving) { untilFootstep = (int)(Game.CoachDistance*2)%2==0 ? .64f : 1.02f; Audio.Play(SoundCue.BridgeStep, .72f); return; }
-            if (Game.Swimming) { untilFootstep = Game.Stamina > 0 ? .95f : NoteLength; Audio.Play(SoundCue.SwimStroke, 1); return; }
+            if (Game.Swimming) { untilFootstep = Game.Stamina > 0 ? .95f : .56f; Audio.Play(SoundCue.SwimStroke, 1); return; }
             if (Game.Wading) { untilFootstep = .6f; Audio.Play(SoundCue.WadeStep, 1); return; }
             // Interior places use the floorboard cue, a bridge under the player uses the bridge
             // cue, and any other ground uses the natural step cue. Sneaking lowers the volume to

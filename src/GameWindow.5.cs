@@ -106,7 +106,7 @@ namespace SelreVio.Standalone
             {
                 int wadeFrame = moving ? 1 + (int)(animationClock * 8) % 4 : 0;
                 // While moving, the sprite bobs up to 1.2 px either way.
-                float ripple = moving ? (float)Math.Sin(animationClock * HalfHeight) * 1.2f : 0;
+                float ripple = moving ? (float)Math.Sin(animationClock * 15f) * 1.2f : 0;
                 // The wader sprite sits 7 px lower plus the ripple, while its depth stays at the
                 // original position.Y.
                 PointF boots = new PointF(position.X, position.Y + 7 + ripple);
@@ -369,7 +369,7 @@ namespace SelreVio.Standalone
                         break;
                     case GameEventType.FireOut:
                         Scatter(graphics, new PointF(point.X, point.Y - progress * 22),
-                            progress, 0x9eaea2, TradePageSize, 30);
+                            progress, 0x9eaea2, 12, 30);
                         break;
                     case GameEventType.BeastRepelled:
                         Ring(graphics, point, progress, 0xeab379, 24);
@@ -460,7 +460,7 @@ namespace SelreVio.Standalone
                 using (SolidBrush beam = new SolidBrush(Faded(0xffce80,
                     Game.IsNight ? 0.21f : 0.11f)))
                 {
-                    graphics.FillEllipse(beam, glass.X - 12, glass.Y - 7, 24, HalfHeight);
+                    graphics.FillEllipse(beam, glass.X - 12, glass.Y - 7, 24, 15f);
                     graphics.FillPolygon(beam, new[]
                     {
                         glass,
@@ -570,7 +570,7 @@ namespace SelreVio.Standalone
             float opacity = 1 - EaseOut((progress - 0.66f) / 0.34f);
             DrawProp(graphics, new Prop(new PointF(point.X + shake, point.Y),
                 art.Tree, null, opacity, fall * EaseOut(hinge) * 81, false, null));
-            Scatter(graphics, point, progress, 0xd4a977, TradePageSize, 50);
+            Scatter(graphics, point, progress, 0xd4a977, 12, 50);
             FloatText(graphics, point, "+5 木材", 0xf9da92, progress);
         }
         /// <summary>
@@ -817,7 +817,7 @@ namespace SelreVio.Standalone
         /// The close button sits in the top-right corner, 50 px in from the right edge.
         /// </summary>
         private static Rectangle OverlayClose(Rectangle frame) =>
-            new Rectangle(frame.Right - 50, frame.Y + 13, 34, MiniSide);
+            new Rectangle(frame.Right - 50, frame.Y + 13, 34, 32);
 
         private static Rectangle UseButton(Rectangle frame) =>
             new Rectangle(frame.Right - 183, frame.Bottom - 85, 155, 30);

@@ -148,7 +148,7 @@ namespace SelreVio.Standalone {
                 if (kind == ActivityKind.Stall) props.Add(new Prop(screen, Game.StallStock > 0 ? art.Shelter : art.Board));
                 else if (kind == ActivityKind.Festival && cell == Game.FestivalLocation && Game.FestivalOpen) {
                     props.Add(new Prop(screen, art.Shelter));
-                    props.Add(new Prop(new PointF(screen.X + 34f, screen.Y + HalfHeight),
+                    props.Add(new Prop(new PointF(screen.X + 34f, screen.Y + 15f),
                                        art.Villager(HouseRole.Guide)));
                     props.Add(new Prop(new PointF(screen.X - 31f, screen.Y + 10f),
                                        art.Villager(HouseRole.Inn)));
