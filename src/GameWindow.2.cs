@@ -417,7 +417,7 @@ namespace SelreVio.Standalone
         /// </summary>
         private void DrawCoachMap(Graphics g, Rectangle field, Point origin)
         {
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < CoachRoutes.MaxStops; i++)
             {
                 PointF p = SurveyPoint(field, origin, World.Middle(Game.Map.CoachPlatform((CoachStop)i)));
                 if (field.Contains(Point.Round(p))) g.FillRectangle(BrushOf(14918750), p.X - 3, p.Y - 3, 6, 6);

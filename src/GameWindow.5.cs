@@ -836,7 +836,7 @@ namespace SelreVio.Standalone
         /// </summary>
         private int SlotAt(Rectangle frame, Point location)
         {
-            for (int slot = 0; slot < 16; slot++)
+            for (int slot = 0; slot < Backpack.SlotCount; slot++)
             {
                 if (SlotRect(frame, slot).Contains(location))
                 {

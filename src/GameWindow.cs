@@ -497,8 +497,8 @@ namespace SelreVio.Standalone {
                 // 332-pixel field gives 1100 / 332 = 3, column D; the largest in-field offset,
                 // 331, gives 10.
                 if (field.Contains(at))
-                    gomoku.Place((at.X - field.X) * 11 / field.Width,
-                                 (at.Y - field.Y) * 11 / field.Height);
+                    gomoku.Place((at.X - field.X) * FestivalGomoku.Side / field.Width,
+                                 (at.Y - field.Y) * FestivalGomoku.Side / field.Height);
                 // Runs after any other click, even outside the board, so a game finished by the
                 // last move is judged here.
                 CheckFestivalPrize(false);
@@ -641,15 +641,15 @@ namespace SelreVio.Standalone {
             float cell = field.Width / 11f;
             g.FillRectangle(BrushOf(11503186), field);
             using (Pen line = new Pen(Artwork.ColorOf(6505775)))
-                for (int i = 0; i < 11; i++) {
+                for (int i = 0; i < FestivalGomoku.Side; i++) {
                     // Grid lines run through cell centres and stop half a cell short of each edge,
                     // so stones sit on the intersections.
                     float offset = (i + 0.5f) * cell;
                     g.DrawLine(line, field.X + cell * 0.5f, field.Y + offset, field.Right - cell * 0.5f, field.Y + offset);
                     g.DrawLine(line, field.X + offset, field.Y + cell * 0.5f, field.X + offset, field.Bottom - cell * 0.5f);
                 }
-            for (int y = 0; y < 11; y++)
-                for (int x = 0; x < 11; x++) {
+            for (int y = 0; y < FestivalGomoku.Side; y++)
+                for (int x = 0; x < FestivalGomoku.Side; x++) {
                     int value = gomoku.Board[x, y];
                     if (value == 0) continue;
                     // Value 1 draws a black stone and any other nonzero value a white one. Each
