@@ -214,12 +214,12 @@ namespace SelreVio.Standalone
             // The order of yields defines the row order. Drawing and clicking each enumerate this
             // method, so game state must not change between a paint and the following click, or
             // the rows would shift.
-            CoachStop ground = Game.CoachMenuStop;
-            if (ground == CoachStop.EastBank && !Game.SurveyFinished)
+            CoachStop stop = Game.CoachMenuStop;
+            if (stop == CoachStop.EastBank && !Game.SurveyFinished)
                 yield return new Tuple<string, Action>(new[] { "接委托 · 老桥守望", "支线发车 · 沿河巡桥", "交付六处桥段记录" }[Game.SurveyStep], Game.HandleSurvey);
-            if (ground == CoachStop.Jinhe && Game.DinnerStep == 1)
+            if (stop == CoachStop.Jinhe && Game.DinnerStep == 1)
                 yield return new Tuple<string, Action>("支线发车 · 河港鲜货收运线", delegate { Game.BoardDinner(); });
-            foreach (CoachRoute line in CoachRoutes.Outbound(ground))
+            foreach (CoachRoute line in CoachRoutes.Outbound(stop))
             {
                 // A fare of zero shows the prepaid-return label instead of a price.
                 int fare = Game.CoachFare(line);
@@ -227,23 +227,23 @@ namespace SelreVio.Standalone
                 yield return new Tuple<string, Action>("普通客运  →  " + CoachRoutes.Name(line.To) + "   ·   " + line.Name + "   ·   " + price,
                     delegate { Game.BoardPassenger(line); });
             }
-            int asset = Game.FreightAt(ground);
+            int freight = Game.FreightAt(stop);
             // The freight branches form one else-if chain. A stage-0 order needs FreightAt to be
             // non-negative, stage 1 shows only at the order's Item1 stop and stage 2 only at its
             // Item2 stop. The village crossing appears only when no freight row did.
-            if (Game.CargoStage == 0 && asset >= 0)
+            if (Game.CargoStage == 0 && freight >= 0)
             {
                 // Item4 is printed before the item's name, Item2 is the destination stop and Item5
                 // is shown as money.
-                var order = SurvivalGame.Freight[asset];
+                var order = SurvivalGame.Freight[freight];
                 yield return new Tuple<string, Action>("沿途货运 · " + order.Item4 + " " + ItemName(order.Item3) + " → " + CoachRoutes.Name(order.Item2) + " · " + SurvivalGame.MoneyText(order.Item5),
                     Game.FreightAction);
             }
-            else if (Game.CargoStage == 1 && SurvivalGame.Freight[Game.CargoIndex].Item1 == ground)
+            else if (Game.CargoStage == 1 && SurvivalGame.Freight[Game.CargoIndex].Item1 == stop)
                 yield return new Tuple<string, Action>("已装车 · 发运货物", Game.FreightAction);
-            else if (Game.CargoStage == 2 && SurvivalGame.Freight[Game.CargoIndex].Item2 == ground)
+            else if (Game.CargoStage == 2 && SurvivalGame.Freight[Game.CargoIndex].Item2 == stop)
                 yield return new Tuple<string, Action>("货运到站 · 签收领取酬金", Game.FreightAction);
-            else if (ground == CoachStop.NorthFork && Game.VillageBridge == 2)
+            else if (stop == CoachStop.NorthFork && Game.VillageBridge == 2)
                 yield return new Tuple<string, Action>("走新渡桥 · 前往木棉湿地 · " + SurvivalGame.MoneyText(Game.CoachFare(CoachRoutes.VillageCrossing)), delegate { Game.BoardVillageCrossing(); });
         }
         /// <summary>
@@ -473,14 +473,14 @@ namespace SelreVio.Standalone
         {
             for (int i = 0; i < 3; i++)
             {
-                Tuple<string, string, TrackedJob> text = ExpansionTask(i);
+                Tuple<string, string, TrackedJob> task = ExpansionTask(i);
                 Rectangle row = TaskRow(frame, i);
                 // A row counts as active only when its job is tracked and a route target exists.
-                bool active = Game.Tracked == text.Item3 && Game.RouteTarget.HasValue;
+                bool active = Game.Tracked == task.Item3 && Game.RouteTarget.HasValue;
                 Panel(g, row, row.Contains(mouse) ? 6309687 : 5060908, active ? 10401927 : 9728589);
-                Write(g, text.Item1, labelFont, Cream, row.X + 14, row.Y + 8);
+                Write(g, task.Item1, labelFont, Cream, row.X + 14, row.Y + 8);
                 Write(g, active ? "导航中" : "点击导航", smallFont, Gold, row.Right - 97, row.Y + 12);
-                g.DrawString(text.Item2, smallFont, BrushOf(Cream), new RectangleF(row.X + 14, row.Y + 42, row.Width - 28, 38f));
+                g.DrawString(task.Item2, smallFont, BrushOf(Cream), new RectangleF(row.X + 14, row.Y + 42, row.Width - 28, 38f));
             }
             DrawMenuButton(g, DiaryLink(frame), "翻阅旅行日记");
         }

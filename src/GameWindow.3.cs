@@ -156,8 +156,8 @@ namespace SelreVio.Standalone
         {
             if (terrain == Terrain.Water) return;
             SetDiamond(screen);
-            int mapMode = ExpansionSites.GalleryAt(cell);
-            int colour = mapMode == 1 ? 0xA46B47 : mapMode == 2 ? 0x5A6270 : 0x716355;
+            int gallery = ExpansionSites.GalleryAt(cell);
+            int colour = gallery == 1 ? 0xA46B47 : gallery == 2 ? 0x5A6270 : 0x716355;
             using (var brush = new SolidBrush(Faded(colour, .62f))) g.FillPolygon(brush, diamond);
         }
 

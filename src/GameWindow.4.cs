@@ -22,17 +22,17 @@ namespace SelreVio.Standalone
         /// </summary>
         void DrawFrontierWildlife(Graphics g, PointF screen, int habitat)
         {
-            float clock=Game.PlayTime*2.55f, dx=screen.X+(float)Math.Sin(clock+habitat)*8f, dy=screen.Y-4;
+            float clock=Game.PlayTime*2.55f, x=screen.X+(float)Math.Sin(clock+habitat)*8f, y=screen.Y-4;
             // Lifts the sprite 14 to 22 px above its anchor (18 plus or minus 4 from the cosine),
             // so it bobs in the air instead of standing on the ground.
-            if(habitat==0 && !Game.IsNight){ dy-=18+(float)Math.Cos(clock)*4; g.FillRectangle(BrushOf(0x66483E), dx-6, dy+2, 14, 4); g.FillRectangle(BrushOf(0xDDBA7A), dx, dy, 7, 6); g.FillRectangle(BrushOf(0xE7DAAE), dx+6, dy+3, 4, 2); }
-            if(habitat==1 && !Game.IsNight){ g.FillRectangle(BrushOf(0x3A4937), dx-7, dy, 14, 7); g.FillRectangle(BrushOf(0x829466), dx-4, dy-2, 9, 5); g.FillRectangle(BrushOf(0xB1AA71), dx+6, dy+2, 4, 4); }
+            if(habitat==0 && !Game.IsNight){ y-=18+(float)Math.Cos(clock)*4; g.FillRectangle(BrushOf(0x66483E), x-6, y+2, 14, 4); g.FillRectangle(BrushOf(0xDDBA7A), x, y, 7, 6); g.FillRectangle(BrushOf(0xE7DAAE), x+6, y+3, 4, 2); }
+            if(habitat==1 && !Game.IsNight){ g.FillRectangle(BrushOf(0x3A4937), x-7, y, 14, 7); g.FillRectangle(BrushOf(0x829466), x-4, y-2, 9, 5); g.FillRectangle(BrushOf(0xB1AA71), x+6, y+2, 4, 4); }
             // Max(0,cos) keeps only the upper half of the wave. The sprite rests on the ground for
             // half of each cycle and hops up to 8 px for the other half.
-            if(habitat==2 && Game.Sky!=Weather.Clear){ dy-=(float)Math.Max(0,Math.Cos(clock))*8; g.FillRectangle(BrushOf(0x67945C), dx-6, dy, 12, 6); g.FillRectangle(BrushOf(0xE0CA82), dx+3, dy-2, 3, 3); }
+            if(habitat==2 && Game.Sky!=Weather.Clear){ y-=(float)Math.Max(0,Math.Cos(clock))*8; g.FillRectangle(BrushOf(0x67945C), x-6, y, 12, 6); g.FillRectangle(BrushOf(0xE0CA82), x+3, y-2, 3, 3); }
             // Five 3×3 dots placed 4 px apart, alternating two colours, each bobbing on its own
             // phase (clock+sparkle) so they do not rise together.
-            if(habitat==3 && Game.IsNight) for(int sparkle=0; sparkle<5; sparkle++) g.FillRectangle(BrushOf(sparkle%2==0?0xF5D986:0xADA46A), dx+sparkle*4-6, dy-12-(float)Math.Sin(clock+sparkle)*8, 3, 3);
+            if(habitat==3 && Game.IsNight) for(int sparkle=0; sparkle<5; sparkle++) g.FillRectangle(BrushOf(sparkle%2==0?0xF5D986:0xADA46A), x+sparkle*4-6, y-12-(float)Math.Sin(clock+sparkle)*8, 3, 3);
         }
         /// <summary>
         /// Outlines the map cell under the cursor while a terrain tool is active. The outline
@@ -310,7 +310,7 @@ namespace SelreVio.Standalone
         /// player is on a frontier vehicle.
         /// </summary>
         void ClickFrontierPanel(Rectangle f,Point mousePoint)
-        {if(Game.Activity==ActivityKind.FrontierRescue){for(int index=0;index<3;index++)if(ActivityChoice(f,index).Contains(mousePoint)){Game.ChooseFrontierRescue(index+1);if(Game.RescuePlan!=0)SetOverlay(Overlay.None);else packNotice=Game.Message;return;}return;}if(Game.Activity==ActivityKind.FrontierIndex){int first=frontierPage*6;if(FrontierPageButton(f,0).Contains(mousePoint)&&frontierPage>0)frontierPage--;else if(FrontierPageButton(f,1).Contains(mousePoint)&&first+6<FrontierLocations.All.Length)frontierPage++;else for(int index=0;index<6&&first+index<FrontierLocations.All.Length;index++)if(ActivityChoice(f,index).Contains(mousePoint)){var select=FrontierLocations.All[first+index];Point target=select.Item1==FrontierSite.MineCart&&!Game.Underground?ExpansionSites.MineGate:select.Item2;Game.MarkManualRoute(target);SetOverlay(Overlay.Map);Game.AtlasOrigin=BoundedMap(target.X-38f,target.Y-MapHeight/2f);return;}return;}if(Game.Activity==ActivityKind.FrontierEarth){for(int index=0;index<4;index++)if(ActivityChoice(f,index).Contains(mousePoint)){Game.SetEarthTool(index==3?EarthMode.Off:(EarthMode)(index+1));SetOverlay(Overlay.None);return;}return;}for(int index=0;index<FrontierActions().Length;index++)if(ActivityChoice(f,index).Contains(mousePoint)){Game.ActFrontier(index);if(Game.OnFrontierVehicle)SetOverlay(Overlay.None);else packNotice=Game.Message;return;}}
+        {if(Game.Activity==ActivityKind.FrontierRescue){for(int index=0;index<3;index++)if(ActivityChoice(f,index).Contains(mousePoint)){Game.ChooseFrontierRescue(index+1);if(Game.RescuePlan!=0)SetOverlay(Overlay.None);else packNotice=Game.Message;return;}return;}if(Game.Activity==ActivityKind.FrontierIndex){int first=frontierPage*6;if(FrontierPageButton(f,0).Contains(mousePoint)&&frontierPage>0)frontierPage--;else if(FrontierPageButton(f,1).Contains(mousePoint)&&first+6<FrontierLocations.All.Length)frontierPage++;else for(int index=0;index<6&&first+index<FrontierLocations.All.Length;index++)if(ActivityChoice(f,index).Contains(mousePoint)){var site=FrontierLocations.All[first+index];Point target=site.Item1==FrontierSite.MineCart&&!Game.Underground?ExpansionSites.MineGate:site.Item2;Game.MarkManualRoute(target);SetOverlay(Overlay.Map);Game.AtlasOrigin=BoundedMap(target.X-38f,target.Y-MapHeight/2f);return;}return;}if(Game.Activity==ActivityKind.FrontierEarth){for(int index=0;index<4;index++)if(ActivityChoice(f,index).Contains(mousePoint)){Game.SetEarthTool(index==3?EarthMode.Off:(EarthMode)(index+1));SetOverlay(Overlay.None);return;}return;}for(int index=0;index<FrontierActions().Length;index++)if(ActivityChoice(f,index).Contains(mousePoint)){Game.ActFrontier(index);if(Game.OnFrontierVehicle)SetOverlay(Overlay.None);else packNotice=Game.Message;return;}}
         /// <summary>
         /// Moves both event subscriptions from the old game to the new one, so an abandoned game
         /// can no longer drive this window. A null argument starts a fresh game.
@@ -383,8 +383,8 @@ namespace SelreVio.Standalone
             if(direction==PointF.Empty) return;
             // Scaling Y by HalfWidth/HalfHeight compares the two axes in tile proportions, so a
             // diagonal along the diamond's edge splits evenly.
-            float angle=direction.Y*HalfWidth/HalfHeight;
-            facing=Math.Abs(direction.X)>Math.Abs(angle)?(direction.X<0?Facing.West:Facing.East):(angle<0?Facing.North:Facing.South);
+            float scaledY=direction.Y*HalfWidth/HalfHeight;
+            facing=Math.Abs(direction.X)>Math.Abs(scaledY)?(direction.X<0?Facing.West:Facing.East):(scaledY<0?Facing.North:Facing.South);
         }
         /// <summary>
         /// Projects a world offset onto the isometric screen and normalises it. For example, world

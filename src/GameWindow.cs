@@ -602,15 +602,15 @@ namespace SelreVio.Standalone {
                 Write(g, (player == 0 ? "牌友阿锦" : "牌友小禾") + status, labelFont, Gold, x, y);
                 DrawHand(g, hand, x, y + 23, handWidth, false);
             }
-            string ready;
+            string summary;
             // Result 1 is a win, a negative value is a loss and 0 is a draw.
             if (handState.Finished)
-                ready = (handState.Result == 1 ? "你赢了" : handState.Result < 0 ? "你输了" : "平局") +
-                        " · 庄家 " + FestivalCards.Total(handState.Dealer) + " 点";
+                summary = (handState.Result == 1 ? "你赢了" : handState.Result < 0 ? "你输了" : "平局") +
+                          " · 庄家 " + FestivalCards.Total(handState.Dealer) + " 点";
             else
-                ready = casino ? "下注 " + SurvivalGame.MoneyText(Game.CasinoStake) + " · 离桌视为弃牌"
-                               : "选要牌或停牌，超过 21 点爆牌。";
-            Write(g, ready, labelFont, Cream, left, f.Bottom - 100);
+                summary = casino ? "下注 " + SurvivalGame.MoneyText(Game.CasinoStake) + " · 离桌视为弃牌"
+                                 : "选要牌或停牌，超过 21 点爆牌。";
+            Write(g, summary, labelFont, Cream, left, f.Bottom - 100);
             Write(g, packNotice, smallFont, Gold, left, f.Bottom - 43);
             DrawMenuButton(g, ActivityNav(f, 0), handState.Finished ? casino ? "重新下注" : "再玩一次" : "要牌");
             DrawMenuButton(g, ActivityNav(f, 1), handState.Finished ? (casino ? "离桌" : "返回节日") : "停牌");
@@ -677,7 +677,7 @@ namespace SelreVio.Standalone {
                 : gomoku.PlayerColor == 1 ? "你执黑先行" : "你执白后行";
             Write(g, status, labelFont, Cream, field.Right + 20, field.Top + 24);
             g.DrawString(packNotice, smallFont, BrushOf(Gold), new RectangleF(field.Right + 20,
-                         field.Top + 104, frameWidth(f, field), 55f));
+                         field.Top + 104, TextColumnWidth(f, field), 55f));
             DrawMenuButton(g, ActivityNav(f, 0), "重新下棋");
             DrawMenuButton(g, ActivityNav(f, 1), "返回节日");
         }
@@ -685,7 +685,7 @@ namespace SelreVio.Standalone {
         /// <summary>
         /// Width of the text column right of the board, never under 100 pixels.
         /// </summary>
-        private static int frameWidth(Rectangle f, Rectangle board) {
+        private static int TextColumnWidth(Rectangle f, Rectangle board) {
             return Math.Max(100, f.Right - board.Right - 47);
         }
 
