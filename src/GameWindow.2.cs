@@ -113,8 +113,7 @@ namespace SelreVio.Standalone
             // drawn outside the glass.
             GraphicsState saved = g.Save();
             g.SetClip(view);
-            int Sky = Game.IsNight ? 2438217 : (Game.Sky == Weather.Clear ? 10468794 : 8164508);
-            g.FillRectangle(BrushOf(Sky), view);
+            g.FillRectangle(BrushOf(Game.IsNight ? 2438217 : (Game.Sky == Weather.Clear ? 10468794 : 8164508)), view);
             PointF heading = Game.TramHeading;
             PointF walker = Game.CabinWalker;
             // A walker whose across value is below 2.5 sits on one half of the 5-wide car, and a

@@ -104,19 +104,16 @@ namespace SelreVio.Standalone
             // that decides whether DrawExpansionShop drew it.
             if (Game.Room?.Id == 88)
             {
-                var story = SupplyOrderRow(frame, 2);
-                if (story.Contains(click)) { Game.OpenActivity(ActivityKind.MetroRegulars); return; }
+                if (SupplyOrderRow(frame, 2).Contains(click)) { Game.OpenActivity(ActivityKind.MetroRegulars); return; }
             }
             Item wanted = camp ? Item.Empty : Game.MetroSupplyItem();
             if (wanted != Item.Empty)
             {
-                var deliver = SupplyOrderRow(frame, 0);
-                if (deliver.Contains(click)) { Game.DeliverMetroSupply(wanted); packNotice = Game.Message; return; }
+                if (SupplyOrderRow(frame, 0).Contains(click)) { Game.DeliverMetroSupply(wanted); packNotice = Game.Message; return; }
             }
             if (wanted != Item.Empty)
             {
-                var mark = SupplyOrderRow(frame, 1);
-                if (mark.Contains(click)) { Game.MarkMetroSupplier(); packNotice = Game.Message; return; }
+                if (SupplyOrderRow(frame, 1).Contains(click)) { Game.MarkMetroSupplier(); packNotice = Game.Message; return; }
             }
             var choices = ShopItems();
             // The bound matches visibleChoices in DrawExpansionShop. A click in the buy rectangle

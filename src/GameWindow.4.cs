@@ -46,7 +46,7 @@ namespace SelreVio.Standalone
             // The cursor is snapped to a whole cell and the cell's centre is projected back. That
             // makes the diamond sit on the tile grid instead of following the raw mouse point.
             // SetDiamond fills the shared diamond polygon drawn below.
-            PointF pointer=Unproject(mouse); Point cell=World.Cell(pointer); PointF cast=Project(World.Middle(cell)); SetDiamond(cast);
+            Point cell=World.Cell(Unproject(mouse)); SetDiamond(Project(World.Middle(cell)));
             using(Pen encircle=new Pen(Artwork.ColorOf(Game.EarthReason(World.Cell(Unproject(mouse)))==null?0xF0D27D:0xD67B67),2.5f)) g.DrawPolygon(encircle,diamond);
         }
         /// <summary>

@@ -92,8 +92,7 @@ namespace SelreVio.Standalone
                 // -82 degrees.
                 float fall = EaseOut((animationClock - downAt) / 0.46f);
                 PointF fallen = new PointF(position.X - fall * 11, position.Y + fall * 2);
-                Bitmap fallenSprite = PlayerSprite(0);
-                return new Prop(fallen, fallenSprite, null, 1, -82 * fall, false, position.Y);
+                return new Prop(fallen, PlayerSprite(0), null, 1, -82 * fall, false, position.Y);
             }
             if (Game.Swimming)
             {
@@ -150,8 +149,7 @@ namespace SelreVio.Standalone
                 angle = 14 * amount;
             }
             PointF screen = new PointF(position.X + offsetX, position.Y + offsetY);
-            Bitmap sprite = PlayerSprite(frame);
-            return new Prop(screen, sprite, null, 1, angle, false, position.Y);
+            return new Prop(screen, PlayerSprite(frame), null, 1, angle, false, position.Y);
         }
 
         /// <summary>

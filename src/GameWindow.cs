@@ -712,8 +712,8 @@ namespace SelreVio.Standalone {
         }
 
         private void ApplyAudioPreference() {
-            // The multiply by 1f makes this float division, so a volume of 70 gives 0.7.
-            Audio.MasterVolume = audioMuted ? 0f : 1f * audioVolume / 100f;
+            // Dividing by 100f gives a float, so a volume of 70 gives 0.7.
+            Audio.MasterVolume = audioMuted ? 0f : audioVolume / 100f;
         }
 
         /// <summary>
