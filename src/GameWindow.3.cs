@@ -197,7 +197,7 @@ namespace SelreVio.Standalone
         private void CaptureExpeditionPhoto()
         {
             // A full album refuses the capture before any file is made.
-            if (Game.Photos.Count >= SurvivalGame.AlbumLimit) { DrawMessageForAlbum("相册已满。"); return; }
+            if (Game.Photos.Count >= SurvivalGame.AlbumLimit) { ReportAlbumMessage("相册已满。"); return; }
             Guid id = Guid.NewGuid();
             try
             {
@@ -211,12 +211,12 @@ namespace SelreVio.Standalone
                 // taken.
                 Game.AddPhoto(id); Game.ObserveFrontierPhoto(); photoIndex = Game.Photos.Count - 1;
             }
-            catch (IOException) { DrawMessageForAlbum("照片写入失败。"); }
-            catch (UnauthorizedAccessException) { DrawMessageForAlbum("照片写入失败。"); }
-            catch (ExternalException) { DrawMessageForAlbum("照片编码失败。"); }
+            catch (IOException) { ReportAlbumMessage("照片写入失败。"); }
+            catch (UnauthorizedAccessException) { ReportAlbumMessage("照片写入失败。"); }
+            catch (ExternalException) { ReportAlbumMessage("照片编码失败。"); }
         }
 
-        private void DrawMessageForAlbum(string text)
+        private void ReportAlbumMessage(string text)
         {
             Game.ReportActivityMessage(text);
         }
