@@ -367,7 +367,7 @@ namespace SelreVio.Standalone
                 CenterText(g, NoteNames[i], labelFont, Cream, b, 18);
             }
             Write(g, songDemo ? "乐师示范中…" : songFeedback, labelFont, Gold,
-                  f.X + 28, f.Bottom - MapWidth);
+                  f.X + 28, f.Bottom - 76);
         }
         /// <summary>
         /// Supplies the three task rows. On page 4 they are night jobs 0 to 2, read from NightJobs

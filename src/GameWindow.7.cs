@@ -360,7 +360,7 @@ namespace SelreVio.Standalone
         void DrawPack(Graphics graphics, Rectangle frame)
         {
             // The pack always has 16 slots; the header shows occupied over that fixed total.
-            Write(graphics, "格位 " + Game.Pack.Occupied + " / " + 16, smallFont, Gold, frame.X + 26, frame.Y + SlotSide);
+            Write(graphics, "格位 " + Game.Pack.Occupied + " / " + 16, smallFont, Gold, frame.X + 26, frame.Y + 64);
             for (int i = 0; i < 16; i++)
             {
                 Rectangle slot = SlotRect(frame, i);

@@ -221,7 +221,7 @@ namespace SelreVio.Standalone
             SetDiamond(position);
             // hash % 5 picks one of five shades for the terrain type.
             graphics.FillPolygon(BrushOf(GroundColors[(int)terrain, hash % 5]), diamond);
-            if (terrain == Terrain.Bridge) graphics.DrawLine(Pens.Tan, position.X - HalfHeight, position.Y + 4, position.X + HalfHeight, position.Y - 10);
+            if (terrain == Terrain.Bridge) graphics.DrawLine(Pens.Tan, position.X - 15f, position.Y + 4, position.X + 15f, position.Y - 10);
             if (terrain == Terrain.Paving)
             {
                 graphics.DrawLine(Pens.DimGray, position.X - 13, position.Y + 4, position.X + 14, position.Y - 9);
