@@ -290,8 +290,8 @@ private Rectangle MapField(Rectangle frame) {
 // Fits the map into the frame at a fixed aspect ratio, leaving room for the right-hand column. For
 // example, an 800x560 frame with MapHeight 50 gives min(591/76, 466/50) ≈ 7.78, so the field is
 // 591x388 pixels at offset (24,71).
-float scale = Math.Min((frame.Width-209f)/76f,(frame.Height-94f)/MapHeight);
-return new Rectangle(frame.X+24,frame.Y+71,(int)(76f*scale),(int)(MapHeight*scale));
+float scale = Math.Min((frame.Width-209f)/MapWidth,(frame.Height-94f)/MapHeight);
+return new Rectangle(frame.X+24,frame.Y+71,(int)(MapWidth*scale),(int)(MapHeight*scale));
 }
 private PointF BoundedMap(float x, float y) {
 // Clamps x to -1600..1524 and y to -1600..(1600-MapHeight); for example, an x of 2000 becomes
@@ -467,7 +467,7 @@ for (int x=0;x<MapWidth;x++) {
 // Grid lines sit on world coordinates divisible by 32, so they scroll with the map; negative
 // multiples also leave a remainder of 0.
 if ((origin.X+x)%32 == 0) {
-float left = field.X+field.Width*x/76f;
+float left = field.X+field.Width*x/(float)MapWidth;
 graphics.DrawLine(grid,left,field.Top,left,field.Bottom);
 }
 }
@@ -623,7 +623,7 @@ return 0xF1A58E;
 private PointF SurveyPoint(Rectangle field, Point origin, PointF point) {
 // Converts back to pixels without rounding, so a cell's middle lands inside that cell's pixel
 // block.
-return new PointF(field.X+(point.X-origin.X)*field.Width/76f,field.Y+(point.Y-origin.Y)*field.Height/MapHeight);
+return new PointF(field.X+(point.X-origin.X)*field.Width/MapWidth,field.Y+(point.Y-origin.Y)*field.Height/MapHeight);
 }
 }
 }

@@ -360,8 +360,8 @@ namespace SelreVio.Standalone
         void DrawPack(Graphics graphics, Rectangle frame)
         {
             // The pack always has 16 slots; the header shows occupied over that fixed total.
-            Write(graphics, "格位 " + Game.Pack.Occupied + " / " + 16, smallFont, Gold, frame.X + 26, frame.Y + 64);
-            for (int i = 0; i < 16; i++)
+            Write(graphics, "格位 " + Game.Pack.Occupied + " / " + Backpack.SlotCount, smallFont, Gold, frame.X + 26, frame.Y + 64);
+            for (int i = 0; i < Backpack.SlotCount; i++)
             {
                 Rectangle slot = SlotRect(frame, i);
                 Stack stack = Game.Pack[i];

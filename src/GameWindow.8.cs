@@ -365,7 +365,7 @@ namespace SelreVio.Standalone
             // Low stamina (below 30) takes colour priority over swimming.
             int staminaColor = Game.Stamina < 30 ? 0xE38D60 : Game.Swimming ? 0x70BCCC : 0xA8BF7A;
             // The bar fills 136 px at stamina 100. For example, stamina 50 gives 68 px.
-            graphics.FillRectangle(BrushOf(staminaColor), stamina.X + 10, stamina.Bottom - 12, 136 * Game.Stamina / 100, 6);
+            graphics.FillRectangle(BrushOf(staminaColor), stamina.X + 10, stamina.Bottom - 12, 136 * Game.Stamina / SurvivalGame.MaxStamina, 6);
             if (Game.HeldWeapon == Item.Revolver && overlay == Overlay.None && !Game.OnTram && !Game.MetroInterior && !Game.Indoors)
                 Write(graphics, "已选左轮 · Tab 切换", smallFont, Gold, toolbar.X, toolbar.Y - 23);
             var time = new Rectangle(toolbar.Right - 247, toolbar.Y, 247, toolbar.Height);

@@ -482,7 +482,7 @@ namespace SelreVio.Standalone
         /// The journal shows 6 entries per page. With 0 entries, (0 - 1) / 6 truncates to 0, giving
         /// one empty page; 13 entries give pages 0 to 2.
         /// </summary>
-        private int JournalLastPage => Math.Max(0, (Game.Journal.Count - 1) / 6);
+        private int JournalLastPage => Math.Max(0, (Game.Journal.Count - 1) / EntriesPerPage);
         /// <summary>
         /// Clamps the page to the range 0 to JournalLastPage, so paging past either end does
         /// nothing.
@@ -499,11 +499,11 @@ namespace SelreVio.Standalone
             if (Game.Delivery == DeliveryTask.Carrying) bridge = "雨夜送药 · 把药包交给河东旅店老板";
             Write(graphics, bridge, smallFont, Gold, left, top + 29);
             if (Game.Journal.Count == 0) Write(graphics, "发现村庄、接领任务或遇到天气变化后，会在这里留下记录。", labelFont, Cream, left, top + 67);
-            for (var offset = 0; offset < 6; offset++)
+            for (var offset = 0; offset < EntriesPerPage; offset++)
             {
                 // Entries are listed newest first. For example, with 13 entries, page 2 shows only
                 // index 12 − 12 = 0.
-                var index = Game.Journal.Count - 1 - journalPage * 6 - offset;
+                var index = Game.Journal.Count - 1 - journalPage * EntriesPerPage - offset;
                 if (index < 0) break;
                 var entry = Game.Journal[index];
                 var row = top + 57 + offset * 42;
