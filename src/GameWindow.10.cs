@@ -466,20 +466,20 @@ namespace SelreVio.Standalone
                 DrawMetroVenue(g, floor, cell);
             else if (Game.InMetroPlatform) DrawMetroPlatform(g, floor, cell);
             else DrawMetroHall(g, floor, cell);
-            PointF pp = RoomPoint(floor, cell, Game.MetroWalker);
+            PointF walker = RoomPoint(floor, cell, Game.MetroWalker);
             // Frame 0 is the idle pose. While moving, the frame cycles through 1 to 4 as
             // walkDistance grows, about one step per 0.42 units walked.
             Bitmap player = PlayerSprite(moving ? 1 + (int)(walkDistance * 2.4f) % 4 : 0);
             float scale = cell * .037f;
             // The sprite is centred horizontally on the walker point. Its bottom, less 3 pixels,
             // sits on the point, so the feet touch the floor position.
-            g.DrawImage(player, new RectangleF(pp.X - player.Width * scale * .5f,
-                pp.Y - (player.Height - 3) * scale,
+            g.DrawImage(player, new RectangleF(walker.X - player.Width * scale * .5f,
+                walker.Y - (player.Height - 3) * scale,
                 player.Width * scale, player.Height * scale));
             // On the old line the darkness is drawn after the player and uses the player's point,
             // so it covers everything except the area around them.
             if (Game.MetroVenueRoom == MetroVenue.OldLine)
-                DrawOldLineDarkness(g, floor, pp, cell);
+                DrawOldLineDarkness(g, floor, walker, cell);
             g.Restore(state);
         }
         /// <summary>

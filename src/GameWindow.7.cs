@@ -302,9 +302,9 @@ namespace SelreVio.Standalone
             // dy)·HalfWidth, screen y = (dx + dy)·HalfHeight. The player sits at 50% of the width
             // and 54% of the height. A point one unit along +X lands HalfWidth right of and
             // HalfHeight below the player.
-            float forwardLeft = position.X - Game.Player.X, side = position.Y - Game.Player.Y;
-            return new PointF(ClientSize.Width * 0.5f + (forwardLeft - side) * HalfWidth,
-                ClientSize.Height * 0.54f + (forwardLeft + side) * HalfHeight);
+            float dx = position.X - Game.Player.X, dy = position.Y - Game.Player.Y;
+            return new PointF(ClientSize.Width * 0.5f + (dx - dy) * HalfWidth,
+                ClientSize.Height * 0.54f + (dx + dy) * HalfHeight);
         }
 
         PointF Unproject(PointF screen)

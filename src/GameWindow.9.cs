@@ -173,9 +173,9 @@ namespace SelreVio.Standalone
             // and 29 in the named story states, for story-staffed counters, or when the village
             // schedule marks the resident as not visible. A resident is drawn only if the room
             // also has one and is not room 64.
-            var stationOpen = RailDistrict.Goods(Game.Room.Id) != null || Game.Room.Id == 34 || (Game.Room.Id == 18 && Game.CanneryStopped) || (Game.Room.Id == 29 && Game.Shutdown == 2) || Game.StoryCounterStaffed(Game.Room) || !VillageLife.Get(Game.Room, Game.Hour, Game.Map.VillageBridgeOpen, Game.DenProgress == 5).Visible;
+            var counterStaffed = RailDistrict.Goods(Game.Room.Id) != null || Game.Room.Id == 34 || (Game.Room.Id == 18 && Game.CanneryStopped) || (Game.Room.Id == 29 && Game.Shutdown == 2) || Game.StoryCounterStaffed(Game.Room) || !VillageLife.Get(Game.Room, Game.Hour, Game.Map.VillageBridgeOpen, Game.DenProgress == 5).Visible;
             var serviceSprite = Game.Room.Role == HouseRole.Chief ? art.Chief : art.Villager(Game.Room.Role);
-            var villageNPC = Game.Room.Id != 64 && stationOpen && VillageLife.HasResident(Game.Room);
+            var villageNPC = Game.Room.Id != 64 && counterStaffed && VillageLife.HasResident(Game.Room);
             if (!villageNPC)
             {
                 // When no resident is drawn, a small marker ellipse shows the service spot
@@ -189,14 +189,13 @@ namespace SelreVio.Standalone
             var playerSprite = new Prop(player, PlayerSprite(step));
             var npcSprite = new Prop(service, serviceSprite);
             // When a resident stands higher on the floor than the player, the resident becomes
-            // front and the player back. The first flag below tracks front and the second tracks
-            // back.
+            // front and the player back.
             var front = villageNPC && service.Y < player.Y ? npcSprite : playerSprite;
             var back = villageNPC && service.Y < player.Y ? playerSprite : npcSprite;
-            var playerDrawn = false;
+            var frontDrawn = false;
             // With no resident, back counts as already drawn, so only front (the player) is ever
             // placed.
-            var serviceDrawn = !villageNPC;
+            var backDrawn = !villageNPC;
             // This is painter's ordering. Each prop is drawn just before the first piece of
             // furniture whose bottom edge lies below the prop's Depth, so lower furniture overlaps
             // it. Props that never meet such a piece are drawn after the loop.
@@ -207,12 +206,12 @@ namespace SelreVio.Standalone
                 // current RestRepairs are left out.
                 if (Game.Room.Role == HouseRole.RestStop && !RoomPlan.RestFurnitureAvailable(item.Kind, Game.RestRepairs)) continue;
                 var layer = floor.Y + item.Bounds.Bottom * scale;
-                if (!playerDrawn && front.Depth < layer) { DrawProp(graphics, front, null); playerDrawn = true; }
-                if (!serviceDrawn && back.Depth < layer) { DrawProp(graphics, back, null); serviceDrawn = true; }
+                if (!frontDrawn && front.Depth < layer) { DrawProp(graphics, front, null); frontDrawn = true; }
+                if (!backDrawn && back.Depth < layer) { DrawProp(graphics, back, null); backDrawn = true; }
                 DrawFurniture(graphics, floor, scale, item);
             }
-            if (!playerDrawn) DrawProp(graphics, front, null);
-            if (!serviceDrawn) DrawProp(graphics, back, null);
+            if (!frontDrawn) DrawProp(graphics, front, null);
+            if (!backDrawn) DrawProp(graphics, back, null);
             // The night shade covers the whole floor, including the furniture and figures already
             // drawn on it.
             if (Game.IsNight) using (var shade = new SolidBrush(Faded(0x302b3a, .2f)))
@@ -494,10 +493,10 @@ namespace SelreVio.Standalone
             var left = frame.X + 26;
             // The quest line is highlighted for 0.9 seconds after the quest changes.
             Write(graphics, QuestText(), labelFont, animationClock - questChangedAt < .9f ? 0xffe9a9 : Cream, left, top);
-            var bridge = Game.Lookout == TowerTask.Restored ? "北岔瞭望台已修复" : Game.Lookout == TowerTask.Collecting ? $"北岔瞭望台 · 石料 {Game.Pack.Quantity(Item.Stone)}/6 · 绳索 {Game.Pack.Quantity(Item.Rope)}/2" : "北岔瞭望台 · 尚未拜访";
+            var lookoutLine = Game.Lookout == TowerTask.Restored ? "北岔瞭望台已修复" : Game.Lookout == TowerTask.Collecting ? $"北岔瞭望台 · 石料 {Game.Pack.Quantity(Item.Stone)}/6 · 绳索 {Game.Pack.Quantity(Item.Rope)}/2" : "北岔瞭望台 · 尚未拜访";
             // A delivery being carried replaces the lookout line.
-            if (Game.Delivery == DeliveryTask.Carrying) bridge = "雨夜送药 · 把药包交给河东旅店老板";
-            Write(graphics, bridge, smallFont, Gold, left, top + 29);
+            if (Game.Delivery == DeliveryTask.Carrying) lookoutLine = "雨夜送药 · 把药包交给河东旅店老板";
+            Write(graphics, lookoutLine, smallFont, Gold, left, top + 29);
             if (Game.Journal.Count == 0) Write(graphics, "发现村庄、接领任务或遇到天气变化后，会在这里留下记录。", labelFont, Cream, left, top + 67);
             for (var offset = 0; offset < EntriesPerPage; offset++)
             {
