@@ -22,12 +22,9 @@ namespace SelreVio.Standalone
             // cells on every side, lets tall sprites rooted off screen still be gathered.
             PointF topLeft = Unproject(new PointF(0, -20));
             int left = (int)Math.Floor(topLeft.X) - 2;
-            var topRectangle = ClientSize;
-            int top = (int)Math.Floor(Unproject(new PointF(topRectangle.Width, -20)).Y) - 2;
-            var rightRectangle = ClientSize;
-            int right = (int)Math.Ceiling(Unproject(new PointF(rightRectangle.Width, rightRectangle.Height + 200)).X) + 2;
-            var bottomRectangle = ClientSize;
-            int bottom = (int)Math.Ceiling(Unproject(new PointF(0, bottomRectangle.Height + 200)).Y) + 2;
+            int top = (int)Math.Floor(Unproject(new PointF(ClientSize.Width, -20)).Y) - 2;
+            int right = (int)Math.Ceiling(Unproject(new PointF(ClientSize.Width, ClientSize.Height + 200)).X) + 2;
+            int bottom = (int)Math.Ceiling(Unproject(new PointF(0, ClientSize.Height + 200)).Y) + 2;
             // These lists are rebuilt every frame. fires must be filled by the tile loop before
             // DrawFirelight reads it, and walls before SortSceneProps merges them.
             props.Clear();
