@@ -105,12 +105,12 @@ namespace SelreVio.Standalone
             // large physics step: a 0.5 s gap still advances only 0.06 s.
             float delta = (float)Math.Min(0.06, seconds - previousTime);
             previousTime = seconds;
-            int forward = (Pressed(Control.Right) ? 1 : 0) - (Pressed(Control.Left) ? 1 : 0);
-            int side = (Pressed(Control.Down) ? 1 : 0) - (Pressed(Control.Up) ? 1 : 0);
-            // Screen directions are turned into world axes. Right alone gives forward 1 and side
-            // 0, so (1,-1), normalised to about (0.707,-0.707); Project maps that straight right
-            // on screen. Right and Down together give (2,0), normalised to (1,0).
-            PointF input = SurvivalGame.Normalize(new PointF(side + forward, side - forward));
+            int horizontal = (Pressed(Control.Right) ? 1 : 0) - (Pressed(Control.Left) ? 1 : 0);
+            int vertical = (Pressed(Control.Down) ? 1 : 0) - (Pressed(Control.Up) ? 1 : 0);
+            // Screen directions are turned into world axes. Right alone gives horizontal 1 and
+            // vertical 0, so (1,-1), normalised to about (0.707,-0.707); Project maps that straight
+            // right on screen. Right and Down together give (2,0), normalised to (1,0).
+            PointF input = SurvivalGame.Normalize(new PointF(vertical + horizontal, vertical - horizontal));
             // The position before the update is kept so AdvanceVisuals can compare it with the
             // position after movement.
             PointF before = VisualPlayerPosition();
