@@ -34,7 +34,7 @@ namespace SelreVio.Standalone
         int selectedSlot = -1, draggedSlot = -1;
         string packNotice = "";
         readonly HashSet<Keys> keys = new HashSet<Keys>();
-        readonly Dictionary<int, SolidBrush> colors = new Dictionary<int, SolidBrush>();
+        readonly Dictionary<int, SolidBrush> brushes = new Dictionary<int, SolidBrush>();
         readonly List<Prop> props = new List<Prop>(180);
         readonly List<Campfire> fires = new List<Campfire>();
         readonly List<Prop> walls = new List<Prop>();

@@ -92,10 +92,10 @@ namespace SelreVio.Standalone
         /// </summary>
         private SolidBrush BrushOf(int color)
         {
-            if (!colors.TryGetValue(color, out var brush))
+            if (!brushes.TryGetValue(color, out var brush))
             {
                 brush = new SolidBrush(Artwork.ColorOf(color));
-                colors.Add(color, brush);
+                brushes.Add(color, brush);
             }
             return brush;
         }
@@ -109,7 +109,7 @@ namespace SelreVio.Standalone
                 Game.DawnCheckpoint -= SaveAtDawn;
                 timer.Dispose(); speaker?.Dispose(); art.Dispose(); titleFont.Dispose(); labelFont.Dispose(); smallFont.Dispose();
                 bodyFont.Dispose(); mapTexture?.Dispose(); miniTexture?.Dispose(); albumPreview?.Dispose(); foreach (var pen in railPens.Values) pen.Dispose();
-                foreach (var brush in colors.Values) brush.Dispose();
+                foreach (var brush in brushes.Values) brush.Dispose();
             }
             base.Dispose(disposing);
             // The icon is released only when disposing, and only after the base form has finished
