@@ -466,7 +466,7 @@ namespace SelreVio.Standalone
         /// </summary>
         private Rectangle RailServiceButton()
         {
-            return new Rectangle(20, Toolbar().Top - 40, 148, MiniSide);
+            return new Rectangle(20, Toolbar().Top - 40, 148, 32);
         }
 
         /// <summary>
@@ -539,7 +539,7 @@ namespace SelreVio.Standalone
                     {
                         g.FillRectangle(BrushOf(0x74563C), p.X - 19, p.Y - 16, 38, 17);
                         g.FillRectangle(BrushOf(0xD5B07C), p.X - 17, p.Y - 14, 34, 13);
-                        Write(g, "入口 ↓", smallFont, 0x423127, p.X - 18, p.Y - HalfHeight);
+                        Write(g, "入口 ↓", smallFont, 0x423127, p.X - 18, p.Y - 15f);
                     }
             }
             // Lane marking along main-road row 16, skipping every third column to leave gaps. Each
@@ -669,7 +669,7 @@ namespace SelreVio.Standalone
         private Rectangle TicketRow(Rectangle f, int station)
         {
             int width = (f.Width - 80) / 2;
-            return new Rectangle(f.X + MiniSide + station % 2 * (width + 16),
+            return new Rectangle(f.X + 32 + station % 2 * (width + 16),
                 f.Y + 112 + station / 2 * 47, width, 37);
         }
 
@@ -681,14 +681,14 @@ namespace SelreVio.Standalone
         private void DrawTramMenu(Graphics g, Rectangle f)
         {
             Write(g, RailDistrict.StationNames[Game.TramMenu], labelFont,
-                Gold, f.X + MiniSide, f.Y + 70);
+                Gold, f.X + 32, f.Y + 70);
             if (Game.OnPlatform)
             {
                 if (Game.TicketFrom == Game.RailStation && Game.TicketTo >= 0)
                     DrawMenuButton(g, RouteRow(f, 0), "登车 → " +
                         RailDistrict.StationNames[Game.TicketTo]);
                 else Write(g, "穿过闸机回到售票厅，先买一张车票。",
-                    labelFont, Cream, f.X + MiniSide, f.Y + 123);
+                    labelFont, Cream, f.X + 32, f.Y + 123);
             }
             else
             {
@@ -702,7 +702,7 @@ namespace SelreVio.Standalone
                 if (Game.TicketTo >= 0)
                     DrawMenuButton(g, RouteRow(f, 5), "退掉未使用的车票");
             }
-            Write(g, packNotice, smallFont, Gold, f.X + MiniSide, f.Bottom - 55);
+            Write(g, packNotice, smallFont, Gold, f.X + 32, f.Bottom - 55);
         }
 
         /// <summary>
