@@ -382,8 +382,8 @@ namespace SelreVio.Standalone
             // changed since it was built.
             if (miniTexture == null || playerOrigin.X < miniOrigin.X ||
                 playerOrigin.Y < miniOrigin.Y ||
-                playerOrigin.X + 32 > miniOrigin.X + MiniCacheSide ||
-                playerOrigin.Y + 32 > miniOrigin.Y + MiniCacheSide ||
+                playerOrigin.X + MiniSide > miniOrigin.X + MiniCacheSide ||
+                playerOrigin.Y + MiniSide > miniOrigin.Y + MiniCacheSide ||
                 miniRevision != Game.Map.TerrainRevision ||
                 miniFlood != Game.Map.FordsClosed)
             {
@@ -656,7 +656,7 @@ namespace SelreVio.Standalone
             // Shifts the sprite down by twice the amount its sheet height exceeds 86 px. A 100 px
             // sheet, for example, moves 28 px. The unshifted screen Y plus 8 is passed separately
             // from the drawn position.
-            float lift = (sheet.Height - 4 - 82) * 2;
+            float lift = (sheet.Height - 4 - Artwork.TramGroundRow) * 2;
             props.Add(new Prop(new PointF(s.X, s.Y + lift), sheet, null, 1, 0,
                 false, s.Y + 8, null));
         }
