@@ -62,7 +62,7 @@ namespace SelreVio.Standalone {
         /// starts at X+300.
         /// </summary>
         private Rectangle SupplyButton(Rectangle frame, int index) {
-            return new Rectangle(frame.X + 32 + index * 134, frame.Y + 391, 125, MiniSide - 3);
+            return new Rectangle(frame.X + 32 + index * 134, frame.Y + 391, 125, 29);
         }
         /// <summary>
         /// Serves both the job board and the rest menu, using the same RoadButton slots. On the
@@ -120,7 +120,7 @@ namespace SelreVio.Standalone {
                 props.Add(new Prop(screen, art.ThreadClue, null, 1.0f, 0.0f, false, null, null));
             if (ground == Terrain.Marsh && hash % 7 == 0)
                 props.Add(new Prop(screen, art.WetlandReeds, null, 0.85f, 0.0f, false, null, null));
-            if (ground == Terrain.Upland && hash % TradePageSize == 0)
+            if (ground == Terrain.Upland && hash % 12 == 0)
                 props.Add(new Prop(screen, art.Sisal, null, 1.0f, 0.0f, false, null, null));
         }
         /// <summary>
@@ -165,7 +165,7 @@ namespace SelreVio.Standalone {
         /// <summary>
         /// Draws nothing unless a fishing spot is set. The line runs from a point 10 pixels right
         /// of and 29 above the player's projection to the bobber, which sits at the spot's cell
-        /// centre shifted right by HalfHeight and moving up to 2 pixels on a sine. Once PlayTime
+        /// centre shifted right by 15 pixels and moving up to 2 pixels on a sine. Once PlayTime
         /// reaches FishingBiteAt, the bobber changes colour and a ring and the reel prompt for the
         /// Fish control appear.
         /// </summary>
@@ -178,7 +178,7 @@ namespace SelreVio.Standalone {
             PointF bob = Project(World.Middle(spot));
             float wave = (float)Math.Sin(Game.PlayTime * 8) * 2;
             bool bite = Game.PlayTime >= Game.FishingBiteAt;
-            bob.X += (float)HalfHeight;
+            bob.X += 15f;
             bob.Y += wave;
             using (Pen line = new Pen(Faded(0xe9d3ab, 0.75f))) {
                 graphics.DrawLine(line, player.X + 10, player.Y - 29, bob.X, bob.Y);
@@ -235,7 +235,7 @@ namespace SelreVio.Standalone {
         /// </summary>
         private Rectangle MetroDestination(Rectangle frame, int stop) {
             int slot = Math.Abs(stop - Game.MetroStation) - 1;
-            return new Rectangle(frame.X + 32, frame.Y + 120 + slot * 49, frame.Width - SlotSide, 39);
+            return new Rectangle(frame.X + 32, frame.Y + 120 + slot * 49, frame.Width - 64, 39);
         }
         /// <summary>
         /// A stop is offered when its direction from the current station, as a sign, equals
@@ -341,7 +341,7 @@ namespace SelreVio.Standalone {
                 Write(g, name, smallFont, target ? Gold : Cream, x - g.MeasureString(name, smallFont).Width / 2, y + 9);
             }
             g.FillPolygon(BrushOf(0xffd88f), new PointF[] {
-                new PointF(endX - 5, y - TradePageSize), new PointF(endX + 5, y - TradePageSize), new PointF(endX, y - 5)});
+                new PointF(endX - 5, y - 12), new PointF(endX + 5, y - 12), new PointF(endX, y - 5)});
             // A rising stop index is labelled south-bound and a falling one north-bound. While
             // waiting, the label shows arrival instead.
             string status = Game.MetroWaiting ? "已到站 · " + SouthDistrict.Names[Game.MetroTo]
@@ -383,7 +383,7 @@ namespace SelreVio.Standalone {
                 // clamped so they stay 2 pixels inside the field.
                 float x = i % 2 == 0 ? point.X - labelWidth - 8 : point.X + 8;
                 x = Math.Max(field.Left + 2, Math.Min(field.Right - labelWidth - 2, x));
-                g.FillRectangle(BrushOf(0x204037), x, point.Y - 8, labelWidth, MiniSide - 15);
+                g.FillRectangle(BrushOf(0x204037), x, point.Y - 8, labelWidth, 17);
                 Write(g, name, smallFont, 0xe5f9df, x + 4, point.Y - 8);
             }
         }
@@ -414,7 +414,7 @@ namespace SelreVio.Standalone {
                 g.FillRectangle(BrushOf(0xb4a88c), yellowLine.X, yellowLine.Y + row * yellowLine.Height / 3,
                                 yellowLine.Width, 2);
             }
-            for (int i = 0; i < TradePageSize; i++) g.FillRectangle(
+            for (int i = 0; i < 12; i++) g.FillRectangle(
                 BrushOf(i % 2 == 0 ? 0xeacc82 : 0xb49b68), lobby.X + i * unit, yellowLine.Bottom, unit, 4);
             // The two wall pieces span 0 to 5.2 and 6.8 to 12 units, leaving a 1.6-unit opening
             // centred on the gate at x 6.
@@ -449,7 +449,7 @@ namespace SelreVio.Standalone {
             get { return (Game.TradePlaceCount + TradePageSize - 1) / TradePageSize; }
         }
         private static Rectangle PageControl(Rectangle frame) {
-            return new Rectangle(frame.Right - 167, frame.Bottom - 49, 140, MiniSide);
+            return new Rectangle(frame.Right - 167, frame.Bottom - 49, 140, 32);
         }
         /// <summary>
         /// A closed place is always grey, whatever its kind. Open kinds map to fixed colours, and
@@ -464,7 +464,7 @@ namespace SelreVio.Standalone {
             return 0xffcb73;
         }
         private static Rectangle FindWorkButton(Rectangle field) {
-            return new Rectangle(field.Right + 21, field.Y + 106, 149, MiniSide - 7);
+            return new Rectangle(field.Right + 21, field.Y + 106, 149, 25);
         }
         /// <summary>
         /// Builds an open Work-kind entry for the work office. It is made on demand and is not
@@ -475,7 +475,7 @@ namespace SelreVio.Standalone {
                                   TradePlaceKind.Work, true);
         }
         private static Rectangle TradeDirectoryButton(Rectangle field) {
-            return new Rectangle(field.Right + 21, field.Y + 135, 149, MiniSide - 5);
+            return new Rectangle(field.Right + 21, field.Y + 135, 149, 27);
         }
         /// <summary>
         /// Lays rows out in columns of six: i / 6 picks the column and i % 6 the row, at a 52-pixel
@@ -550,10 +550,10 @@ namespace SelreVio.Standalone {
             // pixels of padding.
             float width = Math.Max(g.MeasureString(place.Name, labelFont).Width,
                                    g.MeasureString(place.Status, smallFont).Width) + 24;
-            float x = Math.Min(field.Right - width - 2, Math.Max(field.Left + 2, mouse.X + TradePageSize));
+            float x = Math.Min(field.Right - width - 2, Math.Max(field.Left + 2, mouse.X + 12));
             // The tooltip goes above the cursor when 53 pixels of room remain above it inside the
             // field; otherwise it goes below.
-            float y = mouse.Y - 53 >= field.Top ? mouse.Y - 53 : mouse.Y + TradePageSize;
+            float y = mouse.Y - 53 >= field.Top ? mouse.Y - 53 : mouse.Y + 12;
             Rectangle tooltip = new Rectangle((int)x, (int)y, (int)width, 47);
             Panel(g, tooltip, 0x382c24, TradeColor(place));
             Write(g, place.Name, labelFont, Cream, tooltip.X + 9, tooltip.Y + 2);
@@ -583,7 +583,7 @@ namespace SelreVio.Standalone {
                 Rectangle row = TradeDirectoryRow(frame, visible);
                 // The row under the mouse is drawn lighter as hover feedback.
                 Panel(g, row, row.Contains(mouse) ? 0x634938 : 0x47362b, 0x826449);
-                DrawTradeMarker(g, new PointF(row.X + MiniSide / 2, row.Y + 20), place, 5.0f);
+                DrawTradeMarker(g, new PointF(row.X + 16, row.Y + 20), place, 5.0f);
                 Write(g, place.Name, labelFont, Cream, row.X + 30, row.Y + 3);
                 Write(g, place.Status, smallFont, Gold, row.X + 31, row.Y + 23);
             }
@@ -630,7 +630,7 @@ namespace SelreVio.Standalone {
         private static Rectangle ProfileAction(Rectangle row, bool copy) {
             // The two action buttons stack at the row's right edge: the copy button at Y+43 and
             // the other at Y+10.
-            return new Rectangle(row.Right - 123, row.Y + (copy ? 43 : 10), 110, MiniSide - 3);
+            return new Rectangle(row.Right - 123, row.Y + (copy ? 43 : 10), 110, 29);
         }
     }
 }
