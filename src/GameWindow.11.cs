@@ -332,7 +332,7 @@ namespace SelreVio.Standalone
             // The state is saved and the tunnel clipped because the sleepers from DrawMetroTrack
             // start outside the track rectangle. Restoring the state lets the caption draw
             // unclipped.
-            GraphicsState arrival = g.Save();
+            GraphicsState clip = g.Save();
             g.SetClip(tunnel);
             // With cell 37 the sleepers are 37*0.62 ≈ 22.94 px apart, so wrapping the offset at 23
             // keeps the scroll nearly seamless. The sign flips with travel direction, and the
@@ -347,7 +347,7 @@ namespace SelreVio.Standalone
                 tunnel.Y + tunnel.Height * .25f, tunnel.Width * .64f,
                 tunnel.Height * .55f), Game.MetroWaiting,
                 Game.MetroTo < Game.MetroFrom);
-            g.Restore(arrival);
+            g.Restore(clip);
             Rectangle caption = new Rectangle(0, (int)tunnel.Bottom + 20,
                 ClientSize.Width, 27);
             CenterText(g, Game.MetroWaiting ?

@@ -360,12 +360,12 @@ namespace SelreVio.Standalone {
             for (int i = 0; i < points.Length; i++)
                 points[i] = ChartPoint(field, origin, World.Middle(SouthDistrict.Stops[i]), width, height);
             if (Game.OldLineDrained) {
-                PointF cloverStop = points[2], lakeStop = points[4];
-                float bendX = Math.Max(cloverStop.X, lakeStop.X) + 13;
-                PointF bend = new PointF(bendX, (cloverStop.Y + lakeStop.Y) * 0.5f);
+                PointF marketStop = points[2], bridgeStop = points[4];
+                float bendX = Math.Max(marketStop.X, bridgeStop.X) + 13;
+                PointF bend = new PointF(bendX, (marketStop.Y + bridgeStop.Y) * 0.5f);
                 using (Pen loop = new Pen(Artwork.ColorOf(0xeac681), 1.5f) {
                     DashStyle = DashStyle.Dash }) {
-                    g.DrawLines(loop, new[] { cloverStop, bend, lakeStop });
+                    g.DrawLines(loop, new[] { marketStop, bend, bridgeStop });
                     if (showNames) Write(g, "旧线通道", smallFont, Gold, bend.X + 4, bend.Y - 10);
                 }
             }
@@ -403,19 +403,19 @@ namespace SelreVio.Standalone {
             Panel(g, Rectangle.Round(RectangleF.Inflate(lobby, 12, 11)), 0x544132, 0xb39263);
             g.FillRectangle(BrushOf(0x8d755d), lobby);
             g.FillRectangle(BrushOf(0x646460), lobby.X, lobby.Y, lobby.Width, 3.9f * unit);
-            RectangleF yellowLine = new RectangleF(lobby.X, lobby.Y, lobby.Width, 0.85f * unit);
-            g.FillRectangle(BrushOf(0x3d3931), yellowLine);
+            RectangleF track = new RectangleF(lobby.X, lobby.Y, lobby.Width, 0.85f * unit);
+            g.FillRectangle(BrushOf(0x3d3931), track);
             // Draws 23 ticks, one every half unit across the 12-unit width.
             for (int grid = 1; grid < 24; grid++) {
                 g.FillRectangle(BrushOf(0x6f5642), lobby.X + grid * 0.5f * unit,
-                                yellowLine.Y + 3, 6, yellowLine.Height - 5);
+                                track.Y + 3, 6, track.Height - 5);
             }
             for (int row = 1; row <= 2; row++) {
-                g.FillRectangle(BrushOf(0xb4a88c), yellowLine.X, yellowLine.Y + row * yellowLine.Height / 3,
-                                yellowLine.Width, 2);
+                g.FillRectangle(BrushOf(0xb4a88c), track.X, track.Y + row * track.Height / 3,
+                                track.Width, 2);
             }
             for (int i = 0; i < 12; i++) g.FillRectangle(
-                BrushOf(i % 2 == 0 ? 0xeacc82 : 0xb49b68), lobby.X + i * unit, yellowLine.Bottom, unit, 4);
+                BrushOf(i % 2 == 0 ? 0xeacc82 : 0xb49b68), lobby.X + i * unit, track.Bottom, unit, 4);
             // The two wall pieces span 0 to 5.2 and 6.8 to 12 units, leaving a 1.6-unit opening
             // centred on the gate at x 6.
             g.FillRectangle(BrushOf(0x42362e), lobby.X, lobby.Y + 3.9f * unit, 5.2f * unit, 0.23f * unit);
