@@ -505,9 +505,8 @@ namespace SelreVio.Standalone
                     124, 29), "购买 · " + SurvivalGame.MoneyText(sale.Item2));
             }
             // Shows the last purchase message, or a default hint while packNotice is empty.
-            string text = packNotice.Length > 0 ? packNotice :
-                "购买后可在背包使用。";
-            Write(g, text, smallFont, Gold, frame.X + 28, frame.Bottom - 41);
+            Write(g, packNotice.Length > 0 ? packNotice : "购买后可在背包使用。",
+                smallFont, Gold, frame.X + 28, frame.Bottom - 41);
         }
 
         /// <summary>
