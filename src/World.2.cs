@@ -228,7 +228,7 @@ namespace SelreVio.Standalone
             int count = SaveStore.ReadInt(reader, 0, 65535);
             for (int i = 0; i < count; i++)
             {
-                var cell = new Point(SaveStore.ReadInt(reader, -1600, 1599), SaveStore.ReadInt(reader, -1600, 1599));
+                var cell = new Point(SaveStore.ReadInt(reader, Origin, Origin + Cells - 1), SaveStore.ReadInt(reader, Origin, Origin + Cells - 1));
                 var kind = (Construction)SaveStore.ReadIntByte(reader, (int)Construction.Table);
                 if (buildings.ContainsKey(cell)) throw new InvalidDataException();
                 buildings.Add(cell, kind);
@@ -261,7 +261,7 @@ namespace SelreVio.Standalone
             Backpack chest;
             for (int i = 0; i < count; i++)
             {
-                var cell = new Point(SaveStore.ReadInt(reader, -1600, 1599), SaveStore.ReadInt(reader, -1600, 1599));
+                var cell = new Point(SaveStore.ReadInt(reader, Origin, Origin + Cells - 1), SaveStore.ReadInt(reader, Origin, Origin + Cells - 1));
                 if (!chests.TryGetValue(cell, out chest) || !read.Add(cell)) throw new InvalidDataException();
                 chest.Read(reader, false);
             }
@@ -375,7 +375,7 @@ namespace SelreVio.Standalone
             int count = SaveStore.ReadInt(reader, 0, MaxEarthCells);
             for (int i = 0; i < count; i++)
             {
-                var cell = new Point(SaveStore.ReadInt(reader, -1600, 1599), SaveStore.ReadInt(reader, -1600, 1599));
+                var cell = new Point(SaveStore.ReadInt(reader, Origin, Origin + Cells - 1), SaveStore.ReadInt(reader, Origin, Origin + Cells - 1));
                 var tile = (EarthTile)SaveStore.ReadIntByte(reader, 7);
                 if (tile == EarthTile.Base || (tile & (EarthTile.Trench | EarthTile.Fill)) == (EarthTile.Trench | EarthTile.Fill) || earth.ContainsKey(cell)) throw new InvalidDataException();
                 earth.Add(cell, tile);
