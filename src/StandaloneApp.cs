@@ -782,7 +782,7 @@ namespace SelreVio.Standalone {
         /// 512 samples at 22050 per second last about 23 ms per buffer, about 70 ms across all
         /// three.
         /// </summary>
-        const int Count = 512;
+        const int BufferSamples = 512;
         /// <summary>
         /// Header flag bit that the driver sets when a buffer has finished playing.
         /// </summary>
@@ -796,7 +796,7 @@ namespace SelreVio.Standalone {
 
         IntPtr device;
         readonly OutputBuffer[] buffers = new OutputBuffer[3];
-        readonly short[] samples = new short[Count];
+        readonly short[] samples = new short[BufferSamples];
 
         internal WaveSpeaker() {
             var format = new WaveFormat {
@@ -814,7 +814,7 @@ namespace SelreVio.Standalone {
                 device = IntPtr.Zero;
                 return;
             }
-            var size = Count * 2;
+            var size = BufferSamples * 2;
             for (var i = 0; i < buffers.Length; i++) {
                 var buffer = new OutputBuffer {
                     Data = Marshal.AllocHGlobal(size),
@@ -849,7 +849,7 @@ namespace SelreVio.Standalone {
                 var header = Marshal.PtrToStructure<Header>(output.Header);
                 if (output.Sent && (header.Flags & Done) == 0) continue;
                 mix.Fill(samples);
-                Marshal.Copy(samples, 0, output.Data, Count);
+                Marshal.Copy(samples, 0, output.Data, BufferSamples);
                 // A write failure releases the device, so later calls return at once.
                 if (waveOutWrite(device, output.Header, HeaderSize) != 0) {
                     Dispose();
