@@ -411,8 +411,7 @@ namespace SelreVio.Standalone {
         }
 
         void Draw(List<int> hand) {
-            var value = deck[deck.Count - 1];
-            hand.Add(value);
+            hand.Add(deck[deck.Count - 1]);
             deck.RemoveAt(deck.Count - 1);
         }
 
