@@ -99,8 +99,8 @@ namespace SelreVio.Standalone
                 case Keys.OemCloseBrackets: return "]";
                 case Keys.Oemtilde: return "`";
             }
-            if (key >= Keys.D0 && key <= Keys.D9) return ((int)(key - Keys.D0)).ToString();
-            if (key >= Keys.NumPad0 && key <= Keys.NumPad9) return "小键盘 " + (int)(key - Keys.NumPad0);
+            if (key >= Keys.D0 && key <= Keys.D9) return (key - Keys.D0).ToString();
+            if (key >= Keys.NumPad0 && key <= Keys.NumPad9) return "小键盘 " + (key - Keys.NumPad0);
             return key.ToString();
         }
 
