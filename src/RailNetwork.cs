@@ -267,8 +267,8 @@ namespace SelreVio.Standalone
             PointF start = Points[leg], end = Points[leg + 1];
             float previous = leg == 0 ? 0 : ends[leg - 1];
             heading = SurvivalGame.Normalize(new PointF(end.X - start.X, end.Y - start.Y));
-            float x = distance - previous;
-            return new PointF(start.X + heading.X * x, start.Y + heading.Y * x);
+            float along = distance - previous;
+            return new PointF(start.X + heading.X * along, start.Y + heading.Y * along);
         }
 
         /// <summary>
