@@ -280,10 +280,10 @@ namespace SelreVio.Standalone
             Trace(P(123, 83), ActivitySites.RaftLand, P(123, 88));
             // The path ends at the point of the second ActivitySites.All entry, so reordering that
             // array moves where it ends.
-            Trace(P(126, 40), P(129, 40), ActivitySites.All[1].Item2);
+            Trace(P(126, 40), P(129, 40), ActivitySites.All[1].Cell);
             // Each activity site gets a two-cell stub made of its point and the cell below it.
-            foreach (ValueTuple<ActivityKind, Point, string> site in ActivitySites.All)
-                Trace(site.Item2, new Point(site.Item2.X, site.Item2.Y + 1));
+            foreach (var site in ActivitySites.All)
+                Trace(site.Cell, new Point(site.Cell.X, site.Cell.Y + 1));
             // Each work order gets the same two-cell stub at its point.
             foreach (ValueTuple<string, Point, Item, int, int> order in SurvivalGame.WorkOrders)
                 Trace(order.Item2, new Point(order.Item2.X, order.Item2.Y + 1));
