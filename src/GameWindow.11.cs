@@ -544,7 +544,7 @@ namespace SelreVio.Standalone
             // Lane marking along main-road row 16, skipping every third column to leave gaps. Each
             // dash runs 18 px across and 9 px down.
             if (RailDistrict.MainRoad(cell) && cell.Y == 16 && cell.X % 3 != 0)
-                g.DrawLine(PenOfRoad(0xD6C59B), p.X - 9, p.Y - 4.5f, p.X + 9, p.Y + 4.5f);
+                g.DrawLine(PenOf(0xD6C59B), p.X - 9, p.Y - 4.5f, p.X + 9, p.Y + 4.5f);
         }
 
         private void DrawRailPlatforms(Graphics g)
@@ -568,9 +568,9 @@ namespace SelreVio.Standalone
                 PointF a = At(-2.45f, .58f), b = At(2.45f, .58f);
                 g.FillPolygon(BrushOf(0x9A8E78),
                     new[] { a, b, At(2.45f, 1.85f), At(-2.45f, 1.85f) });
-                g.DrawLine(PenOfRoad(0xE0C895), a, b);
+                g.DrawLine(PenOf(0xE0C895), a, b);
                 for (int i = -2; i <= 2; i++)
-                    g.DrawLine(PenOfRoad(0x847760), At(i, .72f), At(i, 1.85f));
+                    g.DrawLine(PenOf(0x847760), At(i, .72f), At(i, 1.85f));
                 // The board and storage are queued in props rather than drawn here.
                 props.Add(new Prop(At(.45f, 1.42f), art.Board, null, 1f, 0f,
                     false, null, null));
@@ -597,7 +597,7 @@ namespace SelreVio.Standalone
                     if (!clip.Contains(Point.Round(p))) continue;
                     PointF a = Project(RailSide(sample, heading, -.34f));
                     PointF b = Project(RailSide(sample, heading, .34f));
-                    g.DrawLine(PenOfRoad(0x574337), a, b);
+                    g.DrawLine(PenOf(0x574337), a, b);
                 }
             }
             // The rails are not clipped; each rail is one polyline per path offset ±0.225
@@ -615,7 +615,7 @@ namespace SelreVio.Standalone
                         after.X - before.X, after.Y - before.Y));
                     points[i] = Project(RailSide(path.Points[i], heading, rail * .225f));
                 }
-                g.DrawLines(PenOfRoad(rail == 1 ? 0xB8B29E : 0xCAC4AE), points);
+                g.DrawLines(PenOf(rail == 1 ? 0xB8B29E : 0xCAC4AE), points);
             }
         }
 
@@ -629,13 +629,13 @@ namespace SelreVio.Standalone
         }
 
         /// <summary>
-        /// Pens are created once per color at 2 px and kept in railPens. Callers share them and
+        /// Pens are created once per color at 2 px and kept in pens. Callers share them and
         /// must not dispose them.
         /// </summary>
-        private Pen PenOfRoad(int color)
+        private Pen PenOf(int color)
         {
-            if (!railPens.TryGetValue(color, out Pen pen))
-                railPens.Add(color, pen = new Pen(Artwork.ColorOf(color), 2));
+            if (!pens.TryGetValue(color, out Pen pen))
+                pens.Add(color, pen = new Pen(Artwork.ColorOf(color), 2));
             return pen;
         }
 

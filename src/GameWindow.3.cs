@@ -476,7 +476,7 @@ namespace SelreVio.Standalone
                 for (int side = -1; side <= 1; side += 2)
                 {
                     float offset = side * .23f;
-                    g.DrawLine(PenOfRoad(0x97876E), Project(new PointF(mid.X - .5f, mid.Y + offset)), Project(new PointF(mid.X + .5f, mid.Y + offset)));
+                    g.DrawLine(PenOf(0x97876E), Project(new PointF(mid.X - .5f, mid.Y + offset)), Project(new PointF(mid.X + .5f, mid.Y + offset)));
                 }
             }
             // Block is tested as a flag, but the trench check below needs an exact match, so a
@@ -485,7 +485,7 @@ namespace SelreVio.Standalone
             if (earth == EarthTile.Trench && Game.Map.TryGround(cell, out var terrain) && terrain != Terrain.Water)
             {
                 SetDiamond(screen);
-                g.DrawPolygon(PenOfRoad(0x6F593B), diamond);
+                g.DrawPolygon(PenOf(0x6F593B), diamond);
             }
             // Each cell gets at most one board, even if several locations share it.
             foreach (var site in FrontierLocations.All)
@@ -500,7 +500,7 @@ namespace SelreVio.Standalone
                 g.FillPolygon(BrushOf(fill), diamond);
                 // Three furrows, offset 5.5, 14.5 and 23.5 pixels, run diagonally across the
                 // diamond.
-                for (int row = 0; row < 3; row++) { float step = 5.5f + row*9; g.DrawLine(PenOfRoad(0x69472E), screen.X-HalfWidth+step, screen.Y-step*.5f, screen.X+step, screen.Y+HalfHeight-step*.5f); }
+                for (int row = 0; row < 3; row++) { float step = 5.5f + row*9; g.DrawLine(PenOf(0x69472E), screen.X-HalfWidth+step, screen.Y-step*.5f, screen.X+step, screen.Y+HalfHeight-step*.5f); }
                 int stage = Game.CropStage(plot);
                 // Stage 0 draws no crop, stage 3 draws the ripe crop, and every other positive
                 // stage draws the young crop.

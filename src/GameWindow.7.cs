@@ -58,7 +58,7 @@ namespace SelreVio.Standalone
         string settingsNotice = "";
         int metroSong = -1;
         string songFeedback = "";
-        readonly Dictionary<int, Pen> railPens = new Dictionary<int, Pen>();
+        readonly Dictionary<int, Pen> pens = new Dictionary<int, Pen>();
         readonly PointF[] graphicsDiamond = new PointF[4];
         internal SurvivalGame Game { get; private set; }
         readonly SurvivalGame[] checkpoints = new SurvivalGame[3];

@@ -108,7 +108,7 @@ namespace SelreVio.Standalone
                 Game.Feedback -= OnFeedback;
                 Game.DawnCheckpoint -= SaveAtDawn;
                 timer.Dispose(); speaker?.Dispose(); art.Dispose(); titleFont.Dispose(); labelFont.Dispose(); smallFont.Dispose();
-                bodyFont.Dispose(); mapTexture?.Dispose(); miniTexture?.Dispose(); albumPreview?.Dispose(); foreach (var pen in railPens.Values) pen.Dispose();
+                bodyFont.Dispose(); mapTexture?.Dispose(); miniTexture?.Dispose(); albumPreview?.Dispose(); foreach (var pen in pens.Values) pen.Dispose();
                 foreach (var brush in brushes.Values) brush.Dispose();
             }
             base.Dispose(disposing);
