@@ -6,7 +6,7 @@
  * the caller reads their public fields after each move. FieldMix generates mono 16-bit samples
  * from weather noise, a repeating night tone and short voices, and WaveSpeaker pulls those samples
  * into three winmm buffers whenever Pump finds one free; CityStory and StoryTrail list the fixed
- * story cells that NearSite matches against.
+ * story cells that IsStorySite matches against.
  */
 using System;
 using System.Collections.Generic;
@@ -17,7 +17,7 @@ using System.Windows.Forms;
 
 namespace SelreVio.Standalone {
     /// <summary>
-    /// Fixed map cells for the city story; Sites gathers them so StoryTrail.NearSite can test a
+    /// Fixed map cells for the city story; Sites gathers them so StoryTrail.IsStorySite can test a
     /// cell against all of them at once.
     /// </summary>
     internal static class CityStory {
@@ -905,7 +905,7 @@ namespace SelreVio.Standalone {
         /// <summary>
         /// Matches the exact cell against both site lists, with no distance tolerance.
         /// </summary>
-        internal static bool NearSite(Point p) {
+        internal static bool IsStorySite(Point p) {
             return Array.IndexOf(Sites, p) >= 0 || Array.IndexOf(CityStory.Sites, p) >= 0;
         }
     }

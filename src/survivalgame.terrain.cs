@@ -64,7 +64,7 @@ namespace SelreVio.Standalone
             Terrain terrain;if (!(Map.TryGround (cell,out terrain)&&DistanceSquared (Player,World.Middle (cell)) <= 4 * 4)) return "请靠近目标格。";
             if (!Map.CanRecordEarth (cell)) return "本档施工格已达到上限。";
             HouseSite house;
-            if (VillageMap.HouseAt (World.Middle (cell),.34f) !=null||VillageMap.TryHouse (cell,out house)||RailDistrict.TrackClearance (cell)||terrain==Terrain.Bridge||ExpansionSites.Bridge (cell)||cell==VillageMap.Tower||cell==RiverDistrict.FallenLog||cell==ExpansionSites.MineGate||cell==ExpansionSites.CityGrate||StoryTrail.NearSite (cell)||VillageMap.Signs.ContainsKey (cell)||Array.IndexOf (SouthDistrict.Stops,cell)>=0||Array.IndexOf (RiverDistrict.Boards,cell)>=0||CoachRoutes.IsStop (cell)||ImportantFrontierCell (cell)) return "这格属于建筑、交通设施或任务点。";
+            if (VillageMap.HouseAt (World.Middle (cell),.34f) !=null||VillageMap.TryHouse (cell,out house)||RailDistrict.TrackClearance (cell)||terrain==Terrain.Bridge||ExpansionSites.Bridge (cell)||cell==VillageMap.Tower||cell==RiverDistrict.FallenLog||cell==ExpansionSites.MineGate||cell==ExpansionSites.CityGrate||StoryTrail.IsStorySite (cell)||VillageMap.Signs.ContainsKey (cell)||Array.IndexOf (SouthDistrict.Stops,cell)>=0||Array.IndexOf (RiverDistrict.Boards,cell)>=0||CoachRoutes.IsStop (cell)||ImportantFrontierCell (cell)) return "这格属于建筑、交通设施或任务点。";
             if (Map.HasTree (cell)||Map.TryResource (cell,out Item resource)||Map.TryBuilding (cell,out Construction claim)) return "先清理树木、资源或建造物。";
             // A raycast that stops on another cell means something blocks the line of sight; a hit
             // on the target itself is allowed.

@@ -425,7 +425,7 @@ namespace SelreVio.Standalone
                 Assert.True(hunt[i].Y < hunt[i - 1].Y);
                 Assert.True(SurvivalGame.DistanceSquared(World.Middle(hunt[i]), World.Middle(hunt[i - 1])) >= 16);
             }
-            Assert.All(hunt, cell => Assert.True(cell.X < 28 && cell.Y < 0 && !StoryTrail.NearSite(cell)));
+            Assert.All(hunt, cell => Assert.True(cell.X < 28 && cell.Y < 0 && !StoryTrail.IsStorySite(cell)));
         }
 
         [Fact]
