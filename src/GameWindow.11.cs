@@ -679,7 +679,7 @@ namespace SelreVio.Standalone
         /// </summary>
         private void DrawTramMenu(Graphics g, Rectangle f)
         {
-            Write(g, RailDistrict.StationNames[Game.TramMenu], labelFont,
+            Write(g, RailDistrict.StationNames[Game.TramMenuStation], labelFont,
                 Gold, f.X + 32, f.Y + 70);
             if (Game.OnPlatform)
             {
@@ -692,10 +692,10 @@ namespace SelreVio.Standalone
             else
             {
                 for (int i = 0; i < RailDistrict.Stations.Length; i++)
-                    if (i != Game.TramMenu)
+                    if (i != Game.TramMenuStation)
                         DrawMenuButton(g, TicketRow(f, i), "购买车票 → " +
                             RailDistrict.StationNames[i] + " · " +
-                            SurvivalGame.MoneyText(SurvivalGame.TramFare(Game.TramMenu, i)));
+                            SurvivalGame.MoneyText(SurvivalGame.TramFare(Game.TramMenuStation, i)));
                 // Rows 4 and 5 come from the same RouteRow helper that TramMenuClick tests.
                 DrawMenuButton(g, RouteRow(f, 4), Game.RailCargoText());
                 if (Game.TicketTo >= 0)
@@ -721,7 +721,7 @@ namespace SelreVio.Standalone
                 return;
             }
             for (int i = 0; i < RailDistrict.Stations.Length; i++)
-                if (i != Game.TramMenu && TicketRow(f, i).Contains(at))
+                if (i != Game.TramMenuStation && TicketRow(f, i).Contains(at))
                 {
                     // A successful purchase is detected by TicketTo changing and closes the
                     // overlay. Otherwise Game's message explains the refusal.

@@ -222,7 +222,7 @@ namespace SelreVio.Standalone {
    // Payment happens only after the item fits in the pack.
    if(!Pack.TryAdd(offer.Item1,1)){BackpackFull();return;}TryPay(offer.Item2);SetMessage("购买成功，已放入背包。");Emit(GameEventType.TradeMade,Player);
   }
-  internal int TramMenu{get;private set;}=RailDistrict.HomeRail;
+  internal int TramMenuStation{get;private set;}=RailDistrict.HomeRail;
   internal int TramDepot{get;private set;}=RailDistrict.HomeRail;
   internal int TramEnd{get;private set;}
   /// <summary>
@@ -248,11 +248,11 @@ namespace SelreVio.Standalone {
    // Needs a ticket from this station to exactly this destination. The ticket is cleared so it
    // cannot be used twice.
    if(!AtBoardingPoint||OnTram||Journey!=JourneyKind.None||TicketFrom!=RailStation||destination!=TicketTo){SetMessage("先去柜台买票，再通过闸机到乘车点。");return;}
-   TramMenu=RailStation;RailStation=-1;TicketFrom=TicketTo=-1;
+   TramMenuStation=RailStation;RailStation=-1;TicketFrom=TicketTo=-1;
    // Cargo goes aboard only when the boarding station's order targets RailCargoStop.
-   if(RailCargo==1&&FreightOrder[TramMenu].Item1==RailCargoStop)RailCargo=2;
+   if(RailCargo==1&&FreightOrder[TramMenuStation].Item1==RailCargoStop)RailCargo=2;
    // Fishing, placement and beasts are cleared because the player is now moved along the track.
-   TramLeg=TramMenu;TramEnd=destination;ResetCabin();tramProgress=tramPause=0;Player=World.Middle(RailDistrict.Stations[TramLeg]);FishingSpot=null;CancelPlacement();Beasts.Clear();
+   TramLeg=TramMenuStation;TramEnd=destination;ResetCabin();tramProgress=tramPause=0;Player=World.Middle(RailDistrict.Stations[TramLeg]);FishingSpot=null;CancelPlacement();Beasts.Clear();
    SetMessage("电车出发 · "+RailDistrict.StationNames[destination]);Emit(GameEventType.CoachAction,Player);
   }
   /// <summary>
@@ -275,12 +275,12 @@ namespace SelreVio.Standalone {
   /// The arrival station becomes the depot, and a checkpoint is offered.
   /// </summary>
   private void LeaveTram(int station){TramDepot=station;TramLeg=-1;tramPause=0;EnterRailLobby(station,true);StoryNote("电车到站 · "+RailDistrict.StationNames[station]);DawnCheckpoint?.Invoke();}
-  internal string RailCargoText(){var offer=FreightOrder[TramMenu];if(RailCargo==0)return"托运 "+offer.Item4+" "+offer.Item3+" → "+RailDistrict.StationNames[offer.Item1]+" · "+MoneyText(offer.Item5);if(RailCargo==3&&TramMenu==RailCargoStop)return"签收铁路货物 · 领取酬金";return RailCargo==1&&offer.Item1!=RailCargoStop?"请先回始发站发货":"货单目的地 · "+RailDistrict.StationNames[RailCargoStop];}
+  internal string RailCargoText(){var offer=FreightOrder[TramMenuStation];if(RailCargo==0)return"托运 "+offer.Item4+" "+offer.Item3+" → "+RailDistrict.StationNames[offer.Item1]+" · "+MoneyText(offer.Item5);if(RailCargo==3&&TramMenuStation==RailCargoStop)return"签收铁路货物 · 领取酬金";return RailCargo==1&&offer.Item1!=RailCargoStop?"请先回始发站发货":"货单目的地 · "+RailDistrict.StationNames[RailCargoStop];}
   /// <summary>
-  /// Works only at the counter of station TramMenu. Consigning spends the goods and marks the
+  /// Works only at the counter of station TramMenuStation. Consigning spends the goods and marks the
   /// route, and status 3 at RailCargoStop pays and resets to 0.
   /// </summary>
-  internal void RailCargoAction(){if(OnTram||!AtRailCounter||RailStation!=TramMenu)return;if(RailCargo==0){var offer=FreightOrder[TramMenu];if(!Pack.TrySpend(offer.Item2,offer.Item4)){SetMessage("背包里没有足够货物。");return;}RailCargoStop=offer.Item1;RailCargo=1;MarkManualRoute(EntranceCell(RailCargoStop));StoryNote("货物已托运。乘电车把货送到订单目的地。");}else if(RailCargo==3&&TramMenu==RailCargoStop){int pay=0;foreach(var offer in FreightOrder)if(offer.Item1==TramMenu){pay=offer.Item5;break;}Credit(pay);RailCargo=0;StoryNote("铁路货物已签收 · 收入 "+MoneyText(pay));}else SetMessage("货单仍在途中，到 "+RailDistrict.StationNames[RailCargoStop]+" 再签收。");}
+  internal void RailCargoAction(){if(OnTram||!AtRailCounter||RailStation!=TramMenuStation)return;if(RailCargo==0){var offer=FreightOrder[TramMenuStation];if(!Pack.TrySpend(offer.Item2,offer.Item4)){SetMessage("背包里没有足够货物。");return;}RailCargoStop=offer.Item1;RailCargo=1;MarkManualRoute(EntranceCell(RailCargoStop));StoryNote("货物已托运。乘电车把货送到订单目的地。");}else if(RailCargo==3&&TramMenuStation==RailCargoStop){int pay=0;foreach(var offer in FreightOrder)if(offer.Item1==TramMenuStation){pay=offer.Item5;break;}Credit(pay);RailCargo=0;StoryNote("铁路货物已签收 · 收入 "+MoneyText(pay));}else SetMessage("货单仍在途中，到 "+RailDistrict.StationNames[RailCargoStop]+" 再签收。");}
   /// <summary>
   /// TramLeg is stored plus one so -1 fits in a byte.
   /// </summary>

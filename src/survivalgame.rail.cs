@@ -50,7 +50,7 @@ namespace SelreVio.Standalone
   /// </summary>
   bool StationStepAllowed(PointF next){if(next.X<.45f||next.X>11.55f||next.Y<.55f||next.Y>7.83f)return false;if(next.X>1.15f&&next.X<4.9f&&next.Y>4.35f&&next.Y<5.04f)return false;if(Math.Abs(next.Y-LobbyGateY)<.32f&&(Math.Abs(next.X-6)>.79f||(!OnPlatform&&next.Y<StationWalker.Y&&!AtTicketGate))){if(Math.Abs(next.X-6)<=.79f){SetMessage("检票闸机 · 先到左侧售票柜台买票。");}return false;}return true;}
 
-  void InteractRailLobby(){if(AtRailCounter||AtBoardingPoint){TramMenu=RailStation;Emit(GameEventType.TramOpened,Player,new PointF(),null);}else SetMessage(OnPlatform?"沿站台走到乘车牌旁。":"左侧是售票和托运柜台，中央是检票闸机。");}
+  void InteractRailLobby(){if(AtRailCounter||AtBoardingPoint){TramMenuStation=RailStation;Emit(GameEventType.TramOpened,Player,new PointF(),null);}else SetMessage(OnPlatform?"沿站台走到乘车牌旁。":"左侧是售票和托运柜台，中央是检票闸机。");}
   /// <summary>
   /// Only one unused ticket is allowed; its fare is paid up front.
   /// </summary>
