@@ -1,8 +1,8 @@
 /*
- * The second part of World: what the player builds and changes in the world. Buildings (with the
+ * World's buildings: what the player builds and changes in the world. Buildings (with the
  * campfires, storage chests and gates among them), earthworks (trenches, fills and stone blocks,
  * with the river water that runs into connected trenches) and the ore veins of the mine, with
- * their save sections. Part 1 (World.cs) reads EarthGround for its terrain, CampBlocks for
+ * their save sections. The map (World.cs) reads EarthGround for its terrain, CampBlocks for
  * walking and WriteBuildings/ReadBuildings inside the terrain-changes section; every change here
  * bumps its TerrainRevision.
  */
@@ -77,7 +77,7 @@ namespace SelreVio.Standalone
         }
 
         /// <summary>
-        /// Solid camp cells for part 1's walking tests: a building other than an open gate, an
+        /// Solid camp cells for the map's walking tests: a building other than an open gate, an
         /// earth block, or a standing ore vein.
         /// </summary>
         private bool CampBlocks(Point cell)
@@ -206,7 +206,7 @@ namespace SelreVio.Standalone
 
         /// <summary>
         /// Count, then per building its cell, its kind, a campfire's fuel and a gate's open flag.
-        /// Part 1 writes this inside the terrain changes; ReadBuildings follows the same order.
+        /// WriteTerrainChanges writes this; ReadBuildings follows the same order.
         /// </summary>
         private void WriteBuildings(BinaryWriter writer)
         {
@@ -221,7 +221,7 @@ namespace SelreVio.Standalone
 
         /// <summary>
         /// Recreates the buildings with their fires and empty chests; a repeated cell is rejected.
-        /// Part 1 bumps the revision after the whole section.
+        /// ReadTerrainChanges bumps the revision after the whole section.
         /// </summary>
         private void ReadBuildings(BinaryReader reader)
         {

@@ -1,11 +1,11 @@
 /*
- * The first part of World: the map. Every cell's terrain is a fixed function of the cell, built in
+ * World's map. Every cell's terrain is a fixed function of the cell, built in
  * layers: the underground mine, the named rivers with their designated fords and weir, the city
  * districts, the roads VillageMap traces (a road on river water is a bridge), the wetland and the
  * uplands, and integer noise for the wilderness. It is generated one 32×32 area at a time and kept,
  * since it never changes; the state overlays (the rebuilt village bridge, the city flood, the mine
- * passes, the fallen log), the chopped trees and collected resources, and part 2's camp and
- * earthworks are applied at query time. Areas load around the player as it travels, the chart
+ * passes, the fallen log), the chopped trees and collected resources, and the camp and
+ * earthworks of World.Building.cs are applied at query time. Areas load around the player as it travels, the chart
  * answers for any cell, and the route search, coach detours and the tree and resource save
  * sections read the same data. RegionalRoads, the road table behind VillageMap.RoadSurface,
  * closes the file.
@@ -571,7 +571,7 @@ namespace SelreVio.Standalone
         }
 
         /// <summary>
-        /// The chopped trees (a count, then each cell), then part 2's building table.
+        /// The chopped trees (a count, then each cell), then the building table.
         /// </summary>
         internal void WriteTerrainChanges(BinaryWriter writer)
         {
